@@ -1,0 +1,7 @@
+using SyneNix.App.ViewModels.Pages;
+
+namespace SyneNix.App.DesignViewModels.Pages;
+
+public class DesignWelcomePageViewModel : WelcomePageViewModel
+{
+}

@@ -1,0 +1,8 @@
+namespace SyneNix.App.Services.Catalog;
+
+public enum ModCatalogSection
+{
+    PopularMods,
+    PopularModpacks,
+    MyModpacks
+}

@@ -1,0 +1,8 @@
+namespace SyneNix.App.Services.Catalog;
+
+public enum ServerCatalogSection
+{
+    Favorites,
+    Popular,
+    CalbeTia
+}

@@ -1,0 +1,9 @@
+namespace SyneNix.App.Services.Sidebar;
+
+public enum SidebarPinKind
+{
+    Build,
+    Server,
+    SettingsSection,
+    Mod
+}

@@ -1,0 +1,9 @@
+namespace SyneNix.App.ViewModels.Components.Mods;
+
+public enum ModCardState
+{
+    Unknown,
+    Loading,
+    Ready,
+    Failed
+}

@@ -1,0 +1,7 @@
+namespace SyneNix.App.ViewModels.Components.Profile;
+
+public enum ProfileLatestLaunchType
+{
+    Server,
+    Modpack
+}

@@ -1,0 +1,10 @@
+namespace SyneNix.App.ViewModels.Components.Servers;
+
+public enum ServerCardState
+{
+    Unknown,
+    Loading,
+    Ready,
+    Offline,
+    Failed
+}

@@ -1,0 +1,7 @@
+namespace SyneNix.App.ViewModels.Components.Shell;
+
+public enum ShellActivityPanelKind
+{
+    Downloads,
+    Notifications
+}

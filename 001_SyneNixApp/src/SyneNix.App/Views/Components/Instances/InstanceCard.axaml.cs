@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace SyneNix.App.Views.Components.Instances;
+
+public partial class InstanceCard : UserControl
+{
+	public InstanceCard()
+	{
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace SyneNix.App.Views.Components.States;
+
+public partial class LoadingState : Avalonia.Controls.UserControl
+{
+    public LoadingState()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace SyneNix.App.Views.Components.Servers;
+
+public partial class ServerCard : UserControl
+{
+    public ServerCard()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,18 @@
+using SyneNix.Core.Models.Builds;
+
+namespace SyneNix.Infrastructure.Services.Minecraft.Launching;
+
+public enum CulpritOutcome
+{
+    InProgress,
+    Found,
+    NotTheMods
+}
+
+public enum DiagnosticLevel
+{
+    Ok,
+    Warning,
+    Problem,
+    Unknown
+}

@@ -1,0 +1,8 @@
+namespace SyneNix.Core.Models.Builds;
+
+public enum ModValidationSeverity
+{
+    Info,
+    Warning,
+    Blocked,
+}

@@ -1,0 +1,7 @@
+namespace SyneNix.Core.Models.Java;
+
+public sealed record JavaRuntimeInstallProgress(
+    string Stage,
+    long CompletedBytes,
+    long? TotalBytes,
+    string Message);

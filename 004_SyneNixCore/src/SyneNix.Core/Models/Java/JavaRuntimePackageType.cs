@@ -1,0 +1,7 @@
+namespace SyneNix.Core.Models.Java;
+
+public enum JavaRuntimePackageType
+{
+    Jre,
+    Jdk,
+}

@@ -1,0 +1,9 @@
+namespace SyneNix.Core.Models.Java;
+
+public enum JavaRuntimeProvider
+{
+    Mojang,
+    AdoptiumTemurin,
+    AzulZulu,
+    Custom,
+}

@@ -1,0 +1,7 @@
+namespace SyneNix.Core.Models.Launcher;
+
+public sealed record ManifestVerificationResult(
+    bool IsValid,
+    string? Code,
+    string? Message,
+    string? KeyId);

@@ -1,0 +1,8 @@
+namespace SyneNix.Core.Models.Localization;
+
+public sealed record LocalizationRuntimeSnapshot(
+    string Culture,
+    IReadOnlyList<string> FallbackChain,
+    IReadOnlyDictionary<string, string> Strings,
+    string Source,
+    DateTimeOffset LoadedAt);

@@ -1,0 +1,11 @@
+namespace SyneNix.Core.Models.Mods;
+
+public enum LauncherContentType
+{
+    Mod,
+    Modpack,
+    ResourcePack,
+    ShaderPack,
+    Plugin,
+    DataPack,
+}

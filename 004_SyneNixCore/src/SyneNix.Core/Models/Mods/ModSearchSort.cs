@@ -1,0 +1,9 @@
+namespace SyneNix.Core.Models.Mods;
+
+public enum ModSearchSort
+{
+    Popularity,
+    Downloads,
+    Rating,
+    Alphabetical,
+}

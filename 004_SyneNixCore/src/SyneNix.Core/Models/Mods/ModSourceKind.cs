@@ -1,0 +1,13 @@
+namespace SyneNix.Core.Models.Mods;
+
+public enum ModSourceKind
+{
+    CalbeTia,
+    Modrinth,
+    CurseForge,
+    Technic,
+    Hangar,
+    SpigotMc,
+    PaperMc,
+    ManualArchive,
+}

@@ -1,0 +1,6 @@
+namespace SyneNix.Core.Models.Security;
+
+public sealed record StoredSecretMetadata(
+    string Name,
+    DateTimeOffset UpdatedAtUtc,
+    string StorageKind);

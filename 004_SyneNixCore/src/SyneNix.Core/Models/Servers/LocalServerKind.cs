@@ -1,0 +1,11 @@
+namespace SyneNix.Core.Models.Servers;
+
+public enum LocalServerKind
+{
+    Vanilla,
+    Fabric,
+    Forge,
+    NeoForge,
+    Paper,
+    Purpur,
+}

@@ -1,0 +1,9 @@
+namespace SyneNix.Core.Models.Settings;
+
+public enum LauncherPasteService
+{
+    McLogs,
+    ZeroXZero,
+    PasteGg,
+    Hastebin,
+}

@@ -1,0 +1,7 @@
+namespace SyneNix.Core.Models.Social;
+
+public enum FriendRequestDirection
+{
+    Incoming,
+    Outgoing,
+}

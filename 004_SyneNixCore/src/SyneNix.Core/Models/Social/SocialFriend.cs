@@ -1,0 +1,3 @@
+namespace SyneNix.Core.Models.Social;
+
+public sealed record SocialFriend(Guid PlayerId, string DisplayName, DateTimeOffset Since);

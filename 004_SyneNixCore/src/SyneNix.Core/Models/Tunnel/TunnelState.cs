@@ -1,0 +1,10 @@
+namespace SyneNix.Core.Models.Tunnel;
+
+public enum TunnelState
+{
+    Requested,
+    Starting,
+    Running,
+    Failed,
+    Stopped,
+}

@@ -1,0 +1,6 @@
+namespace SyneNix.Core.Services.Auth;
+
+public interface IAccessTokenProvider
+{
+    Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,9 @@
+namespace SyneNix.Core.Services.Sound;
+
+public enum SoundEvent { GameStarted, DownloadDone, Test }
+
+public interface ISoundService
+{
+    bool IsSupported { get; }
+    void Play(SoundEvent sound, int volume);
+}

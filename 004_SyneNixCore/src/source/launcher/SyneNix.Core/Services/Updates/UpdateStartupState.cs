@@ -1,0 +1,8 @@
+namespace SyneNix.Core.Services.Updates;
+
+public enum UpdateStartupState
+{
+    None,
+    PendingHealthCheck,
+    RollbackOffered
+}
