@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace SyneNix.Updater
 {
-    [JsonSerializable(typeof(global::UpdateInstaller.Journal))]
+    [JsonSerializable(typeof(UpdateInstaller.Journal))]
     internal sealed partial class UpdaterJson : JsonSerializerContext
     {
     }

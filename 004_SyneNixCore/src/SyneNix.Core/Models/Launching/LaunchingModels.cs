@@ -1,8 +1,3 @@
-using SyneNix.Core.Authentication;
-using SyneNix.Core.Mods;
-using SyneNix.Core.Packs;
-using SyneNix.Core.Settings;
-
 namespace SyneNix.Core.Models.Launching;
 
 public sealed record LaunchOptions(

@@ -82,7 +82,7 @@ public sealed record LauncherSettings
     public bool AllowCommunityMirrors { get; init; } = false;
     public string ResourceMirrorBaseUrl { get; init; } = "";
     public string LegacyFmlLibraryBaseUrl { get; init; } = "";
-    public LauncherPasteService PasteService { get; init; } = LauncherPasteService.None;
+    public LauncherPasteService PasteService { get; init; } = LauncherPasteService.McLogs;
     public string PasteApiToken { get; init; } = "";
     public bool UploadLogsOnlyAfterConfirmation { get; init; } = true;
 

@@ -1,8 +1,5 @@
 using System.Text.Json;
 using System.Security.Cryptography;
-using SyneNix.Core.Models.Profiles;
-using SyneNix.Core.Services.Profiles;
-using SyneNix.Core.Models.Runtime;
 
 namespace SyneNix.Core.Services.Launching;
 

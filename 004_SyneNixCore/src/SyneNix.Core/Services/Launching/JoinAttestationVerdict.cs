@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SyneNix.Core.Models.Server;
 using SyneNix.Core.Services.Servers;
 using System.Security.Cryptography;
 

@@ -17,4 +17,6 @@ public interface ILaunchGate
     /// caller gets to interpret the reason, it's for diagnostics.
     /// </summary>
     string? LaunchRefusal { get; }
+    void Close(string reason);
+    void Open();
 }

@@ -5,7 +5,7 @@ using SyneNix.Core.Localization;
 public static class InstanceRootStatusExtensions
 {
     public static bool AllowsChanges(this InstanceRootStatus status)
-        => status is InstanceRootStatus.Allowed or InstanceRootStatus.Legacy;
+        => status is InstanceRootStatus.Owned or InstanceRootStatus.LegacyUnmarked;
 
     public static string? Describe(this InstanceRootStatus status)
         => status switch

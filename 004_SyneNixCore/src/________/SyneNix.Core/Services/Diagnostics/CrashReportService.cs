@@ -1,6 +1,3 @@
-using SyneNix.Core.Http;
-using SyneNix.Core.Logging;
-
 namespace SyneNix.Core.Services.Diagnostics;
 
 /// <summary>Черновик кандидата в issue: вся диагностика и вложения — до POST.</summary>

@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using SyneNix.Core.Logging;
-using SyneNix.Core.Services.FileSystem;
 
 namespace SyneNix.Core.Services.Instances;
 

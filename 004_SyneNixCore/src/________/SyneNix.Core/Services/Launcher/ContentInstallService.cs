@@ -2,13 +2,8 @@ using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Numerics;
 using System.Security.Cryptography;
-using SyneNix.Core.Http;
-using SyneNix.Core.Logging;
 using SyneNix.Core.Models.Instances;
-using SyneNix.Core.Models.Services;
-using SyneNix.Core.Services.FileSystem;
 using SyneNix.Core.Services.Instances;
-using SyneNix.Core.Services.Translations;
 
 namespace SyneNix.Core.Services.Launcher;
 

@@ -1,8 +1,4 @@
-using SyneNix.Core.Http;
-using SyneNix.Core.Logging;
 using SyneNix.Core.Models.Launching;
-using SyneNix.Core.Models.Services;
-using SyneNix.Core.Services.Installation;
 using SyneNix.Core.Services.Launcher;
 
 namespace SyneNix.Core.Services.Launching;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using SyneNix.Core.Contracts.Domain;
 
 namespace SyneNix.Core.Models.Mods;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SyneNix.Core.Contracts.Domain;
 
 namespace SyneNix.Core.Models.Mods;
 
