@@ -64,4 +64,18 @@ public static class HomeBlocks
     }
 
     public static bool IsDefault(IReadOnlyList<HomeBlock> blocks) => blocks.SequenceEqual(Default);
+
+    /// <summary>Place of a block in the layout; a block the layout lacks sorts last.</summary>
+    public static int Position(IReadOnlyList<HomeBlock> layout, string block)
+    {
+        for (int index = 0; index < layout.Count; index++)
+        {
+            if (layout[index].Block == block)
+            {
+                return index;
+            }
+        }
+
+        return int.MaxValue;
+    }
 }
