@@ -3,7 +3,6 @@ using SyneNix.Core.Localization;
 using SyneNix.Core.Models.Instances;
 using SyneNix.Core.Models.Mods;
 using SyneNix.Core.Models.Minecraft;
-using SyneNix.Core.Services.Accounts;
 using SyneNix.Core.Services.Launching;
 using SyneNix.Core.Services.Mods;
 using SyneNix.Core.Services.Instances;

@@ -3,7 +3,7 @@ namespace SyneNix.Core.Auth;
 /// <summary>Вид провайдера авторизации.</summary>
 public enum AuthProviderKind
 {
-    FtApi,
+    CalbeTia,
     Microsoft,
     ExternalLauncherProfile,
     OfflineDev,

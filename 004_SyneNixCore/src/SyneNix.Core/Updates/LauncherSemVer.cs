@@ -40,6 +40,8 @@ public readonly partial record struct LauncherSemVer(int Major, int Minor, int P
         return true;
     }
 
+    public bool IsPrerelease => Beta is not null;
+
     public static LauncherSemVer Parse(string text) =>
         TryParse(text, out LauncherSemVer version)
             ? version

@@ -74,7 +74,7 @@ public sealed class JsonAuthSessionStore : IAuthSessionStore
             Guid.NewGuid(), LauncherNotificationKind.Warning,
             Loc.T("Вход не сохраняется на этом компьютере"),
             Loc.T("Не найдено защищённое хранилище паролей системы (keyring: GNOME Keyring, KWallet), поэтому лаунчер не записывает вход на диск. После перезапуска войдите снова. Чтобы вход сохранялся, установите и разблокируйте хранилище паролей и пакет secret-tool (libsecret-tools)."),
-            DateTimeOffset.UtcNow, Sticky: false, DedupeKey: "auth:not-saved"), cancellationToken);
+            DateTimeOffset.UtcNow, DedupKey: "auth:not-saved"), cancellationToken);
     }
 
     public async Task<StoredAuthSession?> LoadAsync(Guid accountId, CancellationToken cancellationToken)

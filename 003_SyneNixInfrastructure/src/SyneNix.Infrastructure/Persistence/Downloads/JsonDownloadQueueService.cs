@@ -70,7 +70,7 @@ public sealed class JsonDownloadQueueService : IDownloadQueueService
         try
         {
             var items = await LoadAsync(cancellationToken);
-            items.RemoveAll(item => item.State is DownloadState.Succeeded or DownloadState.Failed);
+            items.RemoveAll(item => item.State is DownloadState.Completed or DownloadState.Failed);
             await JsonFileStore.WriteAsync(_paths.DownloadsFile, items, cancellationToken);
         }
         finally
@@ -90,7 +90,7 @@ public sealed class JsonDownloadQueueService : IDownloadQueueService
         var stored = await JsonFileStore.ReadAsync<List<DownloadItem>>(_paths.DownloadsFile, cancellationToken) ?? new();
         _items = stored
             .Where(item => item is not null)
-            .Select(item => item.State is DownloadState.Queued or DownloadState.Running or DownloadState.Paused or DownloadState.Cancelling
+            .Select(item => item.State is DownloadState.Queued or DownloadState.Running or DownloadState.Paused
                 ? item with { State = DownloadState.Failed, ErrorMessage = Loc.T(InterruptedMessage) }
                 : item)
             .ToList();
@@ -102,7 +102,7 @@ public sealed class JsonDownloadQueueService : IDownloadQueueService
         var changed = false;
         for (var index = items.Count - 1; items.Count > MaxItems && index >= 0; index--)
         {
-            if (items[index].State is DownloadState.Succeeded or DownloadState.Failed)
+            if (items[index].State is DownloadState.Completed or DownloadState.Failed)
             {
                 items.RemoveAt(index);
                 changed = true;

@@ -30,7 +30,7 @@ public static class JsonFileStore
     public static async Task WriteAsync<T>(
         string filePath,
         T value,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var directory = Path.GetDirectoryName(filePath);
         if (!string.IsNullOrWhiteSpace(directory))

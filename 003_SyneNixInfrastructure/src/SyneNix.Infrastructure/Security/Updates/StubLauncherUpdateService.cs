@@ -21,15 +21,13 @@ public sealed class StubLauncherUpdateService : ILauncherUpdateService
             CurrentVersion: currentVersion,
             LatestVersion: currentVersion,
             Channel: channel,
-            IsAvailable: false,
-            DownloadPageUrl: string.Empty,
-            InstallerUrl: string.Empty,
-            CheckedAtUtc: DateTimeOffset.UtcNow,
-            Notes: "Update verification is temporarily stubbed. The launcher has the SHA-256 and RSA verification pipeline wired for the production version server.",
+            UpdateAvailable: false,
+            DownloadUrl: string.Empty,
+            PublishedAtUtc: DateTimeOffset.UtcNow,
+            ReleaseNotes: "Update verification is temporarily stubbed. The launcher has the SHA-256 and RSA verification pipeline wired for the production version server.",
             Sha256: null,
             Signature: "RS256",
-            KeyId: null,
-            Signed: null));
+            SignatureKeyId: null));
     }
 
     public async Task<LauncherUpdatePackage> DownloadAndStageAsync(
@@ -54,11 +52,11 @@ public sealed class StubLauncherUpdateService : ILauncherUpdateService
         progress?.Report(1);
 
         return new LauncherUpdatePackage(
-            Update: update,
+            Info: update,
             PackagePath: packagePath,
             StagingDirectory: stagingDirectory,
             Sha256Verified: verification.Sha256Verified,
             SignatureVerified: verification.SignatureVerified,
-            Status: "Stub package staged. Production rollout should swap StubLauncherUpdateService for HttpLauncherUpdateService.");
+            NextStep: "Stub package staged. Production rollout should swap StubLauncherUpdateService for HttpLauncherUpdateService.");
     }
 }

@@ -14,7 +14,7 @@ public sealed class MockFtApiClient : Services.External.CalbeTiaApi.IFtApiClient
     {
         if (string.IsNullOrWhiteSpace(login) || string.IsNullOrWhiteSpace(password))
             return Task.FromResult(AuthResult.Failure("FT_AUTH_EMPTY_CREDENTIALS", Loc.T("Введите логин и пароль.")));
-        return Task.FromResult(AuthResult.Success(new UserSession(Guid.NewGuid(), login.Trim(), AuthProviderKind.CalbeTiaCentral, $"mock-ft-token-{Guid.NewGuid():N}", $"mock-refresh-{Guid.NewGuid():N}", DateTimeOffset.UtcNow.AddHours(12), new[] { "user", "tester" })));
+        return Task.FromResult(AuthResult.Success(new UserSession(Guid.NewGuid(), login.Trim(), AuthProviderKind.CalbeTia, $"mock-ft-token-{Guid.NewGuid():N}", $"mock-refresh-{Guid.NewGuid():N}", DateTimeOffset.UtcNow.AddHours(12), new[] { "user", "tester" })));
     }
 
     public Task<AuthResult> VerifyMfaAsync(string challengeToken, string code, string? loginHint, CancellationToken cancellationToken)
@@ -33,8 +33,8 @@ public sealed class MockFtApiClient : Services.External.CalbeTiaApi.IFtApiClient
             new RecommendationGroup(Loc.T("Рекомендуем сегодня"), Loc.T("Серверы и сборки, которые стоит показать первыми."), new[]
             {
                 new CatalogItem("srv-ft-survival", CatalogItemKind.Server, "FT Survival", "1.20.1 · Forge/Fabric", Loc.T("Основной сервер сообщества с авторизацией FT и проверкой сборки."), Loc.T("Серверы"), "avares://SyneNix.App/Assets/banner_survival.png", 4.8, 73, true, new[] { Loc.T("выживание"), Loc.T("экономика"), Loc.T("защита сборки") }),
-                new CatalogItem("pack-ft-core", CatalogItemKind.ModPack, "FT Core Pack", "Minecraft 1.20.1", Loc.T("Базовая сборка клиента для доступа на проверенные серверы."), Loc.T("Сборки"), "avares://SyneNix.App/Assets/banner_modpack.png", 4.6, 0, true, new[] { "forge", "fabric", Loc.T("клиент") }),
-                new CatalogItem("cust-red-cape", CatalogItemKind.CustomSkin, "Red Tech Cape", Loc.T("Кастомизация"), Loc.T("Плащ в стилистике CalbeTia Inc."), Loc.T("Кастомизация"), "avares://SyneNix.App/Assets/banner_cosmetics.png", 4.4, 0, true, new[] { "cape", "cosmetic" })
+                new CatalogItem("pack-ft-core", CatalogItemKind.Modpack, "FT Core Pack", "Minecraft 1.20.1", Loc.T("Базовая сборка клиента для доступа на проверенные серверы."), Loc.T("Сборки"), "avares://SyneNix.App/Assets/banner_modpack.png", 4.6, 0, true, new[] { "forge", "fabric", Loc.T("клиент") }),
+                new CatalogItem("cust-red-cape", CatalogItemKind.Customization, "Red Tech Cape", Loc.T("Кастомизация"), Loc.T("Плащ в стилистике CalbeTia Inc."), Loc.T("Кастомизация"), "avares://SyneNix.App/Assets/banner_cosmetics.png", 4.4, 0, true, new[] { "cape", "cosmetic" })
             }),
             new RecommendationGroup(Loc.T("Новые проекты"), Loc.T("Недавно добавленные серверы, сборки и функции."), new[]
             {
@@ -46,8 +46,8 @@ public sealed class MockFtApiClient : Services.External.CalbeTiaApi.IFtApiClient
     public Task<IReadOnlyList<FriendGroup>> GetFriendGroupsAsync(CancellationToken cancellationToken)
         => Task.FromResult<IReadOnlyList<FriendGroup>>(new[]
         {
-            new FriendGroup(Guid.Parse("11111111-1111-1111-1111-111111111111"), Loc.T("Основная команда"), new[] { new Friend(Guid.NewGuid(), "StoneMason", FriendStatus.InGame, "FT Survival", DateTimeOffset.UtcNow.AddMinutes(-3)), new Friend(Guid.NewGuid(), "BlueLantern", FriendStatus.Online, null, DateTimeOffset.UtcNow.AddMinutes(-10)), new Friend(Guid.NewGuid(), "QuietRiver", FriendStatus.Offline, null, DateTimeOffset.UtcNow.AddHours(-1)) }),
-            new FriendGroup(Guid.Parse("22222222-2222-2222-2222-222222222222"), Loc.T("Тестеры"), new[] { new Friend(Guid.NewGuid(), "PixelOtter", FriendStatus.Hidden, null, DateTimeOffset.UtcNow.AddDays(-1)), new Friend(Guid.NewGuid(), "IronSpark", FriendStatus.Online, null, DateTimeOffset.UtcNow.AddMinutes(-25)) })
+            new FriendGroup(Guid.Parse("11111111-1111-1111-1111-111111111111"), Loc.T("Основная команда"), new[] { new Friend(Guid.NewGuid(), "StoneMason", FriendStatus.Playing, "FT Survival", DateTimeOffset.UtcNow.AddMinutes(-3)), new Friend(Guid.NewGuid(), "BlueLantern", FriendStatus.Online, null, DateTimeOffset.UtcNow.AddMinutes(-10)), new Friend(Guid.NewGuid(), "QuietRiver", FriendStatus.Offline, null, DateTimeOffset.UtcNow.AddHours(-1)) }),
+            new FriendGroup(Guid.Parse("22222222-2222-2222-2222-222222222222"), Loc.T("Тестеры"), new[] { new Friend(Guid.NewGuid(), "PixelOtter", FriendStatus.Offline, null, DateTimeOffset.UtcNow.AddDays(-1)), new Friend(Guid.NewGuid(), "IronSpark", FriendStatus.Online, null, DateTimeOffset.UtcNow.AddMinutes(-25)) })
         });
 
     public Task<ModPolicy> GetModPolicyAsync(string buildId, CancellationToken cancellationToken)
@@ -57,7 +57,7 @@ public sealed class MockFtApiClient : Services.External.CalbeTiaApi.IFtApiClient
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
             new HashSet<string>(StringComparer.OrdinalIgnoreCase),
             new[] { "wurst", "meteor", "impact", "baritone", "xray", "cheat", "hack" },
-            AllowUnknownMods: false));
+            BlockUnknownMods: true));
 
     public Task SubmitBuildManifestAsync(BuildManifest manifest, CancellationToken cancellationToken)
         => Task.CompletedTask;

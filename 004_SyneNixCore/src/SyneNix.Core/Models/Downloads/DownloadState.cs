@@ -3,7 +3,7 @@ namespace SyneNix.Core.Models.Downloads;
 public enum DownloadState
 {
     Queued,
-    Downloading,
+    Running,
     Verifying,
     Completed,
     Failed,

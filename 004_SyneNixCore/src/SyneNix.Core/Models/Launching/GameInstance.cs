@@ -10,7 +10,7 @@ public sealed record GameInstance(
     string Directory,
     int TotalPlayMinutes,
     DateTimeOffset? LastPlayedAtUtc,
-    string LastServer,
+    string LastServer = "",
     string? LaunchVersionId = null)
 {
     public string TotalPlayTimeText => FormatMinutes(TotalPlayMinutes);

@@ -7,4 +7,4 @@ public sealed record ServerPackage(
     string DownloadUrl,
     string FileName,
     string LaunchMode,
-    bool RequiresInstallerRun);
+    bool RequiresInstallerRun = false);

@@ -50,7 +50,7 @@ public sealed class HttpFriendsService : IFriendsService
                 group.MemberPlayerIds
                     .Select(id => friendsById.TryGetValue(id, out FriendResponse? friend)
                         ? ToFriend(friend)
-                        : new Friend(id, id.ToString("D"), FriendStatus.Accepted, null, group.UpdatedAt))
+                        : new Friend(id, id.ToString("D"), FriendStatus.Offline, null, group.UpdatedAt))
                     .ToArray()))
             .ToArray();
     }
@@ -169,7 +169,7 @@ public sealed class HttpFriendsService : IFriendsService
         return new Friend(
             friend.FriendPlayerId,
             DisplayNameOf(friend),
-            FriendStatus.Accepted,
+            FriendStatus.Offline,
             null,
             friend.UpdatedAt);
     }

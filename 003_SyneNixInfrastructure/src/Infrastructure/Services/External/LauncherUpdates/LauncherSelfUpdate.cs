@@ -84,18 +84,18 @@ public sealed class LauncherSelfUpdate : ILauncherSelfUpdate
         var journal = ReadJournal();
         if (journal?["AppliedUtc"] == null)
         {
-            return UpdateStartupState.NotInstalling;
+            return UpdateStartupState.None;
         }
 
         var attempts = journal["StartAttempts"]?.GetValue<int>() ?? 0;
         if (attempts >= FailedStartsBeforeRollback)
         {
-            return UpdateStartupState.FailedNewVersion;
+            return UpdateStartupState.RollbackOffered;
         }
 
         journal["StartAttempts"] = attempts + 1;
         WriteJournal(journal);
-        return UpdateStartupState.Installing;
+        return UpdateStartupState.PendingHealthCheck;
     }
 
     public string? PreviousVersion

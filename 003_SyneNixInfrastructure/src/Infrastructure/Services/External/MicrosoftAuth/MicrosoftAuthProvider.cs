@@ -27,18 +27,18 @@ public sealed class MicrosoftAuthProvider : IAuthProvider
             Guid.NewGuid(),
             login,
             AuthProviderKind.Microsoft,
-            externalId: $"ms:{login}",
-            createdAt: DateTimeOffset.UtcNow);
+            ExternalSubject: $"ms:{login}",
+            CreatedAt: DateTimeOffset.UtcNow);
         await _accountStore.SaveAccountAsync(account, cancellationToken);
 
         var session = new UserSession(
             account.Id,
             account.DisplayName,
             AuthProviderKind.Microsoft,
-            accessToken: $"mock-ms-token-{Guid.NewGuid():N}",
-            refreshToken: null,
-            expiresAt: DateTimeOffset.UtcNow.AddHours(1),
-            scopes: ["external"]);
+            AccessToken: $"mock-ms-token-{Guid.NewGuid():N}",
+            RefreshToken: null,
+            ExpiresAt: DateTimeOffset.UtcNow.AddHours(1),
+            Roles: ["external"]);
 
         return AuthResult.Success(session);
     }

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using SyneNix.Core.Common.Text;
 using SyneNix.Core;
 using SyneNix.Core.Models.Builds;
 using SyneNix.Core.Models.Minecraft;
@@ -52,14 +51,14 @@ public sealed class MojangGameVersionService : IGameVersionService
         var installer = new MinecraftInstallService(_httpClient);
         var stageWeights = new Dictionary<MinecraftInstallStage, (double Start, double End)>
         {
-            [MinecraftInstallStage.ResolvingManifest] = (0.00, 0.05),
-            [MinecraftInstallStage.DownloadingClientJson] = (0.05, 0.10),
-            [MinecraftInstallStage.DownloadingClientJar] = (0.10, 0.25),
-            [MinecraftInstallStage.DownloadingLibraries] = (0.25, 0.55),
-            [MinecraftInstallStage.ExtractingNatives] = (0.55, 0.62),
-            [MinecraftInstallStage.DownloadingAssets] = (0.62, 0.92),
-            [MinecraftInstallStage.ProcessingInstaller] = (0.92, 0.97),
-            [MinecraftInstallStage.Completed] = (1.00, 1.00)
+            [MinecraftInstallStage.ResolveVersion] = (0.00, 0.05),
+            [MinecraftInstallStage.DownloadVersionJson] = (0.05, 0.10),
+            [MinecraftInstallStage.DownloadClientJar] = (0.10, 0.25),
+            [MinecraftInstallStage.DownloadLibraries] = (0.25, 0.55),
+            [MinecraftInstallStage.ExtractNatives] = (0.55, 0.62),
+            [MinecraftInstallStage.DownloadAssets] = (0.62, 0.92),
+            [MinecraftInstallStage.DownloadLoggingConfig] = (0.92, 0.97),
+            [MinecraftInstallStage.Complete] = (1.00, 1.00)
         };
         var mapping = new Progress<MinecraftInstallProgress>(progressInfo =>
         {

@@ -12,7 +12,6 @@ using SyneNix.Core.Models.Catalog;
 using SyneNix.Core.Models.Friends;
 using SyneNix.Core.Models.Builds;
 using SyneNix.Core.Models.Settings;
-using SyneNix.Core.Services.External;
 
 namespace SyneNix.Infrastructure.Services.External.CalbeTiaApi;
 
@@ -242,7 +241,7 @@ public sealed class SettingsFtApiClient : IFtApiClient
         var session = new UserSession(
             userId,
             displayName,
-            SyneNix.Core.Auth.AuthProviderKind.Password,
+            SyneNix.Core.Auth.AuthProviderKind.CalbeTia,
             token.AccessToken,
             token.RefreshToken,
             expiresAt,
@@ -308,6 +307,12 @@ public sealed class SettingsFtApiClient : IFtApiClient
             cancellationToken);
         response.EnsureSuccessStatusCode();
     }
+
+    private sealed record LoginBody(string Login, string Password, string DeviceName, string ClientType);
+
+    private sealed record MfaVerifyBody(string ChallengeToken, string Code, string DeviceName);
+
+    private sealed record RefreshBody(string RefreshToken, string DeviceName, string ClientType);
 
     private sealed record TokenResponse(
         [property: JsonPropertyName("accessToken")] string? AccessToken,

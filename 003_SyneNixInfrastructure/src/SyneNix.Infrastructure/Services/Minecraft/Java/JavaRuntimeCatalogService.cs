@@ -22,9 +22,9 @@ public sealed class JavaRuntimeCatalogService : IJavaRuntimeCatalogService
         return query.Provider switch
         {
             JavaRuntimeProvider.Mojang => await SearchMojangAsync(query, cancellationToken),
-            JavaRuntimeProvider.Temurin => await SearchAdoptiumAsync(query, cancellationToken),
-            JavaRuntimeProvider.ZuluOpenJdk => await SearchAzulAsync(query, cancellationToken),
-            JavaRuntimeProvider.CustomArchive => SearchCustom(query),
+            JavaRuntimeProvider.AdoptiumTemurin => await SearchAdoptiumAsync(query, cancellationToken),
+            JavaRuntimeProvider.AzulZulu => await SearchAzulAsync(query, cancellationToken),
+            JavaRuntimeProvider.Custom => SearchCustom(query),
             _ => Array.Empty<JavaRuntimeArtifact>()
         };
     }
@@ -66,7 +66,7 @@ public sealed class JavaRuntimeCatalogService : IJavaRuntimeCatalogService
                 ?? $"Java {query.MajorVersion}";
             var fileName = GetString(package, "name") ?? Path.GetFileName(uri.LocalPath);
             artifacts.Add(new JavaRuntimeArtifact(
-                JavaRuntimeProvider.Temurin,
+                JavaRuntimeProvider.AdoptiumTemurin,
                 $"temurin-{query.MajorVersion}-{query.PackageType.ToString().ToLowerInvariant()}-{query.OperatingSystem}-{query.Architecture}-{Sanitize(version)}",
                 query.MajorVersion,
                 version,
@@ -109,7 +109,7 @@ public sealed class JavaRuntimeCatalogService : IJavaRuntimeCatalogService
             var version = GetString(package, "java_version") ?? GetString(package, "jdk_version") ?? GetString(package, "name") ?? $"Java {query.MajorVersion}";
             var fileName = GetString(package, "name") ?? GetString(package, "filename") ?? Path.GetFileName(uri.LocalPath);
             artifacts.Add(new JavaRuntimeArtifact(
-                JavaRuntimeProvider.ZuluOpenJdk,
+                JavaRuntimeProvider.AzulZulu,
                 $"zulu-{query.MajorVersion}-{query.PackageType.ToString().ToLowerInvariant()}-{query.OperatingSystem}-{query.Architecture}-{Sanitize(version)}",
                 query.MajorVersion,
                 version,
@@ -211,7 +211,7 @@ public sealed class JavaRuntimeCatalogService : IJavaRuntimeCatalogService
         return
         [
             new JavaRuntimeArtifact(
-                JavaRuntimeProvider.CustomArchive,
+                JavaRuntimeProvider.Custom,
                 $"custom-{query.MajorVersion}-{query.PackageType.ToString().ToLowerInvariant()}-{query.OperatingSystem}-{query.Architecture}-{Guid.NewGuid():N}",
                 query.MajorVersion,
                 $"Custom Java {query.MajorVersion}",

@@ -4,7 +4,7 @@ namespace SyneNix.Infrastructure.Services.Minecraft.Launching;
 
 public enum CulpritOutcome
 {
-    InProgress,
+    Asking,
     Found,
     NotTheMods
 }

@@ -1,5 +1,3 @@
-using SyneNix.Core.Errors;
-
 namespace SyneNix.Infrastructure.Launching;
 
 public interface IProcessProbe

@@ -45,9 +45,10 @@ public sealed class MockCatalogService : ICatalogService
                 Id: "srv-ft-survival",
                 Name: "FT Survival",
                 Address: "play.mc-network.example:25565",
-                MinecraftVersion: "1.20.1",
-                CurrentPlayers: 73,
-                MaxPlayers: 150,
+                Version: "1.20.1",
+                Online: 73,
+                Slots: 150,
+                RequiresFtAuth: true,
                 IsOnline: true,
                 Tags: ["survival", "forge", "fabric"]
             ),
@@ -55,9 +56,10 @@ public sealed class MockCatalogService : ICatalogService
                 Id: "srv-ft-rpg",
                 Name: "FT RPG Frontier",
                 Address: "rpg.mc-network.example:25565",
-                MinecraftVersion: "1.20.1",
-                CurrentPlayers: 18,
-                MaxPlayers: 80,
+                Version: "1.20.1",
+                Online: 18,
+                Slots: 80,
+                RequiresFtAuth: true,
                 IsOnline: true,
                 Tags: ["rpg", "whitelist"]
             ),
@@ -65,9 +67,10 @@ public sealed class MockCatalogService : ICatalogService
                 Id: "srv-ft-test",
                 Name: "FT Test Lab",
                 Address: "test.mc-network.example:25565",
-                MinecraftVersion: "1.20.1",
-                CurrentPlayers: 4,
-                MaxPlayers: 20,
+                Version: "1.20.1",
+                Online: 4,
+                Slots: 20,
+                RequiresFtAuth: true,
                 IsOnline: true,
                 Tags: ["dev", "qa"]
             )
@@ -83,8 +86,8 @@ public sealed class MockCatalogService : ICatalogService
                 MinecraftVersion: "1.20.1",
                 Loader: "Forge",
                 ManifestUrl: "https://cdn.mc-network.example/modpacks/ft-core/manifest.json",
-                TotalSizeBytes: 700L * 1024 * 1024,
-                LinkedServerIds: ["srv-ft-survival"]
+                SizeBytes: 700L * 1024 * 1024,
+                RequiredServers: ["srv-ft-survival"]
             ),
             new ModpackEntry(
                 Id: "pack-ft-rpg",
@@ -92,8 +95,8 @@ public sealed class MockCatalogService : ICatalogService
                 MinecraftVersion: "1.20.1",
                 Loader: "Fabric",
                 ManifestUrl: "https://cdn.mc-network.example/modpacks/ft-rpg/manifest.json",
-                TotalSizeBytes: 500L * 1024 * 1024,
-                LinkedServerIds: ["srv-ft-rpg"]
+                SizeBytes: 500L * 1024 * 1024,
+                RequiredServers: ["srv-ft-rpg"]
             )
         ]);
     }

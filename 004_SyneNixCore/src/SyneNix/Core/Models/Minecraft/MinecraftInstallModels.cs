@@ -5,7 +5,7 @@ public sealed record MinecraftInstallRequest(
 	string GameDirectory,
 	string ResourceMirrorBaseUrl,
 	string LegacyFmlLibraryBaseUrl,
-	bool ForceRedownload,
+	bool ForceRedownload = false,
 	int MaxParallelDownloads = 8);
 
 public sealed record MinecraftInstallProgress(

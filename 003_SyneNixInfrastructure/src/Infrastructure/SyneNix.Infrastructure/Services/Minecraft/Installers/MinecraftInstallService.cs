@@ -53,7 +53,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
         }
 
         Directory.CreateDirectory(request.GameDirectory);
-        Report(progress, MinecraftInstallStage.Manifest, Loc.T("Получение manifest версий Minecraft"), 0, 1);
+        Report(progress, MinecraftInstallStage.ResolveVersion, Loc.T("Получение manifest версий Minecraft"), 0, 1);
 
         var manifestUrl = ResolveMirrorUrl(request.ResourceMirrorBaseUrl, OfficialManifestUrl);
         using var manifestDocument = await DownloadJsonAsync(manifestUrl, cancellationToken);
@@ -62,7 +62,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
                              $"Minecraft version '{request.VersionId}' was not found in version manifest.");
         versionUrl = ResolveMirrorUrl(request.ResourceMirrorBaseUrl, versionUrl);
 
-        Report(progress, MinecraftInstallStage.VersionJson, Loc.F("Загрузка {0}.json", request.VersionId), 0, 1);
+        Report(progress, MinecraftInstallStage.DownloadVersionJson, Loc.F("Загрузка {0}.json", request.VersionId), 0, 1);
         var versionDirectory = Path.Combine(request.GameDirectory, "versions", request.VersionId);
         Directory.CreateDirectory(versionDirectory);
         var versionJsonPath = Path.Combine(versionDirectory, request.VersionId + ".json");
@@ -73,7 +73,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
         var clientJarPath = Path.Combine(versionDirectory, request.VersionId + ".jar");
         if (TryGetDownload(versionDocument.RootElement, "client", out var clientDownload))
         {
-            Report(progress, MinecraftInstallStage.ClientJar, Loc.T("Загрузка client.jar"), 0, 1);
+            Report(progress, MinecraftInstallStage.DownloadClientJar, Loc.T("Загрузка client.jar"), 0, 1);
             await DownloadFileAsync(
                 ResolveMirrorUrl(request.ResourceMirrorBaseUrl, clientDownload.Url),
                 clientJarPath,
@@ -93,7 +93,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
                 ResolveMirrorUrl(request.ResourceMirrorBaseUrl, library.Url),
                 library.LocalPath,
                 library.Sha1)).ToList(),
-            MinecraftInstallStage.Libraries,
+            MinecraftInstallStage.DownloadLibraries,
             request.ForceRedownload,
             progress,
             cancellationToken);
@@ -109,7 +109,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
         var nativeLibraries = libraryDownloads.Where(x => x.IsNative).ToList();
         for (var i = 0; i < nativeLibraries.Count; i++)
         {
-            Report(progress, MinecraftInstallStage.Natives, nativeLibraries[i].Name, i, nativeLibraries.Count);
+            Report(progress, MinecraftInstallStage.ExtractNatives, nativeLibraries[i].Name, i, nativeLibraries.Count);
             ExtractNativeArchive(nativeLibraries[i].LocalPath, nativesDirectory);
         }
 
@@ -135,7 +135,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
             var loggingCandidatePath = Path.Combine(loggingConfigsDirectory, loggingFileId);
             if (IsWithinDirectory(loggingConfigsDirectory, loggingCandidatePath))
             {
-                Report(progress, MinecraftInstallStage.LoggingConfig, loggingFileId, 0, 1);
+                Report(progress, MinecraftInstallStage.DownloadLoggingConfig, loggingFileId, 0, 1);
                 loggingConfigPath = loggingCandidatePath;
                 await DownloadFileAsync(
                     ResolveMirrorUrl(request.ResourceMirrorBaseUrl, loggingUrl),
@@ -154,7 +154,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        Report(progress, MinecraftInstallStage.Completed, Loc.T("Установка версии завершена"), 1, 1);
+        Report(progress, MinecraftInstallStage.Complete, Loc.T("Установка версии завершена"), 1, 1);
         return new MinecraftInstallResult(
             request.VersionId,
             versionJsonPath,
@@ -410,7 +410,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
 
         await DownloadAllAsync(
             downloads,
-            MinecraftInstallStage.Assets,
+            MinecraftInstallStage.DownloadAssets,
             forceRedownload,
             progress,
             cancellationToken);

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using SyneNix.Core.Common;
 using SyneNix.Core.Localization;
+using SyneNix.Core.Models.Appearance;
 using SyneNix.Core.Services.Appearance;
 using SyneNix.Core.Services.Auth;
 using SyneNix.Core.Services.Settings;

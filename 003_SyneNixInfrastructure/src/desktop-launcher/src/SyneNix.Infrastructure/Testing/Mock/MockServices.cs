@@ -19,7 +19,7 @@ public sealed class MockModBrowserService : IModBrowserService
     {
         var query = request.Query?.Trim() ?? string.Empty;
         var sources = request.Sources.Count == 0
-            ? Enum.GetValues<ModSourceKind>().Where(x => x != ModSourceKind.Local).ToHashSet()
+            ? Enum.GetValues<ModSourceKind>().Where(x => x != ModSourceKind.ManualArchive).ToHashSet()
             : request.Sources;
 
         var items = new[]
@@ -27,9 +27,9 @@ public sealed class MockModBrowserService : IModBrowserService
             new ModSearchResult("sodium", ModSourceKind.Modrinth, LauncherContentType.Mod, "Sodium", Loc.T("Оптимизация рендера клиента Minecraft."), "CaffeineMC", "1.20.1", "Fabric", 45_000_000, "https://modrinth.com/mod/sodium", false, true, Categories: ["utility"]),
             new ModSearchResult("iris", ModSourceKind.Modrinth, LauncherContentType.Mod, "Iris Shaders", Loc.T("Поддержка шейдеров для Fabric/Quilt."), "IrisShaders", "1.20.1", "Fabric", 30_000_000, "https://modrinth.com/mod/iris", false, true, Categories: ["utility"]),
             new ModSearchResult("jei", ModSourceKind.CurseForge, LauncherContentType.Mod, "Just Enough Items", Loc.T("Просмотр рецептов и предметов."), "mezz", "1.20.1", "Forge", 250_000_000, "https://www.curseforge.com/minecraft/mc-mods/jei", true, true, Categories: ["utility"]),
-            new ModSearchResult("ft-smp-pack", ModSourceKind.Modpack, LauncherContentType.Modpack, "CalbeTia SMP Pack", Loc.T("Сборка под FT SMP с проверяемым manifest."), "CalbeTia", "1.20.1", "Fabric", 1200, "calbetia://modpacks/ft-smp-pack", false, true, Categories: ["technology"]),
+            new ModSearchResult("ft-smp-pack", ModSourceKind.CalbeTia, LauncherContentType.Modpack, "CalbeTia SMP Pack", Loc.T("Сборка под FT SMP с проверяемым manifest."), "CalbeTia", "1.20.1", "Fabric", 1200, "calbetia://modpacks/ft-smp-pack", false, true, Categories: ["technology"]),
             new ModSearchResult("worldedit", ModSourceKind.Hangar, LauncherContentType.Plugin, "WorldEdit", Loc.T("Инструменты редактирования мира для серверов."), "EngineHub", "1.20.1", "Paper", 5_000_000, "https://hangar.papermc.io/EngineHub/WorldEdit", false, true, Categories: ["utility"]),
-            new ModSearchResult("paper", ModSourceKind.Paper, LauncherContentType.Plugin, "Paper server plugins", Loc.T("Каталог плагинов для Paper/Purpur серверов."), "PaperMC", "1.20.1", "Paper", 0, "https://hangar.papermc.io", false, true, Categories: ["utility"])
+            new ModSearchResult("paper", ModSourceKind.PaperMc, LauncherContentType.Plugin, "Paper server plugins", Loc.T("Каталог плагинов для Paper/Purpur серверов."), "PaperMC", "1.20.1", "Paper", 0, "https://hangar.papermc.io", false, true, Categories: ["utility"])
         }.Where(x => sources.Contains(x.Source) && (x.ContentType == request.ContentType || request.ContentType == LauncherContentType.Modpack && x.ContentType == LauncherContentType.Modpack))
          .Where(x => string.IsNullOrWhiteSpace(query) || x.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || x.Summary.Contains(query, StringComparison.OrdinalIgnoreCase))
          .Where(x => string.IsNullOrWhiteSpace(request.MinecraftVersion) || x.MinecraftVersion == request.MinecraftVersion)
@@ -40,7 +40,7 @@ public sealed class MockModBrowserService : IModBrowserService
         {
             ModSearchSort.Downloads => items.OrderByDescending(x => x.Downloads).ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase),
             ModSearchSort.Rating => items.OrderByDescending(x => x.Rating ?? 0).ThenByDescending(x => x.Downloads),
-            ModSearchSort.Name => items.OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase),
+            ModSearchSort.Alphabetical => items.OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase),
             _ => items.OrderByDescending(x => x.IsVerifiedSource).ThenByDescending(x => x.Downloads)
         };
 

@@ -61,7 +61,7 @@ public sealed class JsonInstanceManagerService(AppPaths paths, ILogger<JsonInsta
         var profiles = await GetProfilesAsync(cancellationToken);
         var profile = profiles.FirstOrDefault(x => x.Instance.Id == instanceId);
         return profile is null
-            ? InstanceRootStatus.NotAnInstance
+            ? InstanceRootStatus.Missing
             : InstanceRootGuard.Evaluate(paths.InstancesDirectory, profile.Instance,
                 profiles.Select(x => x.Instance));
     }
@@ -143,7 +143,7 @@ public sealed class JsonInstanceManagerService(AppPaths paths, ILogger<JsonInsta
             if (existing is null) {
                 var status = InstanceRootGuard.Evaluate(paths.InstancesDirectory, profile.Instance,
                     profiles.Select(x => x.Instance));
-                if (status is not (InstanceRootStatus.Ready or InstanceRootStatus.Adoptable))
+                if (status is not (InstanceRootStatus.Owned or InstanceRootStatus.LegacyUnmarked))
                     throw new InvalidOperationException($"The instance folder cannot be used: {status}.");
 
                 if (!Directory.Exists(profile.Instance.Directory))
@@ -161,9 +161,9 @@ public sealed class JsonInstanceManagerService(AppPaths paths, ILogger<JsonInsta
 
                 var status = InstanceRootGuard.Evaluate(paths.InstancesDirectory, existing.Instance,
                     profiles.Select(x => x.Instance));
-                if (status is InstanceRootStatus.Ready or InstanceRootStatus.Adoptable) {
+                if (status is InstanceRootStatus.Owned or InstanceRootStatus.LegacyUnmarked) {
                     Directory.CreateDirectory(existing.Instance.Directory);
-                    if (status is InstanceRootStatus.Adoptable)
+                    if (status is InstanceRootStatus.LegacyUnmarked)
                         InstanceRootGuard.WriteMarker(existing.Instance.Directory, existing.Instance.Id);
                 }
                 published = profile with {
@@ -197,7 +197,7 @@ public sealed class JsonInstanceManagerService(AppPaths paths, ILogger<JsonInsta
 
     public async Task DeleteAsync(Guid instanceId, bool deleteFiles, CancellationToken cancellationToken) {
         GameInstanceProfile? profile = null;
-        var status = InstanceRootStatus.NotAnInstance;
+        var status = InstanceRootStatus.Missing;
         await JsonFileStore.LockedAsync(ProfilesFile, async () => {
             var profiles = (await GetProfilesUnderLockAsync(cancellationToken)).ToList();
             profile = profiles.FirstOrDefault(x => x.Instance.Id == instanceId);
@@ -207,16 +207,16 @@ public sealed class JsonInstanceManagerService(AppPaths paths, ILogger<JsonInsta
             profiles.RemoveAll(x => x.Instance.Id == instanceId);
             await WriteProfilesAsync(profiles, cancellationToken);
 
-            if (deleteFiles && profile is not null && status is InstanceRootStatus.Ready
+            if (deleteFiles && profile is not null && status is InstanceRootStatus.Owned
                 && Directory.Exists(profile.Instance.Directory))
                 InstanceRootGuard.DeleteOwnedRoot(paths.InstancesDirectory, profile.Instance);
         }, cancellationToken);
 
-        if (!deleteFiles || profile is null || status is InstanceRootStatus.Ready
+        if (!deleteFiles || profile is null || status is InstanceRootStatus.Owned
             || !Directory.Exists(profile.Instance.Directory))
             return;
 
-        if (status is not InstanceRootStatus.Ready) {
+        if (status is not InstanceRootStatus.Owned) {
             logger.LogWarning(
                 "Instance {InstanceId} was removed, its files were kept: folder status {Status}.",
                 instanceId, status);
@@ -253,7 +253,7 @@ public sealed class JsonInstanceManagerService(AppPaths paths, ILogger<JsonInsta
                 profiles.Select(x => x.Instance));
             // Proven profiles of legacy instances gain a marker; after that they
             // behave like newly created ones.
-            if (status is InstanceRootStatus.Adoptable && Directory.Exists(profile.Instance.Directory)) {
+            if (status is InstanceRootStatus.LegacyUnmarked && Directory.Exists(profile.Instance.Directory)) {
                 try {
                     InstanceRootGuard.WriteMarker(profile.Instance.Directory, profile.Instance.Id);
                     continue;
@@ -268,7 +268,7 @@ public sealed class JsonInstanceManagerService(AppPaths paths, ILogger<JsonInsta
 
             // Folders in an unsafe state are not modified; only a diagnostic
             // entry remains for cleanup after a manual audit.
-            if (status is not (InstanceRootStatus.Ready or InstanceRootStatus.Adoptable)) {
+            if (status is not (InstanceRootStatus.Owned or InstanceRootStatus.LegacyUnmarked)) {
                 logger.LogWarning(
                     "Instance {InstanceId} has an unsafe folder ({Status}); it is kept as is and not changed.",
                     profile.Instance.Id, status);
@@ -300,7 +300,7 @@ public sealed class JsonInstanceManagerService(AppPaths paths, ILogger<JsonInsta
                          "Only the folder of an existing instance can be copied.");
         var status = InstanceRootGuard.Evaluate(paths.InstancesDirectory, source.Instance,
             profiles.Select(x => x.Instance));
-        if (status is not (InstanceRootStatus.Ready or InstanceRootStatus.Adoptable))
+        if (status is not (InstanceRootStatus.Owned or InstanceRootStatus.LegacyUnmarked))
             throw new InvalidOperationException($"The source instance folder cannot be copied: {status}.");
 
         // The copy uses the stored folder in its canonical form rather than

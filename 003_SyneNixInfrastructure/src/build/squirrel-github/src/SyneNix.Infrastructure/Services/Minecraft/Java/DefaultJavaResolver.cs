@@ -229,7 +229,7 @@ public sealed class DefaultJavaResolver : IJavaResolver
                 MajorVersion: major,
                 IsRecommended: major is 17 or 21,
                 Provider: "System",
-                SourceName: "Detected");
+                Source: "Detected");
         }
         catch
         {
