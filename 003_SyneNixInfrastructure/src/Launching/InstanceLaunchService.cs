@@ -88,7 +88,7 @@ public sealed class InstanceLaunchService : IInstanceLaunchService
                     [],
                     serverAddress,
                     ModEntries: modEntries,
-                    Safe: safe),
+                    SafeMode: safe),
                 progress,
                 cancellationToken);
         }

@@ -446,9 +446,9 @@ public sealed partial class GameLaunchPipeline
                                             current.PreferredJavaProvider,
                                             ignoreCase: true,
                                             out JavaRuntimeProvider parsed) &&
-                                        parsed != JavaRuntimeProvider.Unknown
+                                        parsed != JavaRuntimeProvider.Custom
             ? parsed
-            : JavaRuntimeProvider.Azul;
+            : JavaRuntimeProvider.AzulZulu;
 
         JavaRuntimePackageType packageType = Enum.TryParse(
                                                  current.PreferredJavaPackageType,
@@ -465,9 +465,9 @@ public sealed partial class GameLaunchPipeline
         IEnumerable<JavaRuntimeProvider> providerOrder = new[]
         {
             preferred,
-            JavaRuntimeProvider.Adoptium,
-            JavaRuntimeProvider.Azul,
-            JavaRuntimeProvider.Microsoft
+            JavaRuntimeProvider.AdoptiumTemurin,
+            JavaRuntimeProvider.AzulZulu,
+            JavaRuntimeProvider.Mojang
         }.Distinct();
 
         foreach (JavaRuntimeProvider provider in providerOrder)
@@ -478,7 +478,7 @@ public sealed partial class GameLaunchPipeline
                 JavaRuntimeArtifact? artifact = await javaCatalog!.ResolveLatestAsync(
                     new JavaRuntimeQuery(provider, major, packageType, os, architecture),
                     cancellationToken);
-                artifact ??= packageType == JavaRuntimePackageType.Jre && provider != JavaRuntimeProvider.Adoptium
+                artifact ??= packageType == JavaRuntimePackageType.Jre && provider != JavaRuntimeProvider.AdoptiumTemurin
                     ? await javaCatalog.ResolveLatestAsync(
                         new JavaRuntimeQuery(provider, major, JavaRuntimePackageType.Jdk, os, architecture),
                         cancellationToken)
@@ -587,7 +587,7 @@ public sealed partial class GameLaunchPipeline
 
         if (completed == started.Task)
         {
-            return new ServerConnectResult(true, Exit: exit, LogFeed: feed);
+            return new ServerConnectResult(true, string.Empty, string.Empty, GameExit: exit, Log: feed);
         }
 
         return ServerConnectResult.Fail(
@@ -611,19 +611,22 @@ public sealed partial class GameLaunchPipeline
     {
         return new LaunchOptions(
             Instance: instance,
-            JavaExecutablePath: java,
+            JavaPath: java,
             MinMemoryMb: runtime?.MinMemoryMb ?? global.MinMemoryMb,
             MaxMemoryMb: runtime?.MaxMemoryMb ?? global.MaxMemoryMb,
             WindowWidth: runtime?.WindowWidth ?? global.GameWindowWidth,
             WindowHeight: runtime?.WindowHeight ?? global.GameWindowHeight,
             Fullscreen: runtime?.Fullscreen ?? global.Fullscreen,
-            ExtraJvmArguments: Optional(runtime?.ExtraJvmArguments) ?? global.CustomJvmArguments,
+            CustomJvmArguments: Optional(runtime?.ExtraJvmArguments) ?? global.CustomJvmArguments,
             PreLaunchCommand: Optional(runtime?.PreLaunchCommand) ?? Optional(global.PreLaunchCommand),
             WrapperCommand: Optional(runtime?.WrapperCommand) ?? Optional(global.WrapperCommand),
             PostExitCommand: Optional(runtime?.PostExitCommand) ?? Optional(global.PostExitCommand),
-            RequiresFtSession: true,
-            ClientId: string.Empty,
-            RedirectUri: string.Empty,
+            AddDraslArguments: runtime?.AddDraslArguments ?? global.AddDraslJvmArguments,
+            DraslBaseUrl: string.Empty,
+            DraslAuthlibInjectorPath: string.Empty,
+            AccessToken: string.Empty,
+            PlayerName: string.Empty,
+            PlayerUuid: null,
             ServerAddress: serverAddress);
     }
 

@@ -15,7 +15,7 @@ namespace SyneNix.Infrastructure.Services.Minecraft.Launching
         string LoaderVersion,
         string InstanceDirectory,
         IReadOnlyList<(string Key, string Kind, string FileName)> RequiredContent,
-        string ServerAddress,
+        string ServerAddress = null,
         string FtServerKey = null,
         IReadOnlyList<ModGroupEntry> ModEntries = null,
         SyneNix.Core.Services.Launching.SafeLaunchOptions SafeMode = null,
