@@ -22,6 +22,7 @@ public sealed class StandIn : IAsyncLifetime
         FtContentApiBaseUrl = BaseUrl,
         AllowCommunityMirrors = true,
         ResourceMirrorBaseUrl = BaseUrl + "/mirror/",
+        ModrinthApiBaseUrl = BaseUrl + "/modrinth/v2",
     };
 
     public async ValueTask InitializeAsync()
