@@ -22,6 +22,8 @@ public sealed class StandIn : IAsyncLifetime
         FtContentApiBaseUrl = BaseUrl,
         AllowCommunityMirrors = true,
         ResourceMirrorBaseUrl = BaseUrl + "/mirror/",
+        FtPresenceWsUrl = BaseUrl.Replace("http://", "ws://") + "/presence/ws",
+        FtTunnelApiBaseUrl = BaseUrl,
         ModrinthApiBaseUrl = BaseUrl + "/modrinth/v2",
     };
 
