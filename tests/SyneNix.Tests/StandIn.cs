@@ -25,6 +25,7 @@ public sealed class StandIn : IAsyncLifetime
         FtPresenceWsUrl = BaseUrl.Replace("http://", "ws://") + "/presence/ws",
         FtTunnelApiBaseUrl = BaseUrl,
         ModrinthApiBaseUrl = BaseUrl + "/modrinth/v2",
+        LauncherVersionManifestUrl = BaseUrl + "/updates/launcher",
     };
 
     public async ValueTask InitializeAsync()

@@ -3,6 +3,9 @@ using SyneNix.Core.Localization;
 
 namespace SyneNix.Tests.Core;
 
+// Switching the interface language is process-wide: this runs alone, after the parallel tests.
+[Collection(nameof(LocTests))]
+[CollectionDefinition(nameof(LocTests), DisableParallelization = true)]
 public sealed class LocTests
 {
     [Fact]

@@ -12,6 +12,8 @@ using SyneNix.Infrastructure.Services.External.CalbeTiaLauncher;
 using SyneNix.Infrastructure.Services.Minecraft.Installers;
 using SyneNix.Infrastructure.Services.Minecraft.Java;
 using SyneNix.Infrastructure.Services.Minecraft.Launching;
+using SyneNix.Infrastructure.Services.Minecraft.Servers;
+using SyneNix.Core.Services.Servers;
 
 namespace SyneNix.Tests.Launching;
 
@@ -25,16 +27,19 @@ public sealed class GameLaunchPipelineTests(StandIn standIn)
     public async Task ANewBuildIsInstalledFromTheMirrorAndStopsAtTheMissingAuthAgent()
     {
         AppPaths paths = TestDataRoot.NewPaths();
-        (InstanceLaunchService launcher, Guid instanceId) = await LauncherAsync(paths, gate: null);
+        (InstanceLaunchService launcher, Guid instanceId, GameLaunchPipeline pipeline) = await LauncherAsync(paths, gate: null);
         List<string> stages = [];
 
         ServerConnectResult result = await launcher.LaunchAsync(instanceId, new Record(stages), None);
+        ServerLaunchPreparation server = await new ServerLaunchPreparer(pipeline).PrepareAsync("1.20.1", null, None);
 
         Assert.False(result.Success);
         Assert.Equal("AUTHLIB_UNAVAILABLE", result.ErrorCode);
         Assert.StartsWith("Не удалось подготовить Loki", result.Message);
         Assert.Equal(["session", "minecraft", "java", "authlib"], stages.Distinct());
         Assert.True(File.Exists(Path.Combine(paths.GameDirectory, "versions", "1.20.1", "1.20.1.jar")));
+        Assert.NotNull(server.JavaPath);
+        Assert.StartsWith("Не удалось подготовить Loki", server.Error);
     }
 
     [Fact]
@@ -42,7 +47,7 @@ public sealed class GameLaunchPipelineTests(StandIn standIn)
     {
         LaunchGate gate = new();
         gate.Close("Устанавливается обновление лаунчера.");
-        (InstanceLaunchService launcher, Guid instanceId) = await LauncherAsync(TestDataRoot.NewPaths(), gate);
+        (InstanceLaunchService launcher, Guid instanceId, _) = await LauncherAsync(TestDataRoot.NewPaths(), gate);
         List<string> stages = [];
 
         ServerConnectResult refused = await launcher.LaunchAsync(instanceId, new Record(stages), None);
@@ -51,7 +56,7 @@ public sealed class GameLaunchPipelineTests(StandIn standIn)
         Assert.Empty(stages);
     }
 
-    private async Task<(InstanceLaunchService Launcher, Guid InstanceId)> LauncherAsync(AppPaths paths, ILaunchGate? gate)
+    private async Task<(InstanceLaunchService Launcher, Guid InstanceId, GameLaunchPipeline Pipeline)> LauncherAsync(AppPaths paths, ILaunchGate? gate)
     {
         MemorySettings settings = new(standIn.Settings with { AutoDownloadJava = false });
         string token = (await new SettingsFtApiClient(Http, settings).LoginAsync("steve", "steve-pass", None)).Session!.AccessToken;
@@ -73,7 +78,7 @@ public sealed class GameLaunchPipelineTests(StandIn standIn)
             new DefaultGameLaunchService(paths, minecraft, instances, java, new RunningGameRegistry(paths)),
             instances,
             launchGate: gate);
-        return (new InstanceLaunchService(instances, pipeline, NullLogger<InstanceLaunchService>.Instance), profile.Instance.Id);
+        return (new InstanceLaunchService(instances, pipeline, NullLogger<InstanceLaunchService>.Instance), profile.Instance.Id, pipeline);
     }
 
     // Unlike Progress<T>, records each stage before the call returns.

@@ -173,7 +173,7 @@ public static class CompositionRoot
             provider.GetRequiredService<ISettingsService>(),
             provider.GetRequiredService<ILauncherUpdateApplier>(),
             provider.GetRequiredService<ILogger<LauncherSelfUpdate>>(),
-            updateStateStore: provider.GetRequiredService<LauncherUpdateStateStore>()));
+            state: provider.GetRequiredService<LauncherUpdateStateStore>()));
 
         // Realtime social services.
         services.AddSingleton<IFriendsPresenceService, WebSocketFriendPresenceService>();
