@@ -87,7 +87,7 @@ public sealed class AccountSessionService : IAccountSessionService, IAccessToken
         var result = await _ftProvider.AuthenticateAsync(new AuthRequest(
             AuthProviderKind.CalbeTia,
             login,
-            Credentials: new Dictionary<string, string>
+            Extra: new Dictionary<string, string>
             {
                 ["mfaChallengeToken"] = challenge.ChallengeToken,
                 ["mfaCode"] = code
@@ -138,7 +138,7 @@ public sealed class AccountSessionService : IAccountSessionService, IAccessToken
         _unlock?.Forget(accountId);
         return AuthResult.Failure(
             "FT_AUTH_PIN_LOCKED",
-            Core.Localization.Loc.T("PIN введён неверно слишком много раз. Сохранённый вход удалён — войдите с паролем."));
+            global::SyneNix.Core.Localization.Loc.T("PIN введён неверно слишком много раз. Сохранённый вход удалён — войдите с паролем."));
     }
 
     private void OnPasswordSignIn(AuthResult result)
@@ -244,7 +244,7 @@ public sealed class AccountSessionService : IAccountSessionService, IAccessToken
         => _ftProvider.AuthenticateAsync(new AuthRequest(
             AuthProviderKind.CalbeTia,
             displayName,
-            Credentials: new Dictionary<string, string> { ["refreshToken"] = refreshToken }), cancellationToken);
+            Extra: new Dictionary<string, string> { ["refreshToken"] = refreshToken }), cancellationToken);
 
     public async Task SignOutAsync(CancellationToken cancellationToken)
     {
@@ -285,7 +285,7 @@ public sealed class AccountSessionService : IAccountSessionService, IAccessToken
                 case UnlockOutcome.Cancelled:
                     return AuthResult.Failure(
                         "FT_AUTH_PIN_CANCELLED",
-                        Core.Localization.Loc.T("Вход отменён: PIN-код не введён."));
+                        global::SyneNix.Core.Localization.Loc.T("Вход отменён: PIN-код не введён."));
                 case UnlockOutcome.PasswordRequired:
                     return await LockOutAsync(accountId, cancellationToken);
             }
@@ -296,7 +296,7 @@ public sealed class AccountSessionService : IAccountSessionService, IAccessToken
             await _sessionStore.DeleteAsync(accountId, cancellationToken);
             return AuthResult.Failure(
                 "FT_AUTH_SESSION_INVALID",
-                Core.Localization.Loc.T("Сохранённый вход больше не действует. Войдите с паролем."));
+                global::SyneNix.Core.Localization.Loc.T("Сохранённый вход больше не действует. Войдите с паролем."));
         }
 
         await _refreshGate.WaitAsync(cancellationToken);

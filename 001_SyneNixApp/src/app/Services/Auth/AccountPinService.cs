@@ -146,7 +146,7 @@ public sealed class AccountPinService
             LockedUntilUtc = pause > TimeSpan.Zero ? _now() + pause : null
         };
         Save(records);
-        return failed >= MaxAttempts ? PinCheck.PasswordRequired : PinCheck.Mistake;
+        return failed >= MaxAttempts ? PinCheck.PasswordRequired : PinCheck.Wrong;
     }
 
     /// <summary>Hash a PIN using PBKDF2, SHA256, and a clamped iteration count.</summary>

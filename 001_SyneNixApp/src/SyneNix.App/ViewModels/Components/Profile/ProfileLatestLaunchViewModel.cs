@@ -75,8 +75,8 @@ public partial class ProfileLatestLaunchViewModel : ViewModelBase, IDisposable
 
         return CoverImage.LoadAsync(
             uri,
-            targetWidth: 640,
-            targetHeight: 360,
+            decodePixelWidth: 640,
+            decodePixelHeight: 360,
             cachePolicy: ImageCachePolicy.MemoryAndDisk,
             cancellationToken: cancellationToken);
     }

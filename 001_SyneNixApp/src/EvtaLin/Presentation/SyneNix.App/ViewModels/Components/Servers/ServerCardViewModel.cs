@@ -302,7 +302,7 @@ public partial class ServerCardViewModel : ViewModelBase, IDisposable
         ArgumentNullException.ThrowIfNull(uri);
         return BannerImage.LoadAsync(
             uri,
-            decodeWidth: 720,
+            decodePixelWidth: 720,
             cachePolicy: ImageCachePolicy.MemoryAndDisk,
             cancellationToken: cancellationToken);
     }

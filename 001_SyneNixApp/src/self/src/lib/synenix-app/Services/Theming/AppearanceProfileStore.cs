@@ -23,7 +23,7 @@ public sealed class AppearanceProfileStore(AppPaths? paths = null)
         return profile;
     }
 
-    public static AppearanceProfile Migrate(LauncherSettings legacy) => new()
+    public static AppearanceProfile Migrate(LauncherSettings legacy) => new AppearanceProfile
     {
         Theme = BuiltinThemes.FromLegacy(legacy.Theme).Id,
         Accent = AppearanceProfile.NormalizeAccent(ThemeService.ParseAccent(legacy.AccentColor))

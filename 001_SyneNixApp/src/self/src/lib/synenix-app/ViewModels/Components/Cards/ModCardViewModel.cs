@@ -50,7 +50,7 @@ public partial class ModCardViewModel : ViewModelBase, IDisposable
     protected Task LoadIconAsync(Uri uri, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(uri);
-        return IconImage.LoadAsync(uri, maximumPixelWidth: 128, policy: ImageCachePolicy.MemoryAndDisk, cancellationToken: cancellationToken);
+        return IconImage.LoadAsync(uri, decodePixelWidth: 128, cachePolicy: ImageCachePolicy.MemoryAndDisk, cancellationToken: cancellationToken);
     }
 
     public void Dispose()
