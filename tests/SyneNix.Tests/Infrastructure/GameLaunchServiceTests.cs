@@ -47,7 +47,7 @@ public sealed class GameLaunchServiceTests
         Assert.Equal(2, (await instances.GetProfilesAsync(None)).Single().Instance.TotalPlayMinutes);
     }
 
-    private static string Java()
+    internal static string Java()
     {
         var file = OperatingSystem.IsWindows() ? "java.exe" : "java";
         var folders = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries).ToList();

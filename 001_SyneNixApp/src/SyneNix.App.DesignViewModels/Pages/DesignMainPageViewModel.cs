@@ -17,7 +17,7 @@ public sealed class DesignMainPageViewModel : MainPageViewModel
     private DesignMainPageViewModel(ShellActivityCenterViewModel activityCenter)
         : base(new DesignSidebarViewModel(), new DesignPageHeaderViewModel(activityCenter), new DesignPlayViewModel(), new DesignServersViewModel(), new DesignModsViewModel(), activityCenter, null!, null!, null!,null!,null!,null!,null!,null!,null!,null!,null!,null!,null!,null!,null!)
     {
-        activityCenter.Downloads.Add(new DownloadActivityItemViewModel(new DownloadItem(Guid.NewGuid(), "CalbeTia Modpack v2.3", "CalbeTia CDN", "preview.ftpack", 72_000_000, 0.62, DownloadState.Downloading)));
+        activityCenter.Downloads.Add(new DownloadActivityItemViewModel(new DownloadItem(Guid.NewGuid(), "CalbeTia Modpack v2.3", "CalbeTia CDN", "preview.ftpack", 72_000_000, 0.62, DownloadState.Running, null)));
         activityCenter.Notifications.Add(new NotificationActivityItemViewModel("Сборка обновлена", "Для CalbeTia Modpack доступна новая версия.", "2 мин назад", true));
         activityCenter.Notifications.Add(new NotificationActivityItemViewModel("Сервер снова онлайн", "SkyFactory Community снова принимает игроков.", "15 мин назад", true));
         activityCenter.Notifications.Add(new NotificationActivityItemViewModel("Установка завершена", "Модификация JEI успешно установлена.", "Вчера", true));

@@ -1,5 +1,6 @@
 using SyneNix.Core.Localization;
 using System;
+using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 
 namespace SyneNix.App.Localization;
@@ -22,4 +23,7 @@ public sealed class TExtension : MarkupExtension
     {
         return Loc.T(Text);
     }
+
+    /// <summary>The translated text as a binding, for code that assigns it through the <c>[!Property]</c> indexer.</summary>
+    public BindingBase ToBinding() => new Binding { Source = Loc.T(Text) };
 }

@@ -1,4 +1,3 @@
-using SyneNix.App.Core.Navigation;
 using SyneNix.App.ViewModels.Components.Servers;
 
 namespace SyneNix.App.Services.Catalog;

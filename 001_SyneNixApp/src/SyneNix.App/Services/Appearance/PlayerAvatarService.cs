@@ -82,6 +82,29 @@ public sealed class PlayerAvatarService
         AvatarChanged?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>Stores a picked picture as the account's avatar; returns what went wrong, or null.</summary>
+    public async Task<string?> SetCustomAsync(string sourcePath, CancellationToken cancellationToken)
+    {
+        if (CustomPath is not { } path)
+        {
+            return SyneNix.Core.Localization.Loc.T("Войдите в аккаунт, чтобы поставить свой снимок.");
+        }
+
+        try
+        {
+            using var bitmap = ImageSafety.DecodeFileToWidth(sourcePath, MaxSourceBytes, 128, ImageSafety.PlayerPictures, 40_000_000L);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            bitmap.Save(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            return ex.Message;
+        }
+
+        await RefreshAsync(cancellationToken);
+        return null;
+    }
+
     public async Task ClearCustomAsync(CancellationToken cancellationToken)
     {
         if (CustomPath is { } path && File.Exists(path))

@@ -3,7 +3,6 @@ using SyneNix.Core.Localization;
 using SyneNix.Core.Services.Catalog;
 using SyneNix.Core.Services.Servers;
 using SyneNix.Core.Services.Launching;
-using SyneNix.Core.Upstream;
 using SyneNix.Core.Models.Catalog;
 using SyneNix.App.Core.Paging;
 using SyneNix.App.Services.Images;

@@ -114,7 +114,7 @@ public sealed class FriendPresenceCoordinator : IDisposable
             return Task.CompletedTask;
 
         var state = new FriendPresenceState(
-            _games > 0 ? FriendStatus.InGame : FriendStatus.Online,
+            _games > 0 ? FriendStatus.Playing : FriendStatus.Online,
             _server,
             null,
             DateTimeOffset.UtcNow);
@@ -148,25 +148,25 @@ public sealed class FriendPresenceCoordinator : IDisposable
                 _servers.Clear();
                 foreach (var entry in presenceEvent.Snapshot ?? [])
                 {
-                    if (entry.Status == FriendStatus.Unknown)
+                    if (entry.Status == FriendStatus.Offline)
                         continue;
                     _statuses[entry.FriendId] = entry.Status;
                     SetServer(entry.FriendId, entry.Status, entry.ServerName);
                 }
                 break;
-            case FriendPresenceEventKind.Connected:
+            case FriendPresenceEventKind.FriendOnline:
                 if (presenceEvent.FriendId is not { } connected)
                     return;
                 _statuses[connected] = FriendStatus.Online;
                 _servers.TryRemove(connected, out _);
                 break;
-            case FriendPresenceEventKind.GameStarted:
+            case FriendPresenceEventKind.FriendPlaying:
                 if (presenceEvent.FriendId is not { } inGame)
                     return;
-                _statuses[inGame] = FriendStatus.InGame;
-                SetServer(inGame, FriendStatus.InGame, presenceEvent.ServerName);
+                _statuses[inGame] = FriendStatus.Playing;
+                SetServer(inGame, FriendStatus.Playing, presenceEvent.ServerName);
                 break;
-            case FriendPresenceEventKind.Disconnected:
+            case FriendPresenceEventKind.FriendOffline:
                 if (presenceEvent.FriendId is not { } offline)
                     return;
                 _statuses.TryRemove(offline, out _);
@@ -181,7 +181,7 @@ public sealed class FriendPresenceCoordinator : IDisposable
 
     private void SetServer(Guid friendId, FriendStatus status, string? serverName)
     {
-        if (status == FriendStatus.InGame && !string.IsNullOrWhiteSpace(serverName))
+        if (status == FriendStatus.Playing && !string.IsNullOrWhiteSpace(serverName))
             _servers[friendId] = serverName.Trim();
         else
             _servers.TryRemove(friendId, out _);

@@ -48,7 +48,7 @@ public sealed class GameSessionCoordinator
     /// <param name="server">Server address — sent to friends as "where someone is playing".</param>
     public async Task AttachAsync(string title, Task<GameProcessResult> gameExit, GameLogFeed? log, string? server = null)
     {
-        LauncherSettings current = await m_settings.LoadAsync();
+        LauncherSettings current = await m_settings.LoadAsync(CancellationToken.None);
         if (m_presence is not null)
         {
             await m_presence.GameStartedAsync(server);
@@ -88,10 +88,10 @@ public sealed class GameSessionCoordinator
         {
             await m_notifications.PublishAsync(new LauncherNotification(
                 Guid.NewGuid(),
-                LauncherNotificationKind.Problem,
+                LauncherNotificationKind.Error,
                 Loc.F("{0}: игра завершилась с ошибкой", title),
                 result is null ? Loc.T("Процесс игры не удалось отследить.") : Loc.F("Код выхода {0}. Откройте «Играть» и запустите снова; лог можно отправить из консоли.", result.ExitCode),
-                DateTimeOffset.UtcNow));
+                DateTimeOffset.UtcNow), CancellationToken.None);
         }
 
         await Dispatcher.UIThread.InvokeAsync(() =>

@@ -88,7 +88,7 @@ public sealed class BuildModsService
                     minecraftVersion,
                     loader,
                     directory,
-                    [entry with { Required = true }]), cancellationToken);
+                    [entry with { Required = true }], false, false), cancellationToken);
                 string? reason = result.IsComplete
                     ? null
                     : result.Problems?.FirstOrDefault(problem => problem.Required)?.Reason
@@ -162,7 +162,7 @@ public sealed class BuildModsService
                 minecraftVersion,
                 loader,
                 directory,
-                [entry with { Required = true }]), limited);
+                [entry with { Required = true }], false, false), limited);
             if (!result.IsComplete)
             {
                 return result.Problems?.FirstOrDefault(problem => problem.Required)?.Reason
@@ -285,7 +285,7 @@ public sealed class BuildModsService
             profile.Instance.MinecraftVersion,
             profile.Instance.Loader,
             profile.Instance.Directory,
-            [entry with { Required = true }]), cancellationToken);
+            [entry with { Required = true }], false, false), cancellationToken);
         return result.IsComplete
             ? null
             : result.Problems?.FirstOrDefault(problem => problem.Required)?.Reason
@@ -413,7 +413,7 @@ public sealed class BuildModsService
         => new(ToEntry(mod), Purpose(mod.Role), reason, reason is null && mod.SelectedByDefault);
 
     private static ModGroupEntry ToEntry(OptimizationMod mod)
-        => new(mod.ProjectId, ModSourceKind.Launcher, LauncherContentType.StoreMod, mod.Name, string.Empty, true, false);
+        => new(mod.ProjectId, ModSourceKind.Modrinth, LauncherContentType.Mod, mod.Name, string.Empty, true, false);
 
     // Несколько карточек делят оптимизации — их соответствие списку написано
     // только здесь, и та же строка из двух мест расходилась бы по переносу.

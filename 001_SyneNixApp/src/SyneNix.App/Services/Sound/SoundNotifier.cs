@@ -33,7 +33,7 @@ public sealed class SoundNotifier
     public bool Notify(SoundEvent sound)
     {
         var profile = _themes.Profile;
-        if (!profile.SoundEnabled || sound != SoundEvent.Launch && profile.SoundQuietInGame && IsGameRunning)
+        if (!profile.SoundEnabled || sound != SoundEvent.GameStarted && profile.SoundQuietInGame && IsGameRunning)
             return false;
 
         _sound.Play(sound, profile.SoundVolume);
@@ -41,7 +41,7 @@ public sealed class SoundNotifier
     }
 
     /// <summary>«Проверить звук» в «Звуке и уведомлениях»: звучит при любых настройках.</summary>
-    public void Test(int volume) => _sound.Play(SoundEvent.Success, volume);
+    public void Test(int volume) => _sound.Play(SoundEvent.Test, volume);
 
     private async Task CheckDownloadsAsync()
     {
@@ -71,6 +71,6 @@ public sealed class SoundNotifier
         }
 
         if (completed)
-            Notify(SoundEvent.DownloadComplete);
+            Notify(SoundEvent.DownloadDone);
     }
 }

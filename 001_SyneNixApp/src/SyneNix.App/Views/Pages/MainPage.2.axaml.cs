@@ -10,7 +10,6 @@ using Avalonia.Media;
 using SyneNix.App.ViewModels.Components.Sidebar;
 using SyneNix.App.ViewModels.Pages;
 using SyneNix.App.Views.Components.Sidebar;
-using SyneNix.Presentation.Pages;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace SyneNix.App.Views.Pages;

@@ -19,6 +19,7 @@ using SyneNix.App.ViewModels.Pages;
 using SyneNix.App.Views.Components.Common;
 using SyneNix.App.Views.Components.Profile;
 using SyneNix.App.Views.Components.Sidebar;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace SyneNix.App.Views.Pages;
 

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using SyneNix.App.Services.Dialogs;
@@ -104,7 +105,7 @@ public partial class GameConsoleWindow : Window
         {
             return;
         }
-        LauncherSettings settings = await _settings.LoadAsync();
+        LauncherSettings settings = await _settings.LoadAsync(CancellationToken.None);
         bool confirm = await _dialogs.ConfirmAsync(
             Loc.T("Отправить лог в интернет?"),
             Loc.F("Лог будет опубликован на {0} и доступен по ссылке всем, у кого она есть. Токены, адреса почты и имя пользователя Windows будут убраны.", PasteServiceName(settings.PasteService)),
@@ -123,7 +124,8 @@ public partial class GameConsoleWindow : Window
                 PasteServiceName(settings.PasteService),
                 Title ?? "Minecraft log",
                 payload,
-                Optional(settings.PasteApiToken));
+                Optional(settings.PasteApiToken),
+                CancellationToken.None);
             if (Clipboard is not null)
             {
                 await Clipboard.SetTextAsync(url);
@@ -152,7 +154,7 @@ public partial class GameConsoleWindow : Window
     {
         return service switch
         {
-            LauncherPasteService.Oh0X0St => "0x0",
+            LauncherPasteService.ZeroXZero => "0x0",
             LauncherPasteService.PasteGg => "paste.gg",
             LauncherPasteService.Hastebin => "hastebin",
             _ => "mclogs"

@@ -433,7 +433,7 @@ public partial class FriendsViewModel : PageViewModelBase
         {
             var sent = await _social.SendMessageAsync(SelectedFriend.PlayerId, text, cancellationToken);
             ChatInput = string.Empty;
-            Messages.Add(new ChatMessageItemViewModel(sent, fromMe: true));
+            Messages.Add(new ChatMessageItemViewModel(sent, isMine: true));
             OnPropertyChanged(nameof(HasMessages));
         });
     }
@@ -661,7 +661,7 @@ public partial class FriendsViewModel : PageViewModelBase
         var friend = SelectedFriend;
         try
         {
-            var messages = await _social.GetMessagesAsync(friend.PlayerId, cancellationToken: CancellationToken.None);
+            var messages = await _social.GetMessagesAsync(friend.PlayerId, before: null, cancellationToken: CancellationToken.None);
             if (!ReferenceEquals(friend, SelectedFriend))
                 return;
             var me = _accounts?.Current?.AccountId;
@@ -673,7 +673,7 @@ public partial class FriendsViewModel : PageViewModelBase
             {
                 Messages.Clear();
                 foreach (var message in messages)
-                    Messages.Add(new ChatMessageItemViewModel(message, fromMe: me is { } id && message.SenderPlayerId == id));
+                    Messages.Add(new ChatMessageItemViewModel(message, isMine: me is { } id && message.SenderPlayerId == id));
                 OnPropertyChanged(nameof(HasMessages));
             }
 

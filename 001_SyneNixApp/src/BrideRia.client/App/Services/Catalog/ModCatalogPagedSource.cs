@@ -85,8 +85,8 @@ public sealed class ModCatalogPagedSource : IPagedTabSource<ModCatalogItemViewMo
             return;
         }
 
-        var kind = _section == ModCatalogSection.Mods ? LauncherContentType.Mod : LauncherContentType.ModPack;
-        var request = new ModSearchRequest(query, kind, filter.MinecraftVersion, filter.Loader, new HashSet<ModSourceKind>(), filter.CategoryId, filter.SortMode switch { ModSortMode.Downloads => ModSearchSort.Downloads, ModSortMode.Rating => ModSearchSort.Rating, ModSortMode.Alphabetical => ModSearchSort.Alphabetical, _ => ModSearchSort.Relevance });
+        var kind = _section == ModCatalogSection.PopularMods ? LauncherContentType.Mod : LauncherContentType.Modpack;
+        var request = new ModSearchRequest(query, kind, filter.MinecraftVersion, filter.Loader, new HashSet<ModSourceKind>(), filter.CategoryId, filter.SortMode switch { ModSortMode.Downloads => ModSearchSort.Downloads, ModSortMode.Rating => ModSearchSort.Rating, ModSortMode.Alphabetical => ModSearchSort.Alphabetical, _ => ModSearchSort.Popularity });
         var outcome = await _browserService.SearchWithNoticesAsync(request, cancellationToken);
         _searchSnapshot = ApplySearchSort(outcome.Results, filter.SortMode).ToArray();
         var notice = outcome.Notices.Count == 0 ? null : string.Join(" ", outcome.Notices);

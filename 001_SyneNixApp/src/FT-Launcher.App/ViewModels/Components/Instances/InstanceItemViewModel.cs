@@ -292,6 +292,22 @@ public partial class InstanceItemViewModel : ViewModelBase
         RemoveBanner = true;
     }
 
+    /// <summary>A picked icon picture: previewed now, written on save.</summary>
+    public void SetPendingIconImage(string path)
+    {
+        Icon = new BuildIconViewModel(Icon.Glyph, Icon.ColorIndex, BuildIconViewModel.TryLoad(path, maxBytes: 8 * 1024 * 1024, decodeWidth: 128));
+        PendingIconImagePath = path;
+        RemoveIconImage = false;
+    }
+
+    /// <summary>A picked banner picture: previewed now, written on save.</summary>
+    public void SetPendingBanner(string path)
+    {
+        LocalBanner = BuildIconViewModel.TryLoad(path, maxBytes: 8 * 1024 * 1024, decodeWidth: 640);
+        PendingBannerPath = path;
+        RemoveBanner = false;
+    }
+
     public IReadOnlyDictionary<string, string> BuildIconMetadata()
     {
         bool hasImage = !RemoveIconImage && (PendingIconImagePath is not null || Icon.HasCustomImage);

@@ -4,6 +4,7 @@ using SyneNix.App.Services.Dialogs;
 using SyneNix.App.Services.Instances;
 using SyneNix.App.Services.Mods;
 using SyneNix.App.Services.Sidebar;
+using SyneNix.App.Services.Storage;
 using SyneNix.App.ViewModels.Components.Instances;
 using SyneNix.Core.Localization;
 using SyneNix.Core.Models.Catalog;
@@ -113,7 +114,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
                 Checks.Add(new BuildCheckViewModel(check));
             }
 
-            var problems = checks.Count(check => check.Level == DiagnosticLevel.Error);
+            var problems = checks.Count(check => check.Level == DiagnosticLevel.Problem);
             var warnings = checks.Count(check => check.Level == DiagnosticLevel.Warning);
             CheckSummary = problems > 0
                 ? Loc.F("Найдено проблем: {0}. Исправьте их и запустите сборку снова.", problems)
@@ -336,7 +337,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
         IsSearchingCulprit = true;
         try
         {
-            while (search.Outcome == CulpritOutcome.Searching)
+            while (search.Outcome == CulpritOutcome.Asking)
             {
                 var keep = search.KeepNow;
                 CulpritStatus = keep.Count == 0
@@ -351,7 +352,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
 
                 var crashed = trial.Outcome == PlayViewModel.TrialOutcome.Crashed;
                 search.Report(crashed);
-                if (search.Outcome != CulpritOutcome.Searching)
+                if (search.Outcome != CulpritOutcome.Asking)
                 {
                     break;
                 }
@@ -843,6 +844,37 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
         return !empty;
     }
 
+    /// <summary>Сохраняет список модов сборки файлом набора в выбранную папку (client-spec.md «Экспорт мода»);
+    /// в итоге сказано, что из папки сборки в файл не попало.</summary>
+    public async Task ExportToAsync(string path)
+    {
+        var one = Item;
+        if (one == null || _buildMods == null || _browser == null)
+        {
+            return;
+        }
+
+        try
+        {
+            var instance = one.Profile.Instance;
+            var entries = (await _buildMods.GetEntriesAsync(one.Profile, CancellationToken.None))
+                .Select(entry => entry.Entry)
+                .DistinctBy(entry => (entry.Source, entry.ProjectId.ToLowerInvariant()))
+                .ToArray();
+            var group = new ModGroup(Guid.NewGuid(), instance.Name, Loc.F("Моды сборки «{0}»", instance.Name),
+                instance.MinecraftVersion, instance.Loader, DateTimeOffset.UtcNow, entries);
+            var file = await _browser.ExportGroupAsync(group, path, CancellationToken.None);
+            var losses = await Task.Run(() => ExportLosses(instance.Directory, entries.Length));
+            ExportStatus = losses.Count == 0
+                ? Loc.F("Сборка сохранена: {0}", file)
+                : Loc.F("Сборка сохранена: {0}. Не вошло: {1}", file, string.Join(" ", losses));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            ExportStatus = Loc.T("Сборка не сохранена: ") + error.Message;
+        }
+    }
+
     [ObservableProperty]
     public partial string? ExportStatus { get; private set; }
 
@@ -885,6 +917,142 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
         }
 
         return losses;
+    }
+
+    /// <summary>Перечитывает всё, что страница показывает о сборке: факты, моды, миры, копии и сервер.
+    /// Ответ устаревшей загрузки (сборку успели сменить) отбрасывается.</summary>
+    private async Task LoadDetailsAsync(CancellationToken cancellationToken)
+    {
+        var version = ++_loadVersion;
+        Facts.Clear();
+        ServerFacts.Clear();
+        ServerDescription = null;
+        ModGroups.Clear();
+        ModFiles.Clear();
+        Worlds.Clear();
+        FolderSummary = null;
+        HasOptimization = false;
+        Cloud.SetBuild(Item);
+        if (Item is not { } item)
+        {
+            Backups.Clear();
+            OnPropertyChanged(nameof(HasBackups));
+            NotifyCollections();
+            return;
+        }
+
+        IsLoadingDetails = true;
+        try
+        {
+            var instance = item.Profile.Instance;
+            var directory = instance.Directory;
+            Facts.Add(new BuildFactViewModel(Loc.T("Версия Minecraft"), instance.MinecraftVersion));
+            Facts.Add(new BuildFactViewModel(Loc.T("Загрузчик"), item.LoaderText));
+            Facts.Add(new BuildFactViewModel(Loc.T("В игре"), InstanceItemViewModel.FormatMinutes(instance.TotalPlayMinutes)));
+            Facts.Add(new BuildFactViewModel(Loc.T("Последний запуск"), InstanceItemViewModel.RelativeLastPlayed(instance.LastPlayedAtUtc)));
+            Facts.Add(new BuildFactViewModel(Loc.T("Папка"), directory));
+
+            if (_groups != null)
+            {
+                var groups = await _groups.GetGroupsAsync(cancellationToken);
+                if (version != _loadVersion)
+                {
+                    return;
+                }
+
+                foreach (var id in item.Profile.ModGroupIds)
+                {
+                    if (Guid.TryParse(id, out var groupId) && groups.FirstOrDefault(group => group.Id == groupId) is { } group)
+                    {
+                        ModGroups.Add(new BuildModGroupViewModel(group));
+                    }
+                }
+            }
+
+            var (mods, worlds, size) = await Task.Run(
+                () => (ReadModFiles(directory), ReadWorlds(directory), StorageUsage.DirectorySize(directory)),
+                cancellationToken);
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
+            foreach (var mod in mods)
+            {
+                ModFiles.Add(mod);
+            }
+
+            foreach (var world in worlds)
+            {
+                Worlds.Add(world);
+            }
+
+            FolderSummary = Loc.F("Модов: {0} · на диске {1}", mods.Count, StorageUsage.Format(size));
+            if (_buildMods != null)
+            {
+                var optimization = await _buildMods.GetOptimizationEntriesAsync(item.Profile, cancellationToken);
+                if (version != _loadVersion)
+                {
+                    return;
+                }
+
+                HasOptimization = optimization.Count > 0;
+            }
+
+            await LoadBackupsAsync(item.Id);
+            await LoadServerAsync(directory, version, cancellationToken);
+        }
+        catch (Exception error) when (
+            error is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            FolderSummary = Loc.T("Папка сборки не читается: ") + error.Message;
+        }
+        finally
+        {
+            if (version == _loadVersion)
+            {
+                IsLoadingDetails = false;
+                NotifyCollections();
+            }
+        }
+    }
+
+    /// <summary>Файлы модов из папки mods: поставленные лаунчером и положенные вручную.</summary>
+    private static IReadOnlyList<BuildFileViewModel> ReadModFiles(string directory)
+    {
+        var folder = Path.Combine(directory, "mods");
+        if (!Directory.Exists(folder))
+        {
+            return [];
+        }
+
+        var tracked = InstalledModsLedger.Read(directory)
+            .Select(path => Path.GetFileName(path))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        return new DirectoryInfo(folder).EnumerateFiles("*.jar")
+            .OrderBy(file => file.Name, StringComparer.CurrentCultureIgnoreCase)
+            .Select(file => new BuildFileViewModel(file.Name, Loc.F("{0} · {1}",
+                StorageUsage.Format(file.Length),
+                tracked.Contains(file.Name) ? Loc.T("из списка модов") : Loc.T("добавлен вручную"))))
+            .ToArray();
+    }
+
+    /// <summary>Миры из папки saves, последние сыгранные первыми.</summary>
+    private static IReadOnlyList<BuildFileViewModel> ReadWorlds(string directory)
+    {
+        var saves = Path.Combine(directory, "saves");
+        if (!Directory.Exists(saves))
+        {
+            return [];
+        }
+
+        return new DirectoryInfo(saves).EnumerateDirectories()
+            .Where(world => File.Exists(Path.Combine(world.FullName, "level.dat")))
+            .OrderByDescending(world => world.LastWriteTime)
+            .Select(world => new BuildFileViewModel(world.Name, Loc.F("{0} · {1}",
+                StorageUsage.Format(StorageUsage.DirectorySize(world.FullName)),
+                world.LastWriteTime.ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture))))
+            .ToArray();
     }
 
     private async Task LoadServerAsync(string directory, int version, CancellationToken cancellationToken)

@@ -44,6 +44,33 @@ public partial class LocalServersViewModel : PageViewModelBase
     private readonly IDialogService? _dialogs;
     private readonly IDownloadQueueService? _downloads;
 
+    public LocalServersViewModel(
+        ILocalServerService servers,
+        IServerLaunchPreparer preparer,
+        IWorldSessionsClient worldSessions,
+        ISocialService social,
+        IGameVersionService versions,
+        ISettingsService settings,
+        IAccountSessionService accounts,
+        LocalServerBackupService backups,
+        IDialogService? dialogs = null,
+        IDownloadQueueService? downloads = null)
+    {
+        _servers = servers;
+        _preparer = preparer;
+        _worldSessions = worldSessions;
+        _social = social;
+        _versions = versions;
+        _settings = settings;
+        _accounts = accounts;
+        _backups = backups;
+        _dialogs = dialogs;
+        _downloads = downloads;
+        // Консоль выбранного сервера перечитывается, пока страница открыта (ActivateAsync/DeactivateAsync).
+        _consoleTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _consoleTimer.Tick += OnConsoleTimerTick;
+    }
+
     [ObservableProperty]
     public partial LocalServerItemViewModel? Selected { get; private set; }
 
@@ -307,7 +334,7 @@ public partial class LocalServersViewModel : PageViewModelBase
             var profile = await _servers.CreateProfileAsync(new LocalServerProfile(
                 Guid.Empty, name, LocalServerKind.Vanilla, NewServerVersion!,
                 string.Empty, directory, string.Empty, port, 10, 2048, false,
-                LocalServerState.NotInstalled, null, null, null), cancellationToken);
+                LocalServerState.Stopped, null, null, null), cancellationToken);
 
             // Владелец уже отметил согласие с EULA в мастере — лаунчер
             // записывает его в папку сервера.
@@ -478,14 +505,14 @@ public partial class LocalServersViewModel : PageViewModelBase
             return;
         try
         {
-            var lines = await _servers.GetConsoleAsync(Selected.Id);
+            var lines = await _servers.GetConsoleAsync(Selected.Id, CancellationToken.None);
             if (lines.Count != ConsoleLines.Count)
             {
                 ConsoleLines.Clear();
                 foreach (var line in lines.TakeLast(300))
                     ConsoleLines.Add($"[{line.At:HH:mm:ss}] {line.Message}");
             }
-            var profile = (await _servers.GetProfilesAsync()).FirstOrDefault(item => item.Id == Selected.Id);
+            var profile = (await _servers.GetProfilesAsync(CancellationToken.None)).FirstOrDefault(item => item.Id == Selected.Id);
             if (profile is not null)
                 Selected.Update(profile);
         }

@@ -20,7 +20,7 @@ public sealed class DesignModCardViewModel : ModCardViewModel
             "Установить");
 
         SetActions(
-            selectAsync: static _ => Task.CompletedTask);
+            actionHandler: static _ => Task.CompletedTask);
 
         _ = LoadIconAsync(new Uri("avares://SyneNix.App/Assets/Images/mod_icon.png"));
     }

@@ -13,14 +13,14 @@ public sealed class DesignServerCardViewModel : ServerCardViewModel
         SetServerData(
             name: "CalbeTia SMP",
             description: "Сервер для игры с друзьями, событиями и активным сообществом.",
-            metadata: "Forge · 1.20.4",
+            metaText: "Forge · 1.20.4",
             onlinePlayers: 12,
-            capacity: 100,
-            latency: 49,
+            maxPlayers: 100,
+            pingMilliseconds: 49,
             isOnline: true);
 
         SetActions(
-            selectAsync: _ => Task.CompletedTask);
+            connectHandler: _ => Task.CompletedTask);
 
         _ = LoadBannerAsync(new Uri("avares://SyneNix.App/Assets/Images/server_board_small.png"));
     }

@@ -41,7 +41,7 @@ public sealed class DesignServersViewModel : ServersViewModel {
             IEnumerable<ServerCatalogItemViewModel> query1 = items;
             if (!string.IsNullOrWhiteSpace(query)) query1 = query1.Where(item => item.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || item.Description.Contains(query, StringComparison.OrdinalIgnoreCase) || item.Version.Contains(query, StringComparison.OrdinalIgnoreCase) || item.LoaderName.Contains(query, StringComparison.OrdinalIgnoreCase));
             if (!string.IsNullOrWhiteSpace(filter.Version)) query1 = query1.Where(item => string.Equals(item.Version, filter.Version, StringComparison.OrdinalIgnoreCase));
-            query1 = filter.SortMode switch { ServerSortMode.Online or ServerSortMode.UnlimitedOnline => query1.OrderByDescending(item => item.OnlinePlayers), ServerSortMode.Newest => query1.Reverse(), _ => query1.OrderBy(item => item.PingMilliseconds ?? int.MaxValue) };
+            query1 = filter.SortMode switch { ServerSortMode.OnlinePlayers or ServerSortMode.Popularity => query1.OrderByDescending(item => item.OnlinePlayers), ServerSortMode.Newest => query1.Reverse(), _ => query1.OrderBy(item => item.PingMilliseconds ?? int.MaxValue) };
             var all = query1.ToArray();
             var start = ParseCursor(cursor);
             var page = all.Skip(start).Take(pageSize).ToArray();

@@ -54,7 +54,7 @@ public partial class ProfileMenuViewModel : ViewModelBase
         {
             avatars.AvatarChanged += (_, _) => UserAvatar = avatars.Current;
             UserAvatar = avatars.Current;
-            _ = avatars.EnsureLoadedAsync();
+            _ = avatars.EnsureLoadedAsync(CancellationToken.None);
         }
 
         _pages = pages;
@@ -117,7 +117,7 @@ public partial class ProfileMenuViewModel : ViewModelBase
             return;
 
         _accountSessionService.Detach();
-        await _navigationService.NavigateToAsync<AuthPageViewModel>(forceReload: true, cancellationToken);
+        await _navigationService.NavigateToAsync<AuthPageViewModel>(clearBackStack: true, cancellationToken);
     }
 
     [RelayCommand]
@@ -136,7 +136,7 @@ public partial class ProfileMenuViewModel : ViewModelBase
             return;
 
         await _accountSessionService.SignOutAsync(cancellationToken);
-        await _navigationService.NavigateToAsync<AuthPageViewModel>(forceReload: true, cancellationToken);
+        await _navigationService.NavigateToAsync<AuthPageViewModel>(clearBackStack: true, cancellationToken);
     }
 
     private Task NavigateAndCloseAsync(string route, CancellationToken cancellationToken)

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using SyneNix.App.Models.Shell;
 using SyneNix.App.Services.Dialogs;
 using SyneNix.Core.Localization;
 using SyneNix.Presentation.Mvvm;
@@ -94,10 +93,10 @@ public partial class ShellActivityCenterViewModel : ViewModelBase
             return;
         }
 
-        IReadOnlyList<Core.Models.Notifications.LauncherNotification> all =
-            await _notifications.GetAllAsync();
+        IReadOnlyList<global::SyneNix.Core.Models.Notifications.LauncherNotification> all =
+            await _notifications.GetAllAsync(CancellationToken.None);
         Notifications.Clear();
-        foreach (Core.Models.Notifications.LauncherNotification item in all)
+        foreach (global::SyneNix.Core.Models.Notifications.LauncherNotification item in all)
         {
             Notifications.Add(new NotificationActivityItemViewModel(item, OpenNotificationActionAsync));
         }
@@ -130,9 +129,9 @@ public partial class ShellActivityCenterViewModel : ViewModelBase
         DownloadsErrorMessage = string.Empty;
         try
         {
-            IReadOnlyList<Core.Models.Downloads.DownloadItem> items = await _downloadQueueService.GetItemsAsync(cancellationToken);
+            IReadOnlyList<global::SyneNix.Core.Models.Downloads.DownloadItem> items = await _downloadQueueService.GetItemsAsync(cancellationToken);
             Downloads.Clear();
-            foreach (Core.Models.Downloads.DownloadItem item in items)
+            foreach (global::SyneNix.Core.Models.Downloads.DownloadItem item in items)
             {
                 Downloads.Add(new DownloadActivityItemViewModel(item));
             }
@@ -190,7 +189,7 @@ public partial class ShellActivityCenterViewModel : ViewModelBase
         Notifications.Clear();
         if (_notifications is not null)
         {
-            await _notifications.ClearAsync();
+            await _notifications.ClearAsync(CancellationToken.None);
         }
     }
 
@@ -255,7 +254,7 @@ public partial class ShellActivityCenterViewModel : ViewModelBase
 
 public sealed class DownloadActivityItemViewModel
 {
-    public DownloadActivityItemViewModel(Core.Models.Downloads.DownloadItem item)
+    public DownloadActivityItemViewModel(global::SyneNix.Core.Models.Downloads.DownloadItem item)
     {
         ArgumentNullException.ThrowIfNull(item);
         Id = item.Id;
@@ -280,21 +279,21 @@ public sealed class DownloadActivityItemViewModel
     public double ProgressPercent { get; }
     public string ProgressText => $"{Math.Round(ProgressPercent):0}%";
     public string SizeText { get; }
-    public Core.Models.Downloads.DownloadState State { get; }
+    public global::SyneNix.Core.Models.Downloads.DownloadState State { get; }
     public string ErrorMessage { get; }
-    public bool IsCompleted => State == Core.Models.Downloads.DownloadState.Completed;
-    public bool IsFailed => State == Core.Models.Downloads.DownloadState.Failed;
-    public bool IsActive => State is Core.Models.Downloads.DownloadState.Pending or Core.Models.Downloads.DownloadState.Running or Core.Models.Downloads.DownloadState.Verifying;
-    public bool ShowProgress => State is Core.Models.Downloads.DownloadState.Running or Core.Models.Downloads.DownloadState.Verifying or Core.Models.Downloads.DownloadState.Paused;
-    public bool IsIndeterminate => State == Core.Models.Downloads.DownloadState.Verifying;
+    public bool IsCompleted => State == global::SyneNix.Core.Models.Downloads.DownloadState.Completed;
+    public bool IsFailed => State == global::SyneNix.Core.Models.Downloads.DownloadState.Failed;
+    public bool IsActive => State is global::SyneNix.Core.Models.Downloads.DownloadState.Queued or global::SyneNix.Core.Models.Downloads.DownloadState.Running or global::SyneNix.Core.Models.Downloads.DownloadState.Verifying;
+    public bool ShowProgress => State is global::SyneNix.Core.Models.Downloads.DownloadState.Running or global::SyneNix.Core.Models.Downloads.DownloadState.Verifying or global::SyneNix.Core.Models.Downloads.DownloadState.Paused;
+    public bool IsIndeterminate => State == global::SyneNix.Core.Models.Downloads.DownloadState.Verifying;
     public string StatusText => State switch
     {
-        Core.Models.Downloads.DownloadState.Pending => Loc.T("В очереди"),
-        Core.Models.Downloads.DownloadState.Running => Loc.F("Загружается · {0}", ProgressText),
-        Core.Models.Downloads.DownloadState.Verifying => Loc.T("Проверяем файлы"),
-        Core.Models.Downloads.DownloadState.Completed => Loc.T("Готово"),
-        Core.Models.Downloads.DownloadState.Failed => Loc.T("Ошибка загрузки"),
-        Core.Models.Downloads.DownloadState.Paused => Loc.F("Приостановлено · {0}", ProgressText),
+        global::SyneNix.Core.Models.Downloads.DownloadState.Queued => Loc.T("В очереди"),
+        global::SyneNix.Core.Models.Downloads.DownloadState.Running => Loc.F("Загружается · {0}", ProgressText),
+        global::SyneNix.Core.Models.Downloads.DownloadState.Verifying => Loc.T("Проверяем файлы"),
+        global::SyneNix.Core.Models.Downloads.DownloadState.Completed => Loc.T("Готово"),
+        global::SyneNix.Core.Models.Downloads.DownloadState.Failed => Loc.T("Ошибка загрузки"),
+        global::SyneNix.Core.Models.Downloads.DownloadState.Paused => Loc.F("Приостановлено · {0}", ProgressText),
         _ => Loc.T("Ожидание")
     };
 
@@ -334,7 +333,7 @@ public partial class NotificationActivityItemViewModel : ViewModelBase
     [ObservableProperty]
     public partial bool IsUnread { get; set; }
 
-    public NotificationActivityItemViewModel(Core.Models.Notifications.LauncherNotification notification, Func<string, Task>? openAction)
+    public NotificationActivityItemViewModel(global::SyneNix.Core.Models.Notifications.LauncherNotification notification, Func<string, Task>? openAction)
         : this(notification.Title, notification.Message, FormatTime(notification.CreatedAtUtc), !notification.IsRead)
     {
         Kind = notification.Kind;
@@ -343,10 +342,10 @@ public partial class NotificationActivityItemViewModel : ViewModelBase
         _openAction = openAction;
     }
 
-    public Core.Models.Notifications.LauncherNotificationKind Kind { get; }
+    public global::SyneNix.Core.Models.Notifications.LauncherNotificationKind Kind { get; }
     public string? ActionText { get; }
     public bool HasAction => ActionText is not null && _actionRoute is not null;
-    public bool IsError => Kind == Core.Models.Notifications.LauncherNotificationKind.Error;
+    public bool IsError => Kind == global::SyneNix.Core.Models.Notifications.LauncherNotificationKind.Error;
 
     [RelayCommand]
     private Task OpenAsync()

@@ -37,7 +37,7 @@ public partial class SidebarViewModel : ViewModelBase
         _navigationService.Navigated += (_, e) => Select(e.Route);
         CreateMainSection();
 
-        _pinSection = new SidebarSectionViewModel(PinSectionId, Core.Localization.Loc.T("Закреплено"), isSystem: true, isExpanded: IsOpen)
+        _pinSection = new SidebarSectionViewModel(PinSectionId, global::SyneNix.Core.Localization.Loc.T("Закреплено"), isSystem: true, isExpanded: IsOpen)
         {
             CanCollapse = true,
         };
@@ -67,7 +67,7 @@ public partial class SidebarViewModel : ViewModelBase
             var first = i == 0;
             var last = i == pinned.Count - 1;
             _pinSection.Items.Add(new SidebarItemViewModel($"pin:{pin.Kind}:{pin.TargetId}",
-                pin.Kind == SidebarPinKind.SettingsSection ? Core.Localization.Loc.Relocalize(pin.Title, "Настройки: {0}", true) : pin.Title,
+                pin.Kind == SidebarPinKind.SettingsSection ? global::SyneNix.Core.Localization.Loc.Relocalize(pin.Title, "Настройки: {0}", true) : pin.Title,
                 $"pin:{pin.Kind}:{pin.TargetId}",
                 pin.Kind switch
                 {
@@ -124,11 +124,11 @@ public partial class SidebarViewModel : ViewModelBase
 
     private void CreateMainSection()
     {
-        var section = new SidebarSectionViewModel(Guid.Empty, Core.Localization.Loc.T("Главное"), isSystem: true, isExpanded: IsOpen);
-        section.Items.Add(CreateItem("play", Core.Localization.Loc.T("Играть"), "play", SidebarIconKind.Play));
-        section.Items.Add(CreateItem("builds", Core.Localization.Loc.T("Библиотека"), "builds", SidebarIconKind.Library));
-        section.Items.Add(CreateItem("servers", Core.Localization.Loc.T("Серверы"), "servers", SidebarIconKind.Globe));
-        section.Items.Add(CreateItem("friends", Core.Localization.Loc.T("Друзья"), "friends", SidebarIconKind.Friends));
+        var section = new SidebarSectionViewModel(Guid.Empty, global::SyneNix.Core.Localization.Loc.T("Главное"), isSystem: true, isExpanded: IsOpen);
+        section.Items.Add(CreateItem("play", global::SyneNix.Core.Localization.Loc.T("Играть"), "play", SidebarIconKind.Play));
+        section.Items.Add(CreateItem("builds", global::SyneNix.Core.Localization.Loc.T("Библиотека"), "builds", SidebarIconKind.Library));
+        section.Items.Add(CreateItem("servers", global::SyneNix.Core.Localization.Loc.T("Серверы"), "servers", SidebarIconKind.Globe));
+        section.Items.Add(CreateItem("friends", global::SyneNix.Core.Localization.Loc.T("Друзья"), "friends", SidebarIconKind.Friends));
         Sections.Add(section);
         // Начальную выделенку ставим сразу: элемент ещё не подключён к навигации и Select вызывать нельзя.
         section.Items[0].IsSelected = true;

@@ -2,15 +2,15 @@ using System;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SyneNix.Core.Auth;
+using SyneNix.Core.Models.Social;
 
 namespace SyneNix.App.ViewModels.Custom.Main;
 
-public partial class AccountSessionItemViewModel(AccountSessionInfo session, Func<AccountSessionItemViewModel, Task> revoke) : ObservableObject
+public partial class AccountSessionItemViewModel(AccountSession session, Func<AccountSessionItemViewModel, Task> revoke) : ObservableObject
 {
     public Guid Id { get; } = session.Id;
 
-    public string DeviceName { get; } = session.DisplayName;
+    public string DeviceName { get; } = session.DeviceName;
 
     public string ClientType { get; } = session.ClientType;
 

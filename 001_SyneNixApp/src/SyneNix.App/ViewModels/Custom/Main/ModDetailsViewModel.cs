@@ -121,7 +121,7 @@ public partial class ModDetailsViewModel : PageViewModelBase, IBreadcrumbTitle
 				LauncherContentType.Mod => Loc.T("мод"),
 				LauncherContentType.Modpack => Loc.T("сборка модов"),
 				LauncherContentType.ResourcePack => Loc.T("набор ресурсов"),
-				LauncherContentType.Shader => Loc.T("шейдеры"),
+				LauncherContentType.ShaderPack => Loc.T("шейдеры"),
 				var other => other.ToString()
 			}));
 		}

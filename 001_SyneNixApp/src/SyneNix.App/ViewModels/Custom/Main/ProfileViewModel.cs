@@ -169,7 +169,7 @@ public partial class ProfileViewModel : PageViewModelBase
             Loc.T("Выйти на всех других устройствах?"),
             Loc.T("Лаунчеры на других компьютерах попросят войти заново; этот остаётся в аккаунте. Сделайте это, если подозреваете чужой вход, и смените пароль."),
             Loc.T("Выйти на других устройствах"),
-            destructive: true))
+            isDanger: true))
         {
             return;
         }
@@ -312,7 +312,7 @@ public partial class ProfileViewModel : PageViewModelBase
         }
         if (!await _dialogs.ConfirmAsync(Loc.T("Убрать PIN-код?"),
             Loc.T("Любой, кто сядет за этот компьютер, сможет открыть ваш аккаунт в лаунчере без PIN."),
-            Loc.T("Убрать PIN"), destructive: true))
+            Loc.T("Убрать PIN"), isDanger: true))
         {
             return;
         }

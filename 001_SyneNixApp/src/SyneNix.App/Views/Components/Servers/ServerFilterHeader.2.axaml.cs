@@ -1,5 +1,4 @@
 using System;
-using SyneNix.App.ViewModels.ServerPanel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;

@@ -10,18 +10,12 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using CommunityToolkit.Mvvm.Input;
 using SyneNix.App.ViewModels.Custom.Main;
-using SyneNix.Application.Releases;
 
 namespace SyneNix.App.Views.Custom.Main;
 
 public partial class BuildDetailsView : UserControl
 {
     private const string SecondaryTextBrushKey = "Ft.Brush.Text.Secondary";
-
-    public BuildDetailsView()
-    {
-        InitializeComponent();
-    }
 
     private static Control BuildFactSectionCard()
     {

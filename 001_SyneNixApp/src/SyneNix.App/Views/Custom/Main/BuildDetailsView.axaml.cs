@@ -7,15 +7,6 @@ namespace SyneNix.App.Views.Custom.Main;
 
 public partial class BuildDetailsView : UserControl
 {
-    public BuildDetailsView()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private static Control BuildChangeRow()
     {

@@ -10,6 +10,7 @@ using SyneNix.App.Controls.Layout;
 using SyneNix.App.Localization;
 using SyneNix.App.Views.Components.Cards;
 using SyneNix.App.Views.Components.Instances;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace SyneNix.App.Views.Custom.Main;
 

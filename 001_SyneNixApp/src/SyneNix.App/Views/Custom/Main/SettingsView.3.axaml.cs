@@ -19,13 +19,6 @@ namespace SyneNix.App.Views.Custom.Main;
 
 public partial class SettingsView : UserControl
 {
-    public SettingsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-        TitleBar.UpdateVisualState();
-        DataContext = _vm = Ioc.Default.GetService<SettingsViewModel>()!;
-    }
-
     private static Control BuildGameAndJavaPage()
     {
         var page = new ScrollViewer();

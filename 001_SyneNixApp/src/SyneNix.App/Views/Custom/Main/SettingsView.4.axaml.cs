@@ -108,6 +108,26 @@ public partial class SettingsView : UserControl
         return page;
     }
 
+    private static Panel CreateClientModsItemsPanel() => new WrapPanel();
+
+    private static Control CreateClientPackageModRow()
+    {
+        var name = new TextBlock { Classes = { "ft-body-small" }, VerticalAlignment = VerticalAlignment.Center };
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+
+        var remove = new Button { Classes = { "ft-button", "ft-ghost", "ft-size-sm" } };
+        Localize(remove, ContentControl.ContentProperty, "Убрать");
+        Localize(remove, AutomationProperties.NameProperty, "Убрать из пакета");
+        remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+
+        return new Border
+        {
+            Classes = { "ft-card" },
+            Margin = new Thickness(0, 0, 8, 8),
+            Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { name, remove } }
+        };
+    }
+
     private static TextBlock LocalizedText(string className, string text)
     {
         var block = new TextBlock { Classes = { className } };

@@ -271,9 +271,9 @@ public partial class MainPageViewModel : PageViewModelBase
                 breadcrumbDefinitions,
                 showSearch: true,
                 searchPlaceholder: searchContext.SearchPlaceholder,
-                searchCommand: searchContext.SearchAsync,
+                searchAction: searchContext.SearchAsync,
                 searchText: searchContext.SearchQuery,
-                popularSearches: searchContext.PopularSearchQueries);
+                popularSearchQueries: searchContext.PopularSearchQueries);
         }
         else
         {

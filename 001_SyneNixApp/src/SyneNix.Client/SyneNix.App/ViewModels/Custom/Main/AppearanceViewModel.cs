@@ -57,7 +57,7 @@ public partial class AppearanceViewModel : PageViewModelBase
     public AppearanceViewModel(
         IPlayerAppearanceService appearance,
         IHttpClientFactory httpClientFactory,
-        Core.Services.Auth.ICurrentAccountProvider? account = null,
+        global::SyneNix.Core.Services.Auth.ICurrentAccountProvider? account = null,
         PlayerAvatarService? avatars = null,
         IDialogService? dialogs = null)
     {
@@ -261,7 +261,7 @@ public partial class AppearanceViewModel : PageViewModelBase
         var appearance = result.Appearance;
         if (successMessage is not null && _avatars is not null)
         {
-            _ = _avatars.RefreshAsync(); // Keep the Skin page’s avatar in step with the new look.
+            _ = _avatars.RefreshAsync(CancellationToken.None); // Keep the Skin page’s avatar in step with the new look.
         }
 
         SkinDescription = appearance.SkinSource switch

@@ -26,11 +26,6 @@ public partial class BuildDetailsView : UserControl
             ItemWidth = 320
         });
 
-    public BuildDetailsView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildActionRow()
     {
         var grid = new Grid

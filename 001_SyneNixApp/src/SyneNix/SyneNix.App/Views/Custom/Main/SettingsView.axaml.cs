@@ -7,9 +7,12 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using SyneNix.Core.Localization;
 
 namespace SyneNix.App.Views.Custom.Main;
 
@@ -17,7 +20,32 @@ public partial class SettingsView : UserControl
 {
     public SettingsView()
     {
-        InitializeComponent();
+        // There is no SettingsView.axaml: the template the pages share and the pages themselves are built here.
+        Resources["ValueRowTemplate"] = CreateSettingValueRowTemplate();
+        var services = new PageServices(this);
+        Content = new TabControl
+        {
+            Items =
+            {
+                Page("Общие", BuildGeneralPage()),
+                Page("Аккаунт и друзья", BuildAccountAndFriendsPage(services)),
+                Page("Игра и Java", BuildGameAndJavaPage()),
+                Page("Загрузки и хранилище", BuildDownloadsPage()),
+                Page("Обновления", BuildUpdatesPage(services)),
+                Page("Конфиденциальность и диагностика", BuildPrivacyAndSupportPage(services))
+            }
+        };
+    }
+
+    private static TabItem Page(string header, Control content) => new() { Header = Loc.T(header), Content = content };
+
+    /// <summary>What the page builders ask of XAML's service provider: the view, where <c>StaticResource</c> finds the shared template.</summary>
+    private sealed class PageServices(SettingsView view) : IServiceProvider, IAvaloniaXamlIlParentStackProvider
+    {
+        public IEnumerable<object> Parents => [view];
+
+        public object? GetService(Type serviceType) =>
+            serviceType == typeof(IAvaloniaXamlIlParentStackProvider) ? this : null;
     }
 
     private static Control BuildUpdatesPage(IServiceProvider serviceProvider)

@@ -257,6 +257,25 @@ public partial class PackDetailsViewModel : PageViewModelBase, IBreadcrumbTitle
         }
     }
 
+    /// <summary>Сохраняет набор файлом в выбранную папку — его можно импортировать снова или передать другому.</summary>
+    public async Task ExportToAsync(string path)
+    {
+        if (Pack is not { } pack || _browser is null)
+        {
+            return;
+        }
+
+        try
+        {
+            var file = await _browser.ExportGroupAsync(pack, path, CancellationToken.None);
+            Report(Loc.F("Сборка сохранена: {0}", file), false);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            Report(Loc.T("Не удалось сохранить сборку: нет доступа к папке или диск заполнен."), true);
+        }
+    }
+
     /// <summary>Разница состава между текущим набором и свежеимпортированным: добавлено, убрано, другая версия.</summary>
     public static (IReadOnlyList<string> Added, IReadOnlyList<string> Removed, IReadOnlyList<string> Changed) Compare(
         IReadOnlyList<ModGroupEntry> current, IReadOnlyList<ModGroupEntry> fresh)

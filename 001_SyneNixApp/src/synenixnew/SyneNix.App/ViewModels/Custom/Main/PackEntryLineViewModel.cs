@@ -1,3 +1,5 @@
+using SyneNix.Core.Models.Mods;
+
 namespace SyneNix.App.ViewModels.Custom.Main;
 
 /// <summary>
@@ -5,6 +7,14 @@ namespace SyneNix.App.ViewModels.Custom.Main;
 /// </summary>
 public sealed class PackEntryLineViewModel
 {
+    public PackEntryLineViewModel(ModGroupEntry entry)
+    {
+        Name = entry.Name;
+        Details = string.IsNullOrWhiteSpace(entry.Version)
+            ? entry.Source.ToString()
+            : $"{entry.Source} · {entry.Version}";
+    }
+
     public string Name { get; }
 
     public string Details { get; }

@@ -95,7 +95,7 @@ public partial class ModsViewModel : PageViewModelBase, IPageSearchContext, IDis
                     try
                     {
                         results = await browserService.SearchAsync(
-                            new ModSearchRequest(pin.Title, LauncherContentType.Mod, Sources: new HashSet<ModSourceKind> { source }), token);
+                            new ModSearchRequest(pin.Title, LauncherContentType.Mod, MinecraftVersion: null, Loader: null, Sources: new HashSet<ModSourceKind> { source }), token);
                     }
                     catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or AggregateException or JsonException)
                     {
@@ -190,8 +190,8 @@ public partial class ModsViewModel : PageViewModelBase, IPageSearchContext, IDis
     {
         if (settings is not null)
         {
-            LauncherSettings current = await settings.LoadAsync();
-            await settings.SaveAsync(current with { ShowCurseForgeNotice = false });
+            LauncherSettings current = await settings.LoadAsync(CancellationToken.None);
+            await settings.SaveAsync(current with { ShowCurseForgeNotice = false }, CancellationToken.None);
         }
 
         foreach (ModCatalogTabViewModel tab in Tabs)
@@ -412,6 +412,60 @@ public partial class ModsViewModel : PageViewModelBase, IPageSearchContext, IDis
         }
     }
 
+    /// <summary>
+    /// «Установить…» из режима обзора: диалог выбора сборки, затем та же проверка и запись,
+    /// что и в режиме сборки; каталог остаётся на месте.
+    /// </summary>
+    private async Task InstallToBuildAsync(ModSearchResult result, CancellationToken cancellationToken)
+    {
+        if (_buildMods is null || _instances is null || _dialogs is null)
+        {
+            return;
+        }
+
+        IReadOnlyList<GameInstanceProfile> profiles = await _instances.GetProfilesAsync(cancellationToken);
+        if (profiles.Count == 0)
+        {
+            Report(Loc.F("«{0}» не добавлен: {1}", result.Name, Loc.T("сборок пока нет — создайте сборку в «Сборках».")), isError: true);
+            return;
+        }
+
+        DialogResult choice = await _dialogs.ShowAsync(new DialogRequest
+        {
+            Title = Loc.F("Установить «{0}»", result.Name),
+            Message = Loc.T("Выберите сборку: мод добавится в неё, файлы скачаются при её следующем запуске."),
+            Options = profiles.Select(profile => new DialogOption(
+                profile.Instance.Id.ToString("D"),
+                profile.Instance.Name,
+                $"{InstanceItemViewModel.LoaderDisplay(profile.Instance.Loader)} {profile.Instance.MinecraftVersion}",
+                BuildModsService.RefusalFor(profile.Instance))).ToArray(),
+            ConfirmText = Loc.T("Добавить в сборку")
+        }, cancellationToken);
+        GameInstanceProfile? target = profiles.FirstOrDefault(profile => profile.Instance.Id.ToString("D") == choice.OptionId);
+        if (!choice.Confirmed || target is null)
+        {
+            return;
+        }
+
+        try
+        {
+            ModGroupEntry entry = ToEntry(result);
+            string? refusal = await _buildMods.CheckAsync(target, entry, cancellationToken);
+            if (refusal is not null)
+            {
+                Report(Loc.F("«{0}» не добавлен: {1}", result.Name, refusal), isError: true);
+                return;
+            }
+
+            await _buildMods.AddAsync(target, entry, cancellationToken);
+            Report(Loc.F("«{0}» добавлен в сборку «{1}». Файлы скачаются при её следующем запуске, обязательные зависимости подтянутся сами.", result.Name, target.Instance.Name));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or IOException)
+        {
+            Report(Loc.F("«{0}» не добавлен: {1}", result.Name, UserFacingError.Describe(ex)), isError: true);
+        }
+    }
+
     private async Task RemoveEntryAsync(BuildModRowViewModel row)
     {
         GameInstanceProfile? target = EditTarget;
@@ -428,7 +482,7 @@ public partial class ModsViewModel : PageViewModelBase, IPageSearchContext, IDis
             return;
         }
 
-        EditTarget = await _buildMods.RemoveAsync(target, row.Entry.Entry);
+        EditTarget = await _buildMods.RemoveAsync(target, row.Entry.Entry, CancellationToken.None);
         await RefreshEntriesAsync(CancellationToken.None);
         Report(Loc.F("«{0}» убран из сборки.", row.Name));
     }
@@ -451,12 +505,12 @@ public partial class ModsViewModel : PageViewModelBase, IPageSearchContext, IDis
             Loc.F("Отключить «{0}» от сборки?", row.Entry.GroupName),
             Loc.F("Все моды этой сборки-источника ({0}) уйдут из папки mods при следующем запуске. Сама импортированная сборка останется в «Сборки» → «Импортированные».", count),
             Loc.T("Отключить"),
-            destructive: true))
+            isDanger: true))
         {
             return;
         }
 
-        EditTarget = await _buildMods.DetachGroupAsync(target, row.Entry.GroupId);
+        EditTarget = await _buildMods.DetachGroupAsync(target, row.Entry.GroupId, CancellationToken.None);
         await RefreshEntriesAsync(CancellationToken.None);
         Report(Loc.F("«{0}» отключена от сборки.", row.Entry.GroupName));
     }

@@ -82,7 +82,7 @@ public partial class ModsView : UserControl
     {
         if (_isRequestingNextPage
             || sender is not ScrollViewer scrollViewer
-            || DataContext is not ModsViewModel { SelectedTab: { } tabViewModel, CanLoadMore: true })
+            || DataContext is not ModsViewModel { SelectedTab: { CanLoadMore: true } tabViewModel })
         {
             return;
         }

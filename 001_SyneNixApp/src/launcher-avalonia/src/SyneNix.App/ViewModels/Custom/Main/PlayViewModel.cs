@@ -1170,6 +1170,30 @@ public partial class PlayViewModel : PageViewModelBase
         }
     }
 
+    private async Task LoadCrashesAsync()
+    {
+        if (_crashesLoaded || !await RemembersCrashesAsync())
+        {
+            return;
+        }
+
+        _crashesLoaded = true;
+        try
+        {
+            if (File.Exists(_crashFile)
+                && JsonSerializer.Deserialize<Dictionary<Guid, int>>(await File.ReadAllTextAsync(_crashFile!)) is { } saved)
+            {
+                foreach (var (id, count) in saved)
+                {
+                    _crashes.TryAdd(id, count);
+                }
+            }
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
+        {
+        }
+    }
+
     private async Task<bool> RemembersCrashesAsync()
     {
         return _crashFile is not null
@@ -1318,12 +1342,117 @@ public partial class PlayViewModel : PageViewModelBase
         }
 
         var status = await _instances.GetRootStatusAsync(item.Id, CancellationToken.None);
-        if (status != InstanceRootStatus.Ok)
+        if (status != InstanceRootStatus.Owned)
         {
             return status.Describe() ?? Loc.T("папка не принадлежит этой сборке.");
         }
 
         return Directory.Exists(item.Profile.Instance.Directory) ? null : Loc.T("папки сборки уже нет.");
+    }
+
+    /// <summary>Сборка, которую кнопка заметок предлагает сделать главной: последняя запущенная.</summary>
+    public InstanceItemViewModel? InstanceHomeSettingsItem => RecentLaunches.FirstOrDefault();
+
+    public async Task DeleteInstanceAsync(InstanceItemViewModel item)
+    {
+        if (_instances is null || _dialogs is null)
+        {
+            return;
+        }
+
+        var filesProblem = await FilesUnavailableReasonAsync(item);
+        var policy = _settings is null ? "ask" : (await _settings.LoadAsync(CancellationToken.None)).InstanceDeletePolicy;
+        var worlds = filesProblem is null ? await Task.Run(() => CountWorlds(item.Profile.Instance.Directory)) : 0;
+        var result = await _dialogs.ShowAsync(new DialogRequest
+        {
+            Title = Loc.F("Удалить сборку «{0}»?", item.Name),
+            Message = Loc.T("Сборка пропадёт из списка лаунчера."),
+            Details = worlds > 0 ? [Loc.F("Миров в папке сборки: {0}", worlds)] : [],
+            Options =
+            [
+                new DialogOption("keep", Loc.T("Оставить файлы"), Loc.T("Папка сборки с мирами и модами останется на диске.")),
+                new DialogOption("delete", Loc.T("Удалить файлы"), Loc.T("Папка сборки удалится вместе с мирами, модами и настройками."), filesProblem, true)
+            ],
+            DefaultOptionId = policy == "delete" && filesProblem is null ? "delete" : "keep",
+            ConfirmText = Loc.T("Удалить"),
+            IsDanger = true
+        }, default);
+        if (!result.Confirmed)
+        {
+            return;
+        }
+
+        try
+        {
+            await _instances.DeleteAsync(item.Id, result.OptionId == "delete" && filesProblem is null, CancellationToken.None);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            item.ReportError(Loc.T("Не удалось удалить сборку: ") + StorageFailure.Describe(error, Loc.T("папка сборки")));
+            return;
+        }
+
+        StatusMessage = Loc.F("Сборка «{0}» удалена.", item.Name);
+        if (_pins is not null)
+        {
+            await _pins.UnpinAsync(SidebarPinKind.Build, item.Id.ToString("D"));
+        }
+
+        await RefreshInstancesAsync(CancellationToken.None);
+    }
+
+    private async Task SaveInstanceSettingsAsync(InstanceItemViewModel item)
+    {
+        if (_instances is null)
+        {
+            return;
+        }
+
+        var directory = item.Profile.Instance.Directory;
+        var metadata = new Dictionary<string, string>(item.Profile.Metadata);
+        foreach (var key in new[] { BuildIconViewModel.ImageKey, BuildIconViewModel.BannerKey })
+        {
+            metadata.Remove(key);
+        }
+
+        foreach (var (key, value) in item.BuildIconMetadata())
+        {
+            metadata[key] = value;
+        }
+
+        try
+        {
+            await Task.Run(() =>
+            {
+                SaveSidecar(item.PendingIconImagePath, item.RemoveIconImage, Path.Combine(directory, BuildIconViewModel.ImageFileName), 256);
+                SaveSidecar(item.PendingBannerPath, item.RemoveBanner, Path.Combine(directory, BuildIconViewModel.BannerFileName), BuildIconViewModel.BannerWidth);
+            });
+            var profile = item.Profile with { Runtime = item.BuildRuntime(), Metadata = metadata };
+            await _instances.SaveAsync(profile, CancellationToken.None);
+            item.Refresh(profile);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException or NotSupportedException)
+        {
+            item.ReportError(Loc.T("Настройки сборки не сохранились: ") + StorageFailure.Describe(error, Loc.T("папка сборки")));
+            return;
+        }
+
+        StatusMessage = Loc.F("Настройки сборки «{0}» сохранены.", item.Name);
+    }
+
+    // The picked picture is decoded within the size limits and saved as the
+    // build's PNG sidecar; a removed picture deletes the sidecar.
+    private static void SaveSidecar(string? pendingPath, bool remove, string target, int width)
+    {
+        if (pendingPath is not null)
+        {
+            using var bitmap = ImageSafety.DecodeFileToWidth(pendingPath, 8 * 1024 * 1024, width, ImageSafety.PlayerPictures);
+            bitmap.Save(target);
+        }
+        else if (remove && File.Exists(target))
+        {
+            File.Delete(target);
+        }
     }
 
     private static int CountWorlds(string directory)

@@ -23,23 +23,18 @@ public partial class ModCardViewModel : ViewModelBase, IDisposable
     public FtImageSourceViewModel IconImage { get; }
 
     [ObservableProperty]
-    [ExcludeFromCodeCoverage]
     public partial string Name { get; protected set; } = string.Empty;
 
     [ObservableProperty]
-    [ExcludeFromCodeCoverage]
     public partial string LoaderAndVersion { get; protected set; } = string.Empty;
 
     [ObservableProperty]
-    [ExcludeFromCodeCoverage]
     public partial string Description { get; protected set; } = string.Empty;
 
     [ObservableProperty]
-    [ExcludeFromCodeCoverage]
     public partial string DownloadCount { get; protected set; } = string.Empty;
 
     [ObservableProperty]
-    [ExcludeFromCodeCoverage]
     public partial string Rating { get; protected set; } = string.Empty;
 
     [RelayCommand]
