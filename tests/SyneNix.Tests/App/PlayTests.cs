@@ -2,29 +2,16 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using SyneNix.App.Services.Images;
-using SyneNix.App.Services.Launching;
 using SyneNix.App.ViewModels.Components.Instances;
 using SyneNix.App.ViewModels.Custom.Main;
 using SyneNix.App.Views.Custom.Main;
 using SyneNix.App.Views.Windows;
 using SyneNix.Core.Models.Instances;
 using SyneNix.Core.Models.Launching;
-using SyneNix.Core.Services.Auth;
-using SyneNix.Core.Services.Builds;
-using SyneNix.Core.Services.Catalog;
 using SyneNix.Core.Services.Instances;
-using SyneNix.Core.Services.Launching;
-using SyneNix.Core.Services.Mods;
-using SyneNix.Core.Services.Settings;
-using SyneNix.Core.Services.Updates;
-using SyneNix.Infrastructure.Composition;
 using SyneNix.Infrastructure.Launching;
 using SyneNix.Infrastructure.Persistence.Instances;
 using SyneNix.Infrastructure.Persistence.Storage;
-using SyneNix.Infrastructure.Services.External.CalbeTiaApi;
 using SyneNix.Infrastructure.Services.Minecraft.Installers;
 using SyneNix.Infrastructure.Services.Minecraft.Java;
 using SyneNix.Infrastructure.Services.Minecraft.Launching;
@@ -122,30 +109,10 @@ public sealed class PlayTests(StandIn standIn)
         Assert.Equal("Игра закрыта.", console.FindControl<TextBlock>("ConsoleStatus")!.Text);
     }
 
-    /// <summary>The home page's view model as the program makes it, over the infrastructure pointed at the stand-in.</summary>
     private async Task<(PlayViewModel Play, IInstanceManagerService Instances)> PlayAsync()
     {
-        MemorySettings settings = new(standIn.Settings with { AutoDownloadJava = false, HomeLayout = PlayViewModel.SelectedBuildLayout });
-        string token = (await new SettingsFtApiClient(new HttpClient(), settings).LoginAsync("steve", "steve-pass", None)).Session!.AccessToken;
-        AppPaths paths = TestDataRoot.NewPaths();
-        ServiceProvider services = new ServiceCollection()
-            .AddInfrastructure()
-            .AddSingleton(paths)
-            .AddSingleton<ISettingsService>(settings)
-            .AddSingleton<IAccessTokenProvider>(new FixedToken(token))
-            .BuildServiceProvider();
-        IInstanceManagerService instances = services.GetRequiredService<IInstanceManagerService>();
-        PlayViewModel play = new(
-            instances,
-            services.GetRequiredService<IInstanceLaunchService>(),
-            services.GetRequiredService<IGameVersionService>(),
-            services.GetRequiredService<IModGroupStore>(),
-            new ImageLoaderService(new ImageLoaderOptions()),
-            new GameSessionCoordinator(settings, services.GetRequiredService<IPasteService>(), NullLogger<GameSessionCoordinator>.Instance),
-            catalog: services.GetRequiredService<ICatalogService>(),
-            settings: settings,
-            paths: paths);
-        return (play, instances);
+        AppWorld world = await AppWorld.CreateAsync(standIn);
+        return (world.Play, world.Get<IInstanceManagerService>());
     }
 
     // What a press does: the button's bound command, once the button can be pressed.
@@ -155,16 +122,7 @@ public sealed class PlayTests(StandIn standIn)
         button.Command!.Execute(button.CommandParameter);
     }
 
-    private static async Task UntilAsync(Func<bool> done)
-    {
-        DateTime deadline = DateTime.UtcNow.AddMinutes(2);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
+    private static Task UntilAsync(Func<bool> done) => AppWorld.UntilAsync(done);
 
     private sealed class FeedProgress(GameLogFeed feed) : IProgress<LaunchLogLine>
     {

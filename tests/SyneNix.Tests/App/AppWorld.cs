@@ -1,0 +1,98 @@
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using SyneNix.App.Services.Dialogs;
+using SyneNix.App.Services.Images;
+using SyneNix.App.Services.Instances;
+using SyneNix.App.Services.Launching;
+using SyneNix.App.Services.Mods;
+using SyneNix.App.ViewModels.Components.Dialogs;
+using SyneNix.App.ViewModels.Custom.Main;
+using SyneNix.Core.Models.Instances;
+using SyneNix.Core.Models.Settings;
+using SyneNix.Core.Services.Auth;
+using SyneNix.Core.Services.Instances;
+using SyneNix.Core.Services.Settings;
+using SyneNix.Infrastructure.Composition;
+using SyneNix.Infrastructure.Persistence.Storage;
+using SyneNix.Infrastructure.Services.External.CalbeTiaApi;
+
+namespace SyneNix.Tests.App;
+
+/// <summary>
+/// The App's services and pages registered as ProgramDi registers them, over the infrastructure pointed at the
+/// stand-in, with a data root and a signed-in player of the test's own.
+/// </summary>
+internal sealed class AppWorld
+{
+    private AppWorld(ServiceProvider services, AppPaths paths, MemorySettings settings)
+    {
+        Services = services;
+        Paths = paths;
+        Settings = settings;
+    }
+
+    public ServiceProvider Services { get; }
+
+    public AppPaths Paths { get; }
+
+    public MemorySettings Settings { get; }
+
+    public DialogService Dialogs => Get<DialogService>();
+
+    public PlayViewModel Play => Get<PlayViewModel>();
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public static async Task<AppWorld> CreateAsync(StandIn standIn)
+    {
+        MemorySettings settings = new(standIn.Settings with { AutoDownloadJava = false, HomeLayout = PlayViewModel.SelectedBuildLayout });
+        string token = (await new SettingsFtApiClient(new HttpClient(), settings).LoginAsync("steve", "steve-pass", CancellationToken.None)).Session!.AccessToken;
+        AppPaths paths = TestDataRoot.NewPaths();
+        ServiceCollection services = new();
+        services.AddInfrastructure()
+            .AddSingleton(paths)
+            .AddSingleton<ISettingsService>(settings)
+            .AddSingleton<IAccessTokenProvider>(new FixedToken(token));
+        services.TryAddSingleton<DialogService>();
+        services.TryAddSingleton<IDialogService>(sp => sp.GetRequiredService<DialogService>());
+        services.TryAddSingleton(new ImageLoaderOptions());
+        services.TryAddSingleton<IImageLoaderService, ImageLoaderService>();
+        services.TryAddSingleton<GameSessionCoordinator>();
+        services.TryAddSingleton<PlayViewModel>();
+        services.TryAddSingleton<BuildPageRequest>();
+        services.TryAddSingleton<ModsEditSession>();
+        services.TryAddSingleton<BuildModsService>();
+        services.TryAddSingleton<BuildDetailsViewModel>();
+        return new AppWorld(services.BuildServiceProvider(), paths, settings);
+    }
+
+    public async Task<GameInstanceProfile> CreateBuildAsync(string name, string loader = "vanilla") =>
+        await Get<IInstanceManagerService>().CreateAsync(
+            new CreateInstanceRequest(name, "1.20.1", loader, null, new InstanceRuntimeSettings(), []), CancellationToken.None);
+
+    /// <summary>Runs a command that asks a question, and answers it with the confirm button.</summary>
+    public async Task ConfirmingAsync(Func<Task> command, Action<DialogViewModel>? answer = null)
+    {
+        Task running = command();
+        await UntilAsync(() => Dialogs.Current is not null || running.IsCompleted);
+        if (Dialogs.Current is { } dialog)
+        {
+            answer?.Invoke(dialog);
+            dialog.ConfirmCommand.Execute(null);
+        }
+
+        await running;
+    }
+
+    public static async Task UntilAsync(Func<bool> done)
+    {
+        DateTime deadline = DateTime.UtcNow.AddMinutes(2);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+}
