@@ -197,7 +197,8 @@ public static class LauncherEndpoints
                 server.ServerKey,
                 HasAccess = string.Equals(server.Status, "active", StringComparison.OrdinalIgnoreCase)
                             && player.Active
-                            && (server.RequiredRole is null || roles.Contains(server.RequiredRole, StringComparer.OrdinalIgnoreCase)),
+                            && (server.RequiredRole is null || roles.Contains(server.RequiredRole, StringComparer.OrdinalIgnoreCase))
+                            && (server.Players is null || server.Players.Contains(player.Login, StringComparer.OrdinalIgnoreCase)),
             }), Compact);
         }), "application/json");
     }

@@ -182,7 +182,7 @@ public sealed class LauncherSeed
     public List<LauncherConfiguration> Configurations { get; init; } = [];
 }
 
-/// <summary>A catalog server; one with a required role is private and open only to players holding it.</summary>
+/// <summary>A catalog server; one with a required role is private and open only to players holding it; one with players listed is seen by all and open only to them.</summary>
 public sealed record CatalogServer(
     string ServerKey,
     string DisplayName,
@@ -194,7 +194,8 @@ public sealed record CatalogServer(
     int Online = 0,
     int Slots = 0,
     double Rating = 0,
-    List<string>? Tags = null);
+    List<string>? Tags = null,
+    List<string>? Players = null);
 
 /// <summary>A catalog modpack; its files are the content API's packages with the same content key (fetched with a download ticket).</summary>
 public sealed record CatalogModpack(

@@ -1,6 +1,7 @@
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using SyneNix.App.Services.Catalog;
 using SyneNix.App.Services.Dialogs;
 using SyneNix.App.Services.Images;
 using SyneNix.App.Services.Instances;
@@ -44,10 +45,10 @@ internal sealed class AppWorld
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    public static async Task<AppWorld> CreateAsync(StandIn standIn)
+    public static async Task<AppWorld> CreateAsync(StandIn standIn, string player = "steve")
     {
         MemorySettings settings = new(standIn.Settings with { AutoDownloadJava = false, HomeLayout = PlayViewModel.SelectedBuildLayout });
-        string token = (await new SettingsFtApiClient(new HttpClient(), settings).LoginAsync("steve", "steve-pass", CancellationToken.None)).Session!.AccessToken;
+        string token = (await new SettingsFtApiClient(new HttpClient(), settings).LoginAsync(player, player + "-pass", CancellationToken.None)).Session!.AccessToken;
         AppPaths paths = TestDataRoot.NewPaths();
         ServiceCollection services = new();
         services.AddInfrastructure()
@@ -64,6 +65,8 @@ internal sealed class AppWorld
         services.TryAddSingleton<ModsEditSession>();
         services.TryAddSingleton<BuildModsService>();
         services.TryAddSingleton<BuildDetailsViewModel>();
+        services.TryAddSingleton<ServerPageRequest>();
+        services.TryAddSingleton<ServersViewModel>();
         return new AppWorld(services.BuildServiceProvider(), paths, settings);
     }
 
