@@ -7,6 +7,7 @@ using SyneNix.App.Services.Images;
 using SyneNix.App.Services.Instances;
 using SyneNix.App.Services.Launching;
 using SyneNix.App.Services.Mods;
+using SyneNix.App.Services.Sidebar;
 using SyneNix.App.ViewModels.Components.Dialogs;
 using SyneNix.App.ViewModels.Custom.Main;
 using SyneNix.Core.Models.Instances;
@@ -67,6 +68,11 @@ internal sealed class AppWorld
         services.TryAddSingleton<BuildDetailsViewModel>();
         services.TryAddSingleton<ServerPageRequest>();
         services.TryAddSingleton<ServersViewModel>();
+        services.TryAddSingleton<ISidebarNavigationService, SidebarNavigationService>();
+        services.TryAddSingleton<ModPageRequest>();
+        services.TryAddSingleton<PackPageRequest>();
+        services.TryAddSingleton<ModsViewModel>();
+        services.TryAddSingleton<PackDetailsViewModel>();
         return new AppWorld(services.BuildServiceProvider(), paths, settings);
     }
 
