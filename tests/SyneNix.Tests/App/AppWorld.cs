@@ -8,6 +8,11 @@ using SyneNix.App.Services.Instances;
 using SyneNix.App.Services.Launching;
 using SyneNix.App.Services.Mods;
 using SyneNix.App.Services.Sidebar;
+using SyneNix.App.Services.Sound;
+using SyneNix.App.Services.Theming;
+using SyneNix.Core.Services.Diagnostics;
+using SyneNix.Core.Services.Sound;
+using SyneNix.Infrastructure.Diagnostics;
 using SyneNix.App.ViewModels.Components.Dialogs;
 using SyneNix.App.ViewModels.Custom.Main;
 using SyneNix.Core.Models.Instances;
@@ -27,18 +32,15 @@ namespace SyneNix.Tests.App;
 /// </summary>
 internal sealed class AppWorld
 {
-    private AppWorld(ServiceProvider services, AppPaths paths, MemorySettings settings)
+    private AppWorld(ServiceProvider services, AppPaths paths)
     {
         Services = services;
         Paths = paths;
-        Settings = settings;
     }
 
     public ServiceProvider Services { get; }
 
     public AppPaths Paths { get; }
-
-    public MemorySettings Settings { get; }
 
     public DialogService Dialogs => Get<DialogService>();
 
@@ -48,14 +50,14 @@ internal sealed class AppWorld
 
     public static async Task<AppWorld> CreateAsync(StandIn standIn, string player = "steve")
     {
-        MemorySettings settings = new(standIn.Settings with { AutoDownloadJava = false, HomeLayout = PlayViewModel.SelectedBuildLayout });
-        string token = (await new SettingsFtApiClient(new HttpClient(), settings).LoginAsync(player, player + "-pass", CancellationToken.None)).Session!.AccessToken;
+        LauncherSettings settings = standIn.Settings with { AutoDownloadJava = false, HomeLayout = PlayViewModel.SelectedBuildLayout };
+        string token = (await new SettingsFtApiClient(new HttpClient(), new MemorySettings(settings)).LoginAsync(player, player + "-pass", CancellationToken.None)).Session!.AccessToken;
         AppPaths paths = TestDataRoot.NewPaths();
         ServiceCollection services = new();
         services.AddInfrastructure()
             .AddSingleton(paths)
-            .AddSingleton<ISettingsService>(settings)
-            .AddSingleton<IAccessTokenProvider>(new FixedToken(token));
+            .AddSingleton<IAccessTokenProvider>(new FixedToken(token))
+            .AddSingleton<ISupportReportService>(new SupportReportService(paths, Path.Combine(paths.Root, "reports")));
         services.TryAddSingleton<DialogService>();
         services.TryAddSingleton<IDialogService>(sp => sp.GetRequiredService<DialogService>());
         services.TryAddSingleton(new ImageLoaderOptions());
@@ -73,7 +75,16 @@ internal sealed class AppWorld
         services.TryAddSingleton<PackPageRequest>();
         services.TryAddSingleton<ModsViewModel>();
         services.TryAddSingleton<PackDetailsViewModel>();
-        return new AppWorld(services.BuildServiceProvider(), paths, settings);
+        services.TryAddSingleton<AppearanceState>();
+        services.TryAddSingleton<AppearanceProfileStore>();
+        services.TryAddSingleton<AppearanceThemeStore>();
+        services.TryAddSingleton<IThemeService, ThemeService>();
+        services.TryAddSingleton<ISoundService, SystemSoundService>();
+        services.TryAddSingleton<SoundNotifier>();
+        services.TryAddTransient<SettingsViewModel>();
+        AppWorld world = new(services.BuildServiceProvider(), paths);
+        await world.Get<ISettingsService>().SaveAsync(settings, CancellationToken.None);
+        return world;
     }
 
     public async Task<GameInstanceProfile> CreateBuildAsync(string name, string loader = "vanilla") =>

@@ -12,7 +12,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
-using SyneNix.Core.Localization;
 
 namespace SyneNix.App.Views.Custom.Main;
 
@@ -20,24 +19,22 @@ public partial class SettingsView : UserControl
 {
     public SettingsView()
     {
-        // There is no SettingsView.axaml: the template the pages share and the pages themselves are built here.
+        InitializeComponent();
         Resources["ValueRowTemplate"] = CreateSettingValueRowTemplate();
         var services = new PageServices(this);
-        Content = new TabControl
-        {
-            Items =
-            {
-                Page("Общие", BuildGeneralPage()),
-                Page("Аккаунт и друзья", BuildAccountAndFriendsPage(services)),
-                Page("Игра и Java", BuildGameAndJavaPage()),
-                Page("Загрузки и хранилище", BuildDownloadsPage()),
-                Page("Обновления", BuildUpdatesPage(services)),
-                Page("Конфиденциальность и диагностика", BuildPrivacyAndSupportPage(services))
-            }
-        };
+        // The category list's order: each shows its builder's page.
+        Func<Control>[] pages =
+        [
+            BuildGeneralPage,
+            () => BuildAccountAndFriendsPage(services),
+            BuildGameAndJavaPage,
+            BuildDownloadsPage,
+            () => BuildUpdatesPage(services),
+            () => BuildPrivacyAndSupportPage(services),
+        ];
+        CategoryList.SelectionChanged += (_, _) => PageHost.Content = renderedContent = pages[Math.Max(0, CategoryList.SelectedIndex)]();
+        PageHost.Content = renderedContent = pages[0]();
     }
-
-    private static TabItem Page(string header, Control content) => new() { Header = Loc.T(header), Content = content };
 
     /// <summary>What the page builders ask of XAML's service provider: the view, where <c>StaticResource</c> finds the shared template.</summary>
     private sealed class PageServices(SettingsView view) : IServiceProvider, IAvaloniaXamlIlParentStackProvider
