@@ -1,6 +1,8 @@
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using SyneNix.App.Services.Appearance;
+using SyneNix.App.Services.Auth;
 using SyneNix.App.Services.Catalog;
 using SyneNix.App.Services.Dialogs;
 using SyneNix.App.Services.Images;
@@ -12,7 +14,9 @@ using SyneNix.App.Services.Sound;
 using SyneNix.App.Services.Theming;
 using SyneNix.Core.Services.Diagnostics;
 using SyneNix.Core.Services.Sound;
+using SyneNix.Core.Services.Security;
 using SyneNix.Infrastructure.Diagnostics;
+using SyneNix.Infrastructure.Persistence.Secrets;
 using SyneNix.App.ViewModels.Components.Dialogs;
 using SyneNix.App.ViewModels.Custom.Main;
 using SyneNix.Core.Models.Instances;
@@ -22,7 +26,6 @@ using SyneNix.Core.Services.Instances;
 using SyneNix.Core.Services.Settings;
 using SyneNix.Infrastructure.Composition;
 using SyneNix.Infrastructure.Persistence.Storage;
-using SyneNix.Infrastructure.Services.External.CalbeTiaApi;
 
 namespace SyneNix.Tests.App;
 
@@ -51,13 +54,22 @@ internal sealed class AppWorld
     public static async Task<AppWorld> CreateAsync(StandIn standIn, string player = "steve")
     {
         LauncherSettings settings = standIn.Settings with { AutoDownloadJava = false, HomeLayout = PlayViewModel.SelectedBuildLayout };
-        string token = (await new SettingsFtApiClient(new HttpClient(), new MemorySettings(settings)).LoginAsync(player, player + "-pass", CancellationToken.None)).Session!.AccessToken;
         AppPaths paths = TestDataRoot.NewPaths();
         ServiceCollection services = new();
         services.AddInfrastructure()
             .AddSingleton(paths)
-            .AddSingleton<IAccessTokenProvider>(new FixedToken(token))
+            // This machine has no system keyring: sign-ins are kept in the launcher's own file store.
+            .AddSingleton<ISecretStore>(sp => sp.GetRequiredService<FileSecretStore>())
             .AddSingleton<ISupportReportService>(new SupportReportService(paths, Path.Combine(paths.Root, "reports")));
+        services.TryAddSingleton<AccountPinService>();
+        services.TryAddSingleton<IAccountUnlock, PinUnlockPrompt>();
+        services.TryAddSingleton<AccountSessionService>();
+        services.TryAddSingleton<IAccountSessionService>(sp => sp.GetRequiredService<AccountSessionService>());
+        services.AddSingleton<IAccessTokenProvider>(sp => sp.GetRequiredService<AccountSessionService>());
+        services.AddSingleton<ICurrentAccountProvider>(sp => sp.GetRequiredService<AccountSessionService>());
+        services.TryAddSingleton<PlayerAvatarService>();
+        services.TryAddTransient<AppearanceViewModel>();
+        services.TryAddTransient<ProfileViewModel>();
         services.TryAddSingleton<DialogService>();
         services.TryAddSingleton<IDialogService>(sp => sp.GetRequiredService<DialogService>());
         services.TryAddSingleton(new ImageLoaderOptions());
@@ -84,6 +96,7 @@ internal sealed class AppWorld
         services.TryAddTransient<SettingsViewModel>();
         AppWorld world = new(services.BuildServiceProvider(), paths);
         await world.Get<ISettingsService>().SaveAsync(settings, CancellationToken.None);
+        Assert.True((await world.Get<AccountSessionService>().SignInAsync(player, player + "-pass", CancellationToken.None)).IsAuthenticated);
         return world;
     }
 
@@ -91,15 +104,21 @@ internal sealed class AppWorld
         await Get<IInstanceManagerService>().CreateAsync(
             new CreateInstanceRequest(name, "1.20.1", loader, null, new InstanceRuntimeSettings(), []), CancellationToken.None);
 
-    /// <summary>Runs a command that asks a question, and answers it with the confirm button.</summary>
+    /// <summary>Runs a command and answers each question it asks with the confirm button.</summary>
     public async Task ConfirmingAsync(Func<Task> command, Action<DialogViewModel>? answer = null)
     {
         Task running = command();
-        await UntilAsync(() => Dialogs.Current is not null || running.IsCompleted);
-        if (Dialogs.Current is { } dialog)
+        while (true)
         {
+            await UntilAsync(() => Dialogs.Current is not null || running.IsCompleted);
+            if (Dialogs.Current is not { } dialog)
+            {
+                break;
+            }
+
             answer?.Invoke(dialog);
             dialog.ConfirmCommand.Execute(null);
+            await UntilAsync(() => Dialogs.Current != dialog || running.IsCompleted);
         }
 
         await running;
