@@ -5,6 +5,7 @@ using SyneNix.App.Services.Appearance;
 using SyneNix.App.Services.Auth;
 using SyneNix.App.Services.Catalog;
 using SyneNix.App.Services.Dialogs;
+using SyneNix.App.Services.Friends;
 using SyneNix.App.Services.Images;
 using SyneNix.App.Services.Instances;
 using SyneNix.App.Services.Launching;
@@ -70,6 +71,8 @@ internal sealed class AppWorld
         services.TryAddSingleton<PlayerAvatarService>();
         services.TryAddTransient<AppearanceViewModel>();
         services.TryAddTransient<ProfileViewModel>();
+        services.TryAddSingleton<FriendPageRequest>();
+        services.TryAddTransient<FriendsViewModel>();
         services.TryAddSingleton<DialogService>();
         services.TryAddSingleton<IDialogService>(sp => sp.GetRequiredService<DialogService>());
         services.TryAddSingleton(new ImageLoaderOptions());
