@@ -54,8 +54,13 @@ internal sealed class AppWorld
 
     public static async Task<AppWorld> CreateAsync(StandIn standIn, string player = "steve")
     {
-        LauncherSettings settings = standIn.Settings with { AutoDownloadJava = false, HomeLayout = PlayViewModel.SelectedBuildLayout };
         AppPaths paths = TestDataRoot.NewPaths();
+        LauncherSettings settings = standIn.Settings with
+        {
+            AutoDownloadJava = false,
+            HomeLayout = PlayViewModel.SelectedBuildLayout,
+            ServerRootDirectory = paths.ServerDirectory,
+        };
         ServiceCollection services = new();
         services.AddInfrastructure()
             .AddSingleton(paths)
@@ -73,6 +78,7 @@ internal sealed class AppWorld
         services.TryAddTransient<ProfileViewModel>();
         services.TryAddSingleton<FriendPageRequest>();
         services.TryAddTransient<FriendsViewModel>();
+        services.TryAddTransient<LocalServersViewModel>();
         services.TryAddSingleton<DialogService>();
         services.TryAddSingleton<IDialogService>(sp => sp.GetRequiredService<DialogService>());
         services.TryAddSingleton(new ImageLoaderOptions());

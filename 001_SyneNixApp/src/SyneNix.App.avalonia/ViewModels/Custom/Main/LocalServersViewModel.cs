@@ -75,7 +75,7 @@ public partial class LocalServersViewModel : PageViewModelBase
     public partial LocalServerItemViewModel? Selected { get; private set; }
 
     [ObservableProperty]
-    public partial string? NewServerName { get; set; }
+    public partial string? NewServerName { get; set; } = string.Empty;
 
     [ObservableProperty]
     public partial string? NewServerVersion { get; set; }
