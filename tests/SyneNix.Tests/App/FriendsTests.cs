@@ -64,7 +64,7 @@ public sealed class FriendsTests(StandIn standIn)
     public async Task ASharedBuildInstallsAsANewBuildForTheFriend()
     {
         (AppWorld steveWorld, FriendsViewModel steve, AppWorld alexWorld, FriendsViewModel alex) = await PagesAsync();
-        GameInstanceProfile source = await steveWorld.CreateBuildAsync("Две мода", "fabric");
+        GameInstanceProfile source = await steveWorld.CreateBuildAsync("Подарок для Алекс", "fabric");
         string mods = Directory.CreateDirectory(Path.Combine(source.Instance.Directory, "mods")).FullName;
         HttpClient http = new();
         foreach (string slug in new[] { "stub-core", "swift-render" })
@@ -80,10 +80,10 @@ public sealed class FriendsTests(StandIn standIn)
             steve.ShareInstanceIndex = 0;
             await steveWorld.ConfirmingAsync(() => steve.ShareBuildCommand.ExecuteAsync(null));
             await alex.RefreshCommand.ExecuteAsync(null);
-            await alexWorld.ConfirmingAsync(() => alex.IncomingBuilds.Single(build => build.Name == "Две мода").InstallCommand.ExecuteAsync(null));
+            await alexWorld.ConfirmingAsync(() => alex.IncomingBuilds.Single(build => build.Name == "Подарок для Алекс").InstallCommand.ExecuteAsync(null));
 
             GameInstanceProfile installed = (await alexWorld.Get<IInstanceManagerService>().GetProfilesAsync(CancellationToken.None)).Single();
-            Assert.Equal(("Две мода", "fabric"), (installed.Instance.Name, installed.Instance.Loader));
+            Assert.Equal(("Подарок для Алекс", "fabric"), (installed.Instance.Name, installed.Instance.Loader));
             Assert.Equal(2, Directory.GetFiles(Path.Combine(installed.Instance.Directory, "mods"), "*.jar").Length);
         }
         finally
