@@ -1,20 +1,8 @@
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
-using SyneNix.App.Services.Appearance;
 using SyneNix.App.Services.Auth;
-using SyneNix.App.Services.Catalog;
 using SyneNix.App.Services.Dialogs;
-using SyneNix.App.Services.Friends;
-using SyneNix.App.Services.Images;
-using SyneNix.App.Services.Instances;
-using SyneNix.App.Services.Launching;
-using SyneNix.App.Services.Mods;
-using SyneNix.App.Services.Sidebar;
-using SyneNix.App.Services.Sound;
-using SyneNix.App.Services.Theming;
 using SyneNix.Core.Services.Diagnostics;
-using SyneNix.Core.Services.Sound;
 using SyneNix.Core.Services.Security;
 using SyneNix.Infrastructure.Diagnostics;
 using SyneNix.Infrastructure.Persistence.Secrets;
@@ -22,16 +10,16 @@ using SyneNix.App.ViewModels.Components.Dialogs;
 using SyneNix.App.ViewModels.Custom.Main;
 using SyneNix.Core.Models.Instances;
 using SyneNix.Core.Models.Settings;
-using SyneNix.Core.Services.Auth;
 using SyneNix.Core.Services.Instances;
 using SyneNix.Core.Services.Settings;
 using SyneNix.Infrastructure.Composition;
 using SyneNix.Infrastructure.Persistence.Storage;
+using SyneNix.App;
 
 namespace SyneNix.Tests.App;
 
 /// <summary>
-/// The App's services and pages registered as ProgramDi registers them, over the infrastructure pointed at the
+/// The App's services and pages as the program composes them (AddInfrastructure + ProgramDi.AddAvaloniaHost), over the infrastructure pointed at the
 /// stand-in, with a data root and a signed-in player of the test's own.
 /// </summary>
 internal sealed class AppWorld
@@ -67,42 +55,7 @@ internal sealed class AppWorld
             // This machine has no system keyring: sign-ins are kept in the launcher's own file store.
             .AddSingleton<ISecretStore>(sp => sp.GetRequiredService<FileSecretStore>())
             .AddSingleton<ISupportReportService>(new SupportReportService(paths, Path.Combine(paths.Root, "reports")));
-        services.TryAddSingleton<AccountPinService>();
-        services.TryAddSingleton<IAccountUnlock, PinUnlockPrompt>();
-        services.TryAddSingleton<AccountSessionService>();
-        services.TryAddSingleton<IAccountSessionService>(sp => sp.GetRequiredService<AccountSessionService>());
-        services.AddSingleton<IAccessTokenProvider>(sp => sp.GetRequiredService<AccountSessionService>());
-        services.AddSingleton<ICurrentAccountProvider>(sp => sp.GetRequiredService<AccountSessionService>());
-        services.TryAddSingleton<PlayerAvatarService>();
-        services.TryAddTransient<AppearanceViewModel>();
-        services.TryAddTransient<ProfileViewModel>();
-        services.TryAddSingleton<FriendPageRequest>();
-        services.TryAddTransient<FriendsViewModel>();
-        services.TryAddTransient<LocalServersViewModel>();
-        services.TryAddSingleton<DialogService>();
-        services.TryAddSingleton<IDialogService>(sp => sp.GetRequiredService<DialogService>());
-        services.TryAddSingleton(new ImageLoaderOptions());
-        services.TryAddSingleton<IImageLoaderService, ImageLoaderService>();
-        services.TryAddSingleton<GameSessionCoordinator>();
-        services.TryAddSingleton<PlayViewModel>();
-        services.TryAddSingleton<BuildPageRequest>();
-        services.TryAddSingleton<ModsEditSession>();
-        services.TryAddSingleton<BuildModsService>();
-        services.TryAddSingleton<BuildDetailsViewModel>();
-        services.TryAddSingleton<ServerPageRequest>();
-        services.TryAddSingleton<ServersViewModel>();
-        services.TryAddSingleton<ISidebarNavigationService, SidebarNavigationService>();
-        services.TryAddSingleton<ModPageRequest>();
-        services.TryAddSingleton<PackPageRequest>();
-        services.TryAddSingleton<ModsViewModel>();
-        services.TryAddSingleton<PackDetailsViewModel>();
-        services.TryAddSingleton<AppearanceState>();
-        services.TryAddSingleton<AppearanceProfileStore>();
-        services.TryAddSingleton<AppearanceThemeStore>();
-        services.TryAddSingleton<IThemeService, ThemeService>();
-        services.TryAddSingleton<ISoundService, SystemSoundService>();
-        services.TryAddSingleton<SoundNotifier>();
-        services.TryAddTransient<SettingsViewModel>();
+        services.AddAvaloniaHost();
         AppWorld world = new(services.BuildServiceProvider(), paths);
         await world.Get<ISettingsService>().SaveAsync(settings, CancellationToken.None);
         Assert.True((await world.Get<AccountSessionService>().SignInAsync(player, player + "-pass", CancellationToken.None)).IsAuthenticated);

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -23,6 +24,68 @@ public partial class MainPage : UserControl
     public MainPage()
     {
         InitializeComponent();
+        BuildLayout();
+    }
+
+    private static IValueConverter CreateTopNavIconConverter() => TopNavIconConverter;
+
+    private static Panel CreateTopNavSectionsPanel() => (Panel)CreateHorizontalItemsPanel(4).Build();
+
+    private static Control CreateTopNavSectionItem() => CreateTopNavGroup();
+
+    private static Panel CreateSectionTabsPanel() => (Panel)CreateHorizontalItemsPanel(4).Build();
+
+    private static Control CreateSectionTabItem()
+    {
+        var button = new Button();
+        button.Classes.Add("ft-top-nav-item");
+        button.BindClass("active", new Binding("IsSelected"), null);
+        button.Bind(ContentControl.ContentProperty, new Binding("Title"));
+        button.Bind(Button.CommandProperty, new Binding("OpenCommand"));
+        return button;
+    }
+
+    private static Panel CreateDownloadsPanel() => (Panel)ActivityTemplates.BuildItemsPanel();
+
+    private static Panel CreateNotificationsPanel() => (Panel)ActivityTemplates.BuildItemsPanel();
+
+    private static Control CreateNotificationItem() => ActivityTemplates.BuildActivityItem();
+
+    private static Control CreateDownloadItem()
+    {
+        var title = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+        title.Classes.Add("ft-body-medium");
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+
+        var status = new TextBlock();
+        status.Classes.Add("ft-caption");
+        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+
+        var size = new TextBlock();
+        Grid.SetColumn(size, 1);
+        size.Classes.Add("ft-caption");
+        size.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+
+        var progress = new ProgressBar { Minimum = 0, Maximum = 100 };
+        progress.Bind(RangeBase.ValueProperty, new Binding("ProgressPercent"));
+        progress.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsIndeterminate"));
+        progress.Bind(Visual.IsVisibleProperty, new Binding("ShowProgress"));
+
+        var error = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        error.Classes.Add("ft-body-small");
+        error.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        error.Bind(Visual.IsVisibleProperty, new Binding("IsFailed"));
+
+        var item = new Border
+        {
+            Child = new StackPanel
+            {
+                Spacing = 5d,
+                Children = { title, new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Children = { status, size } }, progress, error },
+            },
+        };
+        item.Classes.Add("ft-activity-item");
+        return item;
     }
 
     private static ITemplate<Panel> CreateHorizontalItemsPanel(double spacing) =>
@@ -47,7 +110,7 @@ public partial class MainPage : UserControl
             Margin = new Thickness(6, 0, 6, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        divider.Bind(Visual.IsVisibleProperty, new Binding("ShowDivider"));
+        divider.Bind(Visual.IsVisibleProperty, new Binding("HasDivider"));
         divider.Bind(Border.BackgroundProperty, divider.GetResourceObservable(DividerBrushKey));
         group.Children.Add(divider);
 
@@ -69,11 +132,11 @@ public partial class MainPage : UserControl
     {
         var button = new Button();
         button.Classes.Add("ft-top-nav-item");
-        button.BindClass("active", new Binding("IsActive"), null);
-        button.Bind(Button.CommandProperty, new Binding("Command"));
+        button.BindClass("active", new Binding("IsSelected"), null);
+        button.Bind(Button.CommandProperty, new Binding("OpenCommand"));
         button.Bind(Button.CommandParameterProperty, new Binding());
-        button.Bind(AutomationProperties.NameProperty, new Binding("Label"));
-        button.Bind(ToolTip.TipProperty, new Binding("Label"));
+        button.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+        button.Bind(ToolTip.TipProperty, new Binding("Title"));
 
         var content = new StackPanel
         {
@@ -92,7 +155,7 @@ public partial class MainPage : UserControl
             Stretch = Stretch.Uniform,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        icon.Bind(Path.DataProperty, new Binding("IconKey") { Converter = TopNavIconConverter });
+        icon.Bind(Path.DataProperty, new Binding("IconKind") { Converter = TopNavIconConverter });
         icon.Bind(Shape.StrokeProperty, CreateButtonForegroundBinding());
         content.Children.Add(icon);
 
@@ -103,7 +166,7 @@ public partial class MainPage : UserControl
             MaxWidth = 160,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Title"));
         label.Bind(TextBlock.ForegroundProperty, CreateButtonForegroundBinding());
         content.Children.Add(label);
 

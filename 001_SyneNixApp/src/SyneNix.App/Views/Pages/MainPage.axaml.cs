@@ -118,7 +118,7 @@ public partial class MainPage : UserControl
             Pane = shellSidebar,
         };
         nameScope.Register("ShellSplit", shellSplit);
-        shellSplit.Bind(SplitView.IsPaneOpenProperty, new Binding("Sidebar.IsPaneOpen") { Mode = BindingMode.TwoWay });
+        shellSplit.Bind(SplitView.IsPaneOpenProperty, new Binding("Sidebar.IsOpen") { Mode = BindingMode.TwoWay });
         shellSplit.Content = CreateShellContent(nameScope);
         return shellSplit;
     }
@@ -126,7 +126,7 @@ public partial class MainPage : UserControl
     private Grid CreateShellContent(NameScope nameScope)
     {
         var content = new Grid { RowDefinitions = new RowDefinitions("Auto,56,Auto,*") };
-        content.BindClass("ft-backdrop", new Binding("Backdrop.IsEnabled"), null!);
+        content.BindClass("ft-backdrop", new Binding("Appearance.HasBackdrop"), null!);
         BindResource(content, Panel.BackgroundProperty, content, "Ft.Brush.Background.App");
 
         content.Children.Add(CreateBackdrop());
@@ -163,10 +163,10 @@ public partial class MainPage : UserControl
         var backdrop = new Panel { IsHitTestVisible = false };
         Grid.SetRow(backdrop, 0);
         Grid.SetRowSpan(backdrop, 4);
-        backdrop.Bind(IsVisibleProperty, new Binding("Backdrop.IsEnabled"));
+        backdrop.Bind(IsVisibleProperty, new Binding("Appearance.HasBackdrop"));
 
         var gradient = new Border();
-        gradient.Bind(IsVisibleProperty, new Binding("Backdrop.IsGradient"));
+        gradient.Bind(IsVisibleProperty, new Binding("Appearance.IsGradientBackdrop"));
         var gradientBrush = new LinearGradientBrush
         {
             StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
@@ -179,7 +179,7 @@ public partial class MainPage : UserControl
         backdrop.Children.Add(gradient);
 
         var pattern = new Border();
-        pattern.Bind(IsVisibleProperty, new Binding("Backdrop.IsPattern"));
+        pattern.Bind(IsVisibleProperty, new Binding("Appearance.IsPatternBackdrop"));
         var tile = new DrawingGroup();
         tile.Children.Add(new GeometryDrawing
         {
@@ -201,14 +201,14 @@ public partial class MainPage : UserControl
         backdrop.Children.Add(pattern);
 
         var image = new Image();
-        image.Bind(Image.SourceProperty, new Binding("Backdrop.Image"));
+        image.Bind(Image.SourceProperty, new Binding("Appearance.BackgroundImage"));
         image.Stretch = Stretch.UniformToFill;
-        image.Bind(IsVisibleProperty, new Binding("Backdrop.IsImage"));
+        image.Bind(IsVisibleProperty, new Binding("Appearance.IsImageBackdrop"));
         backdrop.Children.Add(image);
 
         var overlay = new Border();
         BindResource(overlay, Border.BackgroundProperty, overlay, "Ft.Brush.Background.App");
-        overlay.Bind(OpacityProperty, new Binding("Backdrop.OverlayOpacity"));
+        overlay.Bind(OpacityProperty, new Binding("Appearance.BackgroundDim"));
         backdrop.Children.Add(overlay);
 
         return backdrop;
@@ -271,9 +271,9 @@ public partial class MainPage : UserControl
             ZIndex = 100,
             Classes = { "ft-drawer-host" },
         };
-        host.BindClass("open", new Binding("ActivityDrawer.IsOpen"), null!);
-        host.Bind(IsHitTestVisibleProperty, new Binding("ActivityDrawer.IsOpen"));
-        host.Bind(IsEnabledProperty, new Binding("ActivityDrawer.IsOpen"));
+        host.BindClass("open", new Binding("ActivityCenter.IsOpen"), null!);
+        host.Bind(IsHitTestVisibleProperty, new Binding("ActivityCenter.IsOpen"));
+        host.Bind(IsEnabledProperty, new Binding("ActivityCenter.IsOpen"));
 
         var scrim = new Button
         {
@@ -281,7 +281,7 @@ public partial class MainPage : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch,
         };
-        scrim.Bind(Button.CommandProperty, new Binding("ActivityDrawer.CloseCommand"));
+        scrim.Bind(Button.CommandProperty, new Binding("ActivityCenter.CloseCommand"));
         host.Children.Add(scrim);
 
         host.Children.Add(CreateActivityDrawer());
@@ -357,7 +357,7 @@ public partial class MainPage : UserControl
             VerticalAlignment = VerticalAlignment.Stretch,
             Classes = { "ft-right-drawer" },
         };
-        drawer.Bind(DataContextProperty, new Binding("ActivityDrawer"));
+        drawer.Bind(DataContextProperty, new Binding("ActivityCenter"));
         drawer.Child = layout;
         return drawer;
     }
@@ -374,9 +374,9 @@ public partial class MainPage : UserControl
         var refreshButton = CreateGhostButton("Обновить", "RefreshDownloadsCommand");
         Grid.SetColumn(refreshButton, 1);
 
-        var clearFinishedButton = CreateGhostButton("Очистить готовые", "ClearFinishedDownloadsCommand");
+        var clearFinishedButton = CreateGhostButton("Очистить готовые", "ClearCompletedCommand");
         Grid.SetColumn(clearFinishedButton, 2);
-        clearFinishedButton.Bind(IsVisibleProperty, new Binding("HasFinishedDownloads"));
+        clearFinishedButton.Bind(IsVisibleProperty, new Binding("HasCompletedDownloads"));
 
         var header = new Grid
         {
@@ -392,7 +392,7 @@ public partial class MainPage : UserControl
             Classes = { "ft-body-small" },
             TextWrapping = TextWrapping.Wrap,
         };
-        errorText.Bind(TextBlock.TextProperty, new Binding("DownloadsError"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("DownloadsErrorMessage"));
 
         var retryButton = new Button
         {
@@ -441,7 +441,7 @@ public partial class MainPage : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Spacing = 10,
         };
-        loading.Bind(IsVisibleProperty, new Binding("IsDownloadsLoading"));
+        loading.Bind(IsVisibleProperty, new Binding("IsLoadingDownloads"));
         loading.Children.Add(new ProgressBar
         {
             Width = 150,
@@ -454,7 +454,7 @@ public partial class MainPage : UserControl
         list.Children.Add(loading);
 
         list.Children.Add(CreateEmptyState(
-            "IsDownloadsEmpty",
+            "ShowDownloadsEmpty",
             "Загрузок пока нет",
             "Когда вы начнёте устанавливать игру, сборку или мод, прогресс появится здесь."));
 
@@ -463,7 +463,7 @@ public partial class MainPage : UserControl
             RowDefinitions = new RowDefinitions("Auto,*"),
             RowSpacing = 14,
         };
-        view.Bind(IsVisibleProperty, new Binding("IsDownloadsMode"));
+        view.Bind(IsVisibleProperty, new Binding("ShowDownloads"));
         view.Children.Add(header);
         view.Children.Add(list);
         return view;
@@ -506,7 +506,7 @@ public partial class MainPage : UserControl
             Content = notifications,
         });
         list.Children.Add(CreateEmptyState(
-            "IsNotificationsEmpty",
+            "ShowNotificationsEmpty",
             "Здесь пока тихо",
             "Сообщения об установках, обновлениях и важных событиях появятся в этой панели."));
 
@@ -515,7 +515,7 @@ public partial class MainPage : UserControl
             RowDefinitions = new RowDefinitions("Auto,*"),
             RowSpacing = 14,
         };
-        view.Bind(IsVisibleProperty, new Binding("IsNotificationsMode"));
+        view.Bind(IsVisibleProperty, new Binding("ShowNotifications"));
         view.Children.Add(header);
         view.Children.Add(list);
         return view;

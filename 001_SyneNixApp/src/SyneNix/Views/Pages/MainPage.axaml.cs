@@ -66,7 +66,7 @@ public partial class MainPage : UserControl
             action.Classes.Add("ft-ghost");
             action.Classes.Add("ft-size-sm");
             action.Bind(ContentControl.ContentProperty, new Binding("ActionText"));
-            action.Bind(Button.CommandProperty, new Binding("ActionCommand"));
+            action.Bind(Button.CommandProperty, new Binding("OpenCommand"));
             action.Bind(Visual.IsVisibleProperty, new Binding("HasAction"));
 
             var body = new StackPanel
