@@ -12,25 +12,26 @@ using SyneNix.Core.Models.Instances;
 using SyneNix.Core.Models.Settings;
 using SyneNix.Core.Services.Instances;
 using SyneNix.Core.Services.Settings;
-using SyneNix.Infrastructure.Composition;
+using Microsoft.Extensions.Hosting;
 using SyneNix.Infrastructure.Persistence.Storage;
-using SyneNix.App;
 
 namespace SyneNix.Tests.App;
 
 /// <summary>
-/// The App's services and pages as the program composes them (AddInfrastructure + ProgramDi.AddAvaloniaHost), over the infrastructure pointed at the
-/// stand-in, with a data root and a signed-in player of the test's own.
+/// The App's services and pages as App composes them (App.ConfigureServices), pointed at the stand-in,
+/// with a data root and a signed-in player of the test's own.
 /// </summary>
 internal sealed class AppWorld
 {
-    private AppWorld(ServiceProvider services, AppPaths paths)
+    private AppWorld(IHost host, AppPaths paths)
     {
-        Services = services;
+        Host = host;
         Paths = paths;
     }
 
-    public ServiceProvider Services { get; }
+    public IHost Host { get; }
+
+    public IServiceProvider Services => Host.Services;
 
     public AppPaths Paths { get; }
 
@@ -42,23 +43,28 @@ internal sealed class AppWorld
 
     public static async Task<AppWorld> CreateAsync(StandIn standIn, string player = "steve")
     {
-        AppPaths paths = TestDataRoot.NewPaths();
+        AppWorld world = await ComposeAsync(standIn, TestDataRoot.NewPaths());
+        Assert.True((await world.Get<AccountSessionService>().SignInAsync(player, player + "-pass", CancellationToken.None)).IsAuthenticated);
+        return world;
+    }
+
+    /// <summary>The services over a data root whose settings point at the stand-in; nobody is signed in yet.</summary>
+    public static async Task<AppWorld> ComposeAsync(StandIn standIn, AppPaths paths)
+    {
         LauncherSettings settings = standIn.Settings with
         {
             AutoDownloadJava = false,
             HomeLayout = PlayViewModel.SelectedBuildLayout,
             ServerRootDirectory = paths.ServerDirectory,
         };
-        ServiceCollection services = new();
-        services.AddInfrastructure()
+        HostApplicationBuilder builder = Microsoft.Extensions.Hosting.Host.CreateEmptyApplicationBuilder(new HostApplicationBuilderSettings());
+        SyneNix.App.App.ConfigureServices(builder.Services, builder.Configuration)
             .AddSingleton(paths)
             // This machine has no system keyring: sign-ins are kept in the launcher's own file store.
             .AddSingleton<ISecretStore>(sp => sp.GetRequiredService<FileSecretStore>())
             .AddSingleton<ISupportReportService>(new SupportReportService(paths, Path.Combine(paths.Root, "reports")));
-        services.AddAvaloniaHost();
-        AppWorld world = new(services.BuildServiceProvider(), paths);
+        AppWorld world = new(builder.Build(), paths);
         await world.Get<ISettingsService>().SaveAsync(settings, CancellationToken.None);
-        Assert.True((await world.Get<AccountSessionService>().SignInAsync(player, player + "-pass", CancellationToken.None)).IsAuthenticated);
         return world;
     }
 
