@@ -10,6 +10,7 @@ using SyneNix.Infrastructure.Services.External.CalbeTiaApi;
 namespace SyneNix.Tests.App;
 
 /// <summary>The profile over the stand-in: the skin, the account's sessions and the PIN.</summary>
+[Collection(nameof(SessionRevokingRunsAlone))]
 public sealed class ProfileTests(StandIn standIn)
 {
     [AvaloniaFact]
@@ -77,3 +78,7 @@ public sealed class ProfileTests(StandIn standIn)
         return png.ToArray();
     }
 }
+
+/// <summary>Revoking alex's other sessions would sign out the tests that run beside it as alex.</summary>
+[CollectionDefinition(nameof(SessionRevokingRunsAlone), DisableParallelization = true)]
+public sealed class SessionRevokingRunsAlone;

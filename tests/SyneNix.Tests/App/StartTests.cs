@@ -52,7 +52,7 @@ public sealed class StartTests(StandIn standIn)
     [AvaloniaFact]
     public async Task ASavedSignInWithAPinAsksForItAtTheStart()
     {
-        AppWorld first = await AppWorld.CreateAsync(standIn, "alex");
+        AppWorld first = await AppWorld.CreateAsync(standIn, "steve");
         first.Get<AccountPinService>().Set(first.Get<IAccountSessionService>().Current!.AccountId, "4821");
 
         AppWorld world = await AppWorld.ComposeAsync(standIn, first.Paths);
@@ -64,7 +64,7 @@ public sealed class StartTests(StandIn standIn)
         await starting;
 
         Assert.IsType<MainPageViewModel>(world.Get<MainWindowViewModel>().CurrentPage);
-        Assert.Equal("Alex", world.Get<IAccountSessionService>().Current!.DisplayName);
+        Assert.Equal("Steve", world.Get<IAccountSessionService>().Current!.DisplayName);
     }
 
     /// <summary>The main window as App shows it; the pages it is given are noted in turn.</summary>
