@@ -27,10 +27,6 @@ public partial class App : Application
 {
     private IHost? _host;
 
-    public IServiceProvider? Services => _host?.Services;
-
-    public static IServiceProvider? ActiveServices => (Current as App)?.Services;
-
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
     public override void OnFrameworkInitializationCompleted()
