@@ -115,7 +115,7 @@ public static class CatalogEndpoints
         string[] words = (query ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         return Results.Json(new
         {
-            Items = Items(state, request, roles)
+            Items = Items(state, request, Visible(state, roles))
                 .Where(item => wanted is null || item.Kind == wanted)
                 .Where(item => words.All(word => new[] { item.Title, item.Subtitle, item.Description }.Concat(item.Tags)
                     .Any(text => text.Contains(word, StringComparison.OrdinalIgnoreCase))))
@@ -123,11 +123,11 @@ public static class CatalogEndpoints
         }, StubState.Json);
     }
 
-    /// <summary>Everything the catalog lists for the caller, in the shape of the recommendations' items.</summary>
-    private static IEnumerable<CatalogEntry> Items(StubState state, HttpRequest request, IReadOnlyList<string> roles)
+    /// <summary>The given servers, every modpack and every customization, as the catalog's items.</summary>
+    internal static IEnumerable<CatalogEntry> Items(StubState state, HttpRequest request, IEnumerable<CatalogServer> listed)
     {
         string release = state.Data.Release;
-        IEnumerable<CatalogEntry> servers = Visible(state, roles).Select(server => new CatalogEntry(
+        IEnumerable<CatalogEntry> servers = listed.Select(server => new CatalogEntry(
             server.ServerKey,
             CatalogKind.Server,
             server.DisplayName,
@@ -157,7 +157,7 @@ public static class CatalogEndpoints
     }
 
     /// <summary>The launcher's CatalogItemKind, read as a number.</summary>
-    private enum CatalogKind
+    internal enum CatalogKind
     {
         Server,
         Modpack,
@@ -192,7 +192,7 @@ public static class CatalogEndpoints
         long SizeBytes,
         List<string> Servers);
 
-    private sealed record CatalogEntry(
+    internal sealed record CatalogEntry(
         string Id,
         CatalogKind Kind,
         string Title,

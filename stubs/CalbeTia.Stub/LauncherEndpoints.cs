@@ -274,52 +274,15 @@ public static class LauncherEndpoints
 
     private static IResult Recommendations(HttpRequest request, StubState state)
     {
-        LauncherSeed seed = state.Launcher;
-        string release = state.Data.Release;
+        List<CatalogEndpoints.CatalogEntry> items = CatalogEndpoints.Items(state, request, state.Launcher.Servers).ToList();
         return Results.Json(new[]
         {
-            new
-            {
-                Title = "Серверы CalbeTia",
-                Description = "Серверы со входом через аккаунт CalbeTia.",
-                Items = seed.Servers.Select(server => new CatalogEntry(
-                    server.ServerKey,
-                    CatalogKind.Server,
-                    server.DisplayName,
-                    release + " · " + (seed.Modpacks.FirstOrDefault(pack => pack.ContentKey == server.Modpack)?.DisplayName ?? "vanilla"),
-                    server.Description,
-                    "Серверы",
-                    string.Empty,
-                    server.Rating,
-                    server.Online,
-                    server.RequiredRole is null,
-                    server.Tags ?? [])).ToList(),
-            },
-            new
-            {
-                Title = "Сборки",
-                Description = "Сборки клиента для серверов CalbeTia.",
-                Items = seed.Modpacks.Select(pack => new CatalogEntry(
-                    pack.ContentKey, CatalogKind.Modpack, pack.DisplayName, "Minecraft " + release, pack.Description, "Сборки", string.Empty, pack.Rating, 0, true, pack.Tags ?? [])).ToList(),
-            },
-            new
-            {
-                Title = "Оформление",
-                Description = "Скины и плащи каталога CalbeTia.",
-                Items = state.CatalogCustomizations.Select(item => new CatalogEntry(
-                    item.ContentKey,
-                    CatalogKind.Customization,
-                    item.DisplayName,
-                    StubState.SlotOf(item) == "cape" ? "Плащ" : "Скин",
-                    item.Description,
-                    "Кастомизация",
-                    item.Files.Select(file => Absolute(request, file.Url)).FirstOrDefault() ?? string.Empty,
-                    0,
-                    0,
-                    false,
-                    [StubState.SlotOf(item) ?? "skin"])).ToList(),
-            },
+            new { Title = "Серверы CalbeTia", Description = "Серверы со входом через аккаунт CalbeTia.", Items = Of(CatalogEndpoints.CatalogKind.Server) },
+            new { Title = "Сборки", Description = "Сборки клиента для серверов CalbeTia.", Items = Of(CatalogEndpoints.CatalogKind.Modpack) },
+            new { Title = "Оформление", Description = "Скины и плащи каталога CalbeTia.", Items = Of(CatalogEndpoints.CatalogKind.Customization) },
         }, StubState.Json);
+
+        List<CatalogEndpoints.CatalogEntry> Of(CatalogEndpoints.CatalogKind kind) => items.Where(item => item.Kind == kind).ToList();
     }
 
     private static IResult InstallPlan(string id, HttpRequest request, StubState state)
@@ -364,14 +327,6 @@ public static class LauncherEndpoints
             RolloutPercentage = 100,
             Signature = (object?)null,
         }, StubState.Json);
-    }
-
-    /// <summary>The launcher's CatalogItemKind, read as a number.</summary>
-    private enum CatalogKind
-    {
-        Server,
-        Modpack,
-        Customization,
     }
 
     private sealed record SessionBody(string? ClientToken);
@@ -447,17 +402,4 @@ public static class LauncherEndpoints
         string? SyncState,
         string? LinkUrl,
         DateTimeOffset? LastSyncedAt);
-
-    private sealed record CatalogEntry(
-        string Id,
-        CatalogKind Kind,
-        string Title,
-        string Subtitle,
-        string Description,
-        string Category,
-        string ImagePath,
-        double Rating,
-        int Online,
-        bool Recommended,
-        List<string> Tags);
 }
