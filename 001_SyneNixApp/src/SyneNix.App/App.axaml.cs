@@ -11,8 +11,10 @@ using SyneNix.App.Services.Theming;
 using SyneNix.App.ViewModels;
 using SyneNix.App.ViewModels.Pages;
 using SyneNix.Core.Composition;
+using SyneNix.Core.Localization;
 using SyneNix.Core.Services.Settings;
 using SyneNix.Infrastructure.Composition;
+using SyneNix.Infrastructure.Persistence.Storage;
 using SyneNix.Presentation.Composition;
 using SyneNix.Presentation.Navigation;
 using SyneNix.Theming.Composition;
@@ -37,9 +39,7 @@ public partial class App : Application
             ConfigureServices(builder.Services, builder.Configuration);
             _host = builder.Build();
             DataTemplates.Add(_host.Services.GetRequiredService<DiViewLocator>());
-            var window = _host.Services.GetRequiredService<MainWindow>();
-            window.DataContext = _host.Services.GetRequiredService<MainWindowViewModel>();
-            desktop.MainWindow = window;
+            desktop.MainWindow = CreateMainWindow(_host.Services);
             _ = StartAsync(_host);
         }
 
@@ -53,6 +53,15 @@ public partial class App : Application
             .AddPresentation()
             .AddInfrastructure(configuration)
             .AddAvaloniaHost();
+
+    /// <summary>Главное окно на сохранённом языке: тексты окна и страниц переводятся, когда они строятся.</summary>
+    public static MainWindow CreateMainWindow(IServiceProvider services)
+    {
+        Loc.Use(Loc.Resolve(Loc.ReadSavedChoice(services.GetRequiredService<AppPaths>().SettingsFile)));
+        var window = services.GetRequiredService<MainWindow>();
+        window.DataContext = services.GetRequiredService<MainWindowViewModel>();
+        return window;
+    }
 
     /// <summary>
     /// Запуск: фоновые службы хоста, сохранённое оформление, приветствие на время восстановления входа

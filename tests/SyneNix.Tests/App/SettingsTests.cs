@@ -3,7 +3,14 @@ using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using SyneNix.App;
+using SyneNix.App.Services.Di;
+using SyneNix.App.Views.Pages;
+using SyneNix.Core.Localization;
+using SyneNix.Tests.Core;
 using SyneNix.App.Services.Theming;
 using SyneNix.App.ViewModels.Custom.Main;
 using SyneNix.App.Views.Custom.Main;
@@ -33,9 +40,34 @@ public sealed class SettingsTests(StandIn standIn)
         await reopened.ActivateAsync(CancellationToken.None);
 
         Assert.Equal(!before, reopened.ShowConsoleOnStart);
-        view.FindControl<ListBox>("CategoryList")!.SelectedIndex = 4;
+        view.FindControl<ListBox>("CategoryList")!.SelectedIndex = 5;
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(view.GetLogicalDescendants().OfType<Button>(), button => button.Command == settings.CheckUpdatesCommand);
+    }
+
+    [AvaloniaFact]
+    public async Task AJvmArgumentTypedOnTheAdvancedPageIsSaved()
+    {
+        AppWorld world = await AppWorld.CreateAsync(standIn);
+        SettingsView view = await OpenAsync(world, SettingsCategory.Advanced);
+
+        view.GetLogicalDescendants().OfType<TextBox>().Single(box => box.Name == "JvmArgumentsBox").Text = "-Xss4m";
+
+        await AppWorld.UntilAsync(() => world.Get<ISettingsService>().LoadAsync(CancellationToken.None).Result.CustomJvmArguments == "-Xss4m");
+    }
+
+    /// <summary>The settings page in a window, showing the category's page as a click on the category list does.</summary>
+    internal static async Task<SettingsView> OpenAsync(AppWorld world, SettingsCategory category)
+    {
+        SettingsViewModel settings = world.Get<SettingsViewModel>();
+        await settings.ActivateAsync(CancellationToken.None);
+        SettingsView view = new() { DataContext = settings };
+        new Window { Content = view, Width = 1400, Height = 900 }.Show();
+        ListBox categories = view.FindControl<ListBox>("CategoryList")!;
+        // The list shows SettingsCategory's order; Performance has no page of its own.
+        categories.SelectedIndex = (int)category - (category > SettingsCategory.Performance ? 1 : 0);
+        Dispatcher.UIThread.RunJobs();
+        return view;
     }
 
     [AvaloniaFact]
@@ -94,5 +126,56 @@ public sealed class SettingsTests(StandIn standIn)
 
         Assert.Contains("доверенным ключом", settings.UpdateStatus);
         Assert.False(settings.IsUpdateReady);
+    }
+}
+
+/// <summary>The palette and the interface language are the whole process's: these run alone.</summary>
+[Collection(nameof(LocTests))]
+public sealed class AppearanceAndLanguageTests(StandIn standIn)
+{
+    [AvaloniaFact]
+    public async Task ALightThemeChosenOnTheAppearancePageRecoloursTheWindowAndIsSaved()
+    {
+        AppWorld world = await AppWorld.CreateAsync(standIn);
+        SettingsView view = await SettingsTests.OpenAsync(world, SettingsCategory.Appearance);
+        Color Background() => ((ISolidColorBrush)view.FindResource("Ft.Brush.Background.App")!).Color;
+        Color dark = Background();
+        string profile = Path.Combine(world.Paths.Root, "appearance", "profile.json");
+        try
+        {
+            view.GetLogicalDescendants().OfType<ComboBox>().Single(box => box.Name == "ThemeSelect").SelectedIndex =
+                BuiltinThemes.All.ToList().FindIndex(theme => theme.Id == BuiltinThemes.Light);
+
+            RgbColor light = AppearanceResources.PaletteColors("Light")["Background.App"];
+            Assert.NotEqual(dark, Background());
+            Assert.Equal(Color.FromRgb(light.R, light.G, light.B), Background());
+            await AppWorld.UntilAsync(() => File.Exists(profile) && File.ReadAllText(profile).Contains(BuiltinThemes.Light));
+        }
+        finally
+        {
+            world.Get<IThemeService>().ApplyTheme(FtThemeKind.Dark);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task WithEnglishSavedTheStartShowsEnglishText()
+    {
+        AppWorld world = await AppWorld.ComposeAsync(standIn, TestDataRoot.NewPaths());
+        ISettingsService store = world.Get<ISettingsService>();
+        await store.SaveAsync(await store.LoadAsync(CancellationToken.None) with { Language = Loc.English }, CancellationToken.None);
+        try
+        {
+            MainWindow window = SyneNix.App.App.CreateMainWindow(world.Services);
+            window.DataTemplates.Add(world.Get<DiViewLocator>());
+            window.Show();
+            await SyneNix.App.App.StartAsync(world.Host);
+            await AppWorld.UntilAsync(() => window.GetVisualDescendants().OfType<AuthPage>().Any());
+
+            Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "Sign in to CalbeTia");
+        }
+        finally
+        {
+            Loc.Use(Loc.Russian);
+        }
     }
 }

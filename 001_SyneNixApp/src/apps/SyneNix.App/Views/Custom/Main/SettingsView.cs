@@ -6,8 +6,10 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Data.Core;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using SyneNix.App.Controls.Settings;
 using SyneNix.App.Localization;
@@ -42,15 +44,7 @@ public partial class SettingsView : UserControl
             void Localize(AvaloniaObject target, AvaloniaProperty property, string text) =>
                 Assign(target, property, Provide(property, () => new TExtension(text).ProvideValue(context)));
 
-            void BindTo(AvaloniaObject target, AvaloniaProperty property, IPropertyInfo source)
-            {
-                var extension = new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                    .Property(source, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                    .Build());
-                target.Bind(property, (BindingBase)Provide(property, () => extension.ProvideValue(context))!);
-            }
-
-            void AddCommandField(StackPanel panel, string title, string? description, string boxName, IPropertyInfo source)
+            void AddCommandField(StackPanel panel, string title, string? description, string boxName, string source)
             {
                 var field = new FtSettingsField();
                 panel.Children.Add(field);
@@ -116,10 +110,10 @@ public partial class SettingsView : UserControl
             var launchPanel = new StackPanel();
             launchExpander.Content = launchPanel;
             context.PushParent(launchPanel);
-            AddCommandField(launchPanel, "Аргументы JVM", null, "JvmArgumentsBox", CompiledAvaloniaXaml.XamlIlHelpers.jyp());
-            AddCommandField(launchPanel, "Команда перед запуском", "Выполняется в папке сборки.", "PreLaunchBox", CompiledAvaloniaXaml.XamlIlHelpers.jys());
-            AddCommandField(launchPanel, "Обёртка запуска", "Например, gamemoderun или prime-run.", "WrapperBox", CompiledAvaloniaXaml.XamlIlHelpers.jyv());
-            AddCommandField(launchPanel, "Команда после завершения игры", null, "PostExitBox", CompiledAvaloniaXaml.XamlIlHelpers.jyy());
+            AddCommandField(launchPanel, "Аргументы JVM", null, "JvmArgumentsBox", nameof(SettingsViewModel.CustomJvmArguments));
+            AddCommandField(launchPanel, "Команда перед запуском", "Выполняется в папке сборки.", "PreLaunchBox", nameof(SettingsViewModel.PreLaunchCommand));
+            AddCommandField(launchPanel, "Обёртка запуска", "Например, gamemoderun или prime-run.", "WrapperBox", nameof(SettingsViewModel.WrapperCommand));
+            AddCommandField(launchPanel, "Команда после завершения игры", null, "PostExitBox", nameof(SettingsViewModel.PostExitCommand));
             context.PopParent();
             context.PopParent();
 
@@ -147,7 +141,7 @@ public partial class SettingsView : UserControl
             var values = new ItemsControl();
             operatorPanel.Children.Add(values);
             context.PushParent(values);
-            BindTo(values, ItemsControl.ItemsSourceProperty, CompiledAvaloniaXaml.XamlIlHelpers.jzb());
+            BindTo(values, ItemsControl.ItemsSourceProperty, nameof(SettingsViewModel.OperatorValues));
             Assign(values, ItemsControl.ItemTemplateProperty,
                 Provide(ItemsControl.ItemTemplateProperty, () => new StaticResourceExtension("ValueRowTemplate").ProvideValue(context)));
             context.PopParent();
@@ -159,7 +153,7 @@ public partial class SettingsView : UserControl
             context.AvaloniaNameScope.Register("UnusedSettingsText", unusedSettings);
             unusedSettings.Classes.Add("ft-settings-help");
             unusedSettings.Margin = new Thickness(0, 8, 0, 0);
-            BindTo(unusedSettings, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.jzd());
+            BindTo(unusedSettings, TextBlock.TextProperty, nameof(SettingsViewModel.UnusedSettingsText));
             context.PopParent();
 
             context.PopParent();
@@ -167,6 +161,52 @@ public partial class SettingsView : UserControl
             context.PopParent();
             context.PopParent();
             return root;
+        }
+
+        private static BuildContext CreateContext(IServiceProvider services) => new(services);
+
+        /// <summary>
+        /// What <see cref="Build_14"/> asks of the XAML compiler's context: the parents being built in front of the
+        /// page's own parents (where <c>StaticResource</c> looks), the property a value is provided for, and the
+        /// page's name scope, which the root carries.
+        /// </summary>
+        private sealed class BuildContext(IServiceProvider services) : IServiceProvider, IAvaloniaXamlIlParentStackProvider, IProvideValueTarget
+        {
+            private readonly Stack<object> _parents = new();
+            private StyledElement? _root;
+
+            public NameScope AvaloniaNameScope { get; } = new();
+
+            public AvaloniaProperty? ProvideTargetProperty { get; set; }
+
+            public StyledElement? IntermediateRoot
+            {
+                get => _root;
+                set
+                {
+                    _root = value;
+                    if (value is not null)
+                        NameScope.SetNameScope(value, AvaloniaNameScope);
+                }
+            }
+
+            public IEnumerable<object> Parents =>
+                services.GetService(typeof(IAvaloniaXamlIlParentStackProvider)) is IAvaloniaXamlIlParentStackProvider outer
+                    ? _parents.Concat(outer.Parents)
+                    : _parents;
+
+            public object TargetObject => _parents.Count > 0 ? _parents.Peek() : _root!;
+
+            public object TargetProperty => ProvideTargetProperty!;
+
+            public void PushParent(object parent) => _parents.Push(parent);
+
+            public void PopParent() => _parents.Pop();
+
+            public object? GetService(Type serviceType) =>
+                serviceType == typeof(IAvaloniaXamlIlParentStackProvider) || serviceType == typeof(IProvideValueTarget)
+                    ? this
+                    : services.GetService(serviceType);
         }
     }
 }

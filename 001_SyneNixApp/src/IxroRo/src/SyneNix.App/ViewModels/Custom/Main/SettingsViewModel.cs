@@ -281,6 +281,15 @@ public sealed partial class SettingsViewModel : PageViewModelBase
 
     public string PasteTokenPlaceholder => SecretPlaceholder(HasPasteApiToken);
 
+    // Расширенные.
+    [ObservableProperty] public partial string CustomJvmArguments { get; set; } = string.Empty;
+    [ObservableProperty] public partial string PreLaunchCommand { get; set; } = string.Empty;
+    [ObservableProperty] public partial string WrapperCommand { get; set; } = string.Empty;
+    [ObservableProperty] public partial string PostExitCommand { get; set; } = string.Empty;
+    [ObservableProperty] public partial IReadOnlyList<SettingValueRow> OperatorValues { get; private set; } = [];
+
+    public string UnusedSettingsText => Loc.F("Эта версия лаунчера не использует значения settings.json: {0}.", string.Join(", ", SettingsCatalog.UnusedLabels));
+
     public string SupportConsentText => _support.ContentsDescription;
 
     public override async Task ActivateAsync(CancellationToken cancellationToken)
@@ -345,6 +354,12 @@ public sealed partial class SettingsViewModel : PageViewModelBase
 
             SelectedPasteServiceIndex = Math.Max(0, Array.IndexOf(Enum.GetValues<LauncherPasteService>(), settings.PasteService));
             SupportEmail = settings.SupportEmail;
+
+            CustomJvmArguments = settings.CustomJvmArguments;
+            PreLaunchCommand = settings.PreLaunchCommand;
+            WrapperCommand = settings.WrapperCommand;
+            PostExitCommand = settings.PostExitCommand;
+            OperatorValues = SettingsCatalog.ReadOnlyValues(settings, SettingsCategory.Advanced);
         }
         finally
         {
@@ -532,6 +547,14 @@ public sealed partial class SettingsViewModel : PageViewModelBase
             Change(settings => settings with { PasteService = services[value] });
         }
     }
+
+    partial void OnCustomJvmArgumentsChanged(string value) => Change(settings => settings with { CustomJvmArguments = value.Trim() });
+
+    partial void OnPreLaunchCommandChanged(string value) => Change(settings => settings with { PreLaunchCommand = value.Trim() });
+
+    partial void OnWrapperCommandChanged(string value) => Change(settings => settings with { WrapperCommand = value.Trim() });
+
+    partial void OnPostExitCommandChanged(string value) => Change(settings => settings with { PostExitCommand = value.Trim() });
 
     [RelayCommand]
     private void ClearSecret(string? property)
