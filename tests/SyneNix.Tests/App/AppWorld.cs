@@ -55,7 +55,6 @@ internal sealed class AppWorld
         {
             AutoDownloadJava = false,
             HomeLayout = PlayViewModel.SelectedBuildLayout,
-            ServerRootDirectory = paths.ServerDirectory,
         };
         HostApplicationBuilder builder = Microsoft.Extensions.Hosting.Host.CreateEmptyApplicationBuilder(new HostApplicationBuilderSettings());
         SyneNix.App.App.ConfigureServices(builder.Services, builder.Configuration)

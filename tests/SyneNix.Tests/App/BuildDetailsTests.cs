@@ -8,6 +8,7 @@ using SyneNix.App.ViewModels.Custom.Main;
 using SyneNix.App.Views.Custom.Main;
 using SyneNix.Core.Models.Instances;
 using SyneNix.Core.Models.Mods;
+using SyneNix.Core.Services.Instances;
 using SyneNix.Core.Services.Mods;
 
 namespace SyneNix.Tests.App;
@@ -31,6 +32,29 @@ public sealed class BuildDetailsTests(StandIn standIn)
         Assert.NotEmpty(details.Checks);
         Assert.Contains(details.Checks[0].Title, texts);
         Assert.Contains(details.CheckSummary!, texts);
+
+        // The page is one for every build: another build's page shows none of the first one's checks.
+        GameInstanceProfile other = await world.CreateBuildAsync("Другая");
+        world.Get<BuildPageRequest>().Set(other.Instance.Id, "overview");
+        await details.ActivateAsync(CancellationToken.None);
+        Assert.Equal("Другая", details.Item!.Name);
+        Assert.Empty(details.Checks);
+        Assert.Null(details.CheckSummary);
+    }
+
+    [AvaloniaFact]
+    public async Task TheOptimisationSetFromTheStandInIsAddedToTheBuildAndRemovedAgain()
+    {
+        (AppWorld world, BuildDetailsViewModel details, GameInstanceProfile build) = await OpenAsync("Быстрая", "fabric");
+
+        await world.ConfirmingAsync(() => details.OptimizeCommand.ExecuteAsync(null));
+        GameInstanceProfile saved = (await world.Get<IInstanceManagerService>().GetProfilesAsync(CancellationToken.None)).Single();
+        IReadOnlyList<BuildModEntry> added = await world.Get<BuildModsService>().GetEntriesAsync(saved, CancellationToken.None);
+
+        Assert.Equal(["FerriteCore", "ImmediatelyFast", "Lithium", "ModernFix", "Sodium"], added.Select(entry => entry.Entry.Name).Order());
+        Assert.True(details.HasOptimization, details.OptimizationStatus);
+        await world.ConfirmingAsync(() => details.RemoveOptimizationCommand.ExecuteAsync(null));
+        Assert.False(details.HasOptimization);
     }
 
     [AvaloniaFact]

@@ -9,9 +9,9 @@ namespace SyneNix.Tests.App;
 public sealed class LocalServersTests(StandIn standIn)
 {
     [AvaloniaFact]
-    public async Task TheWizardWantsTheEulaAndThenCreatesAndInstallsTheServer()
+    public async Task TheWizardWantsTheEulaAndThenCreatesAndInstallsTheServerUnderTheDataRoot()
     {
-        (_, LocalServersViewModel page) = await PageAsync();
+        (AppWorld world, LocalServersViewModel page) = await PageAsync();
         LocalServersView view = new() { DataContext = page };
         new Window { Content = view, Width = 1400, Height = 900 }.Show();
         page.NewServerName = "Мой сервер";
@@ -23,6 +23,7 @@ public sealed class LocalServersTests(StandIn standIn)
         LocalServerItemViewModel server = await CreateAsync(page);
 
         Assert.Equal("Мой сервер", server.Name);
+        Assert.StartsWith(world.Paths.ServerDirectory + Path.DirectorySeparatorChar, server.Profile.WorkingDirectory);
         Assert.True(File.Exists(Path.Combine(server.Profile.WorkingDirectory, "eula.txt")));
         Assert.NotEmpty(Directory.GetFiles(server.Profile.WorkingDirectory, "*.jar"));
     }

@@ -1,9 +1,13 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SyneNix.App.Services.Di;
 using SyneNix.App.Services.Instances;
+using SyneNix.App.ViewModels.Components.Mods;
 using SyneNix.App.ViewModels.Components.Sidebar;
 using SyneNix.App.ViewModels.Custom.Main;
 using SyneNix.App.ViewModels.Pages;
@@ -67,6 +71,24 @@ public sealed class ShellTests(StandIn standIn)
         BuildDetailsViewModel details = (BuildDetailsViewModel)main.CurrentPage!;
         Assert.Equal(build.Instance.Id, details.Item!.Id);
         Assert.Equal("Закреплённая", main.Header.Breadcrumbs[^1].Title);
+    }
+
+    [AvaloniaFact]
+    public async Task AClickOnAModCardOpensTheModsPage()
+    {
+        (AppWorld world, MainPageViewModel main, MainPage page) = await OpenAsync();
+        await main.Sidebar.NavigateAsync("mods");
+        await world.Get<ModsViewModel>().SelectedTab!.EnsureLoadedAsync();
+        Dispatcher.UIThread.RunJobs();
+
+        Button open = page.GetVisualDescendants().OfType<Button>().First(button => button.Name == "ModCardOpenButton" && button.IsEffectivelyVisible);
+        Window window = (Window)TopLevel.GetTopLevel(page)!;
+        Point centre = open.TranslatePoint(new Point(open.Bounds.Width / 2, open.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+
+        await AppWorld.UntilAsync(() => main.CurrentPage is ModDetailsViewModel);
+        Assert.Equal(((ModCardViewModel)open.DataContext!).Name, ((ModDetailsViewModel)main.CurrentPage!).Mod!.Name);
     }
 
     [AvaloniaFact]

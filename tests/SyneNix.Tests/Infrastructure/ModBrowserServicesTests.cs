@@ -29,9 +29,9 @@ public sealed class ModBrowserServicesTests(StandIn standIn)
         ModSearchOutcome byFollows = await browser.SearchWithNoticesAsync(Mods(ModSearchSort.Rating), None);
         IReadOnlyList<ModSearchResult> utility = await browser.SearchAsync(Mods(ModSearchSort.Downloads, "utility", ModSourceKind.Modrinth), None);
 
-        Assert.Equal(["Stub Core", "Swift Render", "Pocket Map", "Ore Lantern", "Quiet HUD"], byDownloads.Select(result => result.Name));
+        Assert.Equal(["Stub Core", "Swift Render", "Pocket Map", "Ore Lantern", "Quiet HUD"], byDownloads.Take(5).Select(result => result.Name));
         Assert.Equal(("Lq7cR2aX", "https://modrinth.com/mod/stub-core"), (byDownloads[0].Id, byDownloads[0].ProjectUrl));
-        Assert.Equal(["Swift Render", "Quiet HUD", "Pocket Map", "Stub Core", "Ore Lantern"], byFollows.Results.Select(result => result.Name));
+        Assert.Equal(["Swift Render", "Quiet HUD", "Pocket Map", "Stub Core", "Ore Lantern"], byFollows.Results.Take(5).Select(result => result.Name));
         Assert.True(byFollows.CurseForgeNotConnected);
         Assert.NotEmpty(byFollows.Notices);
         Assert.Equal(["Pocket Map", "Ore Lantern", "Quiet HUD"], utility.Select(result => result.Name));

@@ -29,6 +29,7 @@ public partial class AuthPage : UserControl
             return;
         }
 
+        pageViewModel.IsServerSettingsVisible = true;
         _serverSettingsWindow = new ServerSettingsWindow(pageViewModel);
 
         _serverSettingsWindow.Closed += (_, _) =>

@@ -1114,6 +1114,13 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
         OnPropertyChanged(nameof(CanOptimize));
         OnPropertyChanged(nameof(CanExport));
         ExportStatus = null;
+        // Итоги проверки, отчёта о сбое, поиска виновника, оптимизации и копий относятся к прежней сборке.
+        Checks.Clear();
+        CheckSummary = null;
+        CrashReportStatus = null;
+        CulpritStatus = null;
+        OptimizationStatus = null;
+        BackupStatus = null;
         OnPropertyChanged(nameof(IsMissing));
         OnPropertyChanged(nameof(HasItem));
         OnPropertyChanged(nameof(ModsEditRefusal));

@@ -20,6 +20,7 @@ using SyneNix.Core.Services.Servers;
 using SyneNix.Core.Services.Settings;
 using SyneNix.Core.Services.Social;
 using SyneNix.Infrastructure.Services.Downloads;
+using SyneNix.Infrastructure.Persistence.Storage;
 using SyneNix.Infrastructure.Services.Minecraft.Servers;
 using SyneNix.Presentation.Mvvm;
 using System.Net.NetworkInformation;
@@ -41,6 +42,7 @@ public partial class LocalServersViewModel : PageViewModelBase
     private readonly IAccountSessionService _accounts;
     private readonly DispatcherTimer _consoleTimer;
     private readonly LocalServerBackupService _backups;
+    private readonly AppPaths _paths;
     private readonly IDialogService? _dialogs;
     private readonly IDownloadQueueService? _downloads;
 
@@ -53,6 +55,7 @@ public partial class LocalServersViewModel : PageViewModelBase
         ISettingsService settings,
         IAccountSessionService accounts,
         LocalServerBackupService backups,
+        AppPaths paths,
         IDialogService? dialogs = null,
         IDownloadQueueService? downloads = null)
     {
@@ -64,6 +67,7 @@ public partial class LocalServersViewModel : PageViewModelBase
         _settings = settings;
         _accounts = accounts;
         _backups = backups;
+        _paths = paths;
         _dialogs = dialogs;
         _downloads = downloads;
         // Консоль выбранного сервера перечитывается, пока страница открыта (ActivateAsync/DeactivateAsync).
@@ -150,7 +154,7 @@ public partial class LocalServersViewModel : PageViewModelBase
         ErrorMessage = WizardStep switch
         {
             1 when NewServerName!.Trim().Length is < 1 or > 48 => Loc.T("Название сервера: от 1 до 48 символов."),
-            1 when (int)NewServerPort.GetValueOrDefault() is < 1024 or > 65535 => Loc.T("Порт: от 1024 до 65535 (по умолчанию 25565)."),
+            1 when (int)(NewServerPort ?? 25565m) is < 1024 or > 65535 => Loc.T("Порт: от 1024 до 65535 (по умолчанию 25565)."),
             2 when string.IsNullOrWhiteSpace(NewServerVersion) => Loc.T("Выберите версию Minecraft."),
             _ => null
         };
@@ -326,7 +330,8 @@ public partial class LocalServersViewModel : PageViewModelBase
         var settings = await _settings.LoadAsync(cancellationToken);
         string safeName = new([.. name.Select(ch => char.IsLetterOrDigit(ch) ? ch : '-')]);
         safeName = safeName.Trim('-');
-        var directory = Path.Combine(settings.ServerRootDirectory, safeName + "-" + Guid.NewGuid().ToString("N")[..6]);
+        var root = string.IsNullOrWhiteSpace(settings.ServerRootDirectory) ? _paths.ServerDirectory : settings.ServerRootDirectory;
+        var directory = Path.Combine(root, safeName + "-" + Guid.NewGuid().ToString("N")[..6]);
 
         IsBusy = true;
         await RunAsync(async () =>

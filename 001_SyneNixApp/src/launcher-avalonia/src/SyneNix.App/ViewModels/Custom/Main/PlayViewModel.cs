@@ -1384,6 +1384,12 @@ public partial class PlayViewModel : PageViewModelBase
 
         try
         {
+            if (result.OptionId == "delete" && filesProblem is null && _backups is not null)
+            {
+                // Миры и настройки — в копию в папке лаунчера до того, как папка сборки удалится.
+                await _backups.CreateAsync(item.Id, item.Profile.Instance.Directory, "delete", null, CancellationToken.None);
+            }
+
             await _instances.DeleteAsync(item.Id, result.OptionId == "delete" && filesProblem is null, CancellationToken.None);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
