@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
@@ -69,7 +66,7 @@ public sealed class ModsTests(StandIn standIn)
         PackDetailsViewModel details = world.Get<PackDetailsViewModel>();
         world.Get<ISidebarNavigationService>().Register("pack", ["Моды", "Сборка"], details.ActivateAsync);
         ModsViewModel mods = world.Get<ModsViewModel>();
-        string pack = await MrpackAsync(world.Paths.Root);
+        string pack = await standIn.MrpackAsync(world.Paths.Root);
 
         await mods.ImportModpackAsync(pack);
         await mods.MyModpacksTab.EnsureLoadedAsync();
@@ -89,38 +86,5 @@ public sealed class ModsTests(StandIn standIn)
         await mods.SelectedTab!.EnsureLoadedAsync();
         Dispatcher.UIThread.RunJobs();
         return mods.SelectedTab.Items.ToArray();
-    }
-
-    /// <summary>A .mrpack of two of the stand-in's projects, by their newest files.</summary>
-    private async Task<string> MrpackAsync(string directory)
-    {
-        HttpClient http = new();
-        string pack = Path.Combine(directory, "two-mods.mrpack");
-        List<object> files = [];
-        foreach (string slug in new[] { "stub-core", "pocket-map" })
-        {
-            JsonElement file = (await http.GetFromJsonAsync<JsonElement>($"{standIn.BaseUrl}/modrinth/v2/project/{slug}/version"))[0].GetProperty("files")[0];
-            files.Add(new
-            {
-                path = "mods/" + file.GetProperty("filename").GetString(),
-                hashes = new { sha1 = file.GetProperty("hashes").GetProperty("sha1").GetString() },
-                downloads = new[] { file.GetProperty("url").GetString() },
-                fileSize = file.GetProperty("size").GetInt64(),
-            });
-        }
-
-        await using FileStream stream = File.Create(pack);
-        using ZipArchive zip = new(stream, ZipArchiveMode.Create);
-        await using Stream index = zip.CreateEntry("modrinth.index.json").Open();
-        await JsonSerializer.SerializeAsync(index, new
-        {
-            formatVersion = 1,
-            game = "minecraft",
-            versionId = "1.0.0",
-            name = "Two Mods",
-            files,
-            dependencies = new Dictionary<string, string> { ["minecraft"] = "1.20.1", ["fabric-loader"] = "0.15.11" },
-        });
-        return pack;
     }
 }

@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Text.Json;
 using SyneNix.Core.Models.Mods;
 using SyneNix.Core.Services.Mods;
 using SyneNix.Infrastructure.Services.Minecraft.Mods;
@@ -57,27 +54,7 @@ public sealed class ModBrowserServicesTests(StandIn standIn)
     public async Task AnMrpackIsImportedByItsFilesHashesAndSurvivesExport()
     {
         var directory = TestDataRoot.NewPaths().Root;
-        var pack = Path.Combine(directory, "two-mods.mrpack");
-        await using (var stream = File.Create(pack))
-        using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
-        {
-            object[] files =
-            [
-                await PackFileAsync("stub-core"),
-                await PackFileAsync("pocket-map"),
-                new { path = "mods/handmade.jar", hashes = new { sha1 = new string('0', 40) } },
-            ];
-            await using var index = zip.CreateEntry("modrinth.index.json").Open();
-            await JsonSerializer.SerializeAsync(index, new
-            {
-                formatVersion = 1,
-                game = "minecraft",
-                versionId = "1.0.0",
-                name = "Two Mods",
-                files,
-                dependencies = new Dictionary<string, string> { ["minecraft"] = "1.20.1", ["fabric-loader"] = "0.15.11" },
-            }, cancellationToken: None);
-        }
+        var pack = await standIn.MrpackAsync(directory, new { path = "mods/handmade.jar", hashes = new { sha1 = new string('0', 40) } });
 
         ProductionModBrowserService browser = new(Http, Settings);
         ModpackImportResult imported = await browser.ImportModpackAsync(pack, None);
@@ -92,22 +69,5 @@ public sealed class ModBrowserServicesTests(StandIn standIn)
         string exported = await browser.ExportGroupAsync(group, Path.Combine(directory, "out"), None);
         ModpackImportResult reimported = await browser.ImportModpackAsync(exported, None);
         Assert.Equal(group.Entries, reimported.ImportedGroup!.Entries);
-    }
-
-    /// <summary>A modrinth.index.json file line for the newest version of one of the stand-in's projects.</summary>
-    private async Task<object> PackFileAsync(string slug)
-    {
-        JsonElement file = (await Http.GetFromJsonAsync<JsonElement>($"{ModrinthBase}/project/{slug}/version", None))[0].GetProperty("files")[0];
-        return new
-        {
-            path = "mods/" + file.GetProperty("filename").GetString(),
-            hashes = new
-            {
-                sha1 = file.GetProperty("hashes").GetProperty("sha1").GetString(),
-                sha512 = file.GetProperty("hashes").GetProperty("sha512").GetString(),
-            },
-            downloads = new[] { file.GetProperty("url").GetString() },
-            fileSize = file.GetProperty("size").GetInt64(),
-        };
     }
 }

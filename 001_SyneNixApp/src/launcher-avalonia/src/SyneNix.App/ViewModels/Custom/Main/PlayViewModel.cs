@@ -1382,15 +1382,16 @@ public partial class PlayViewModel : PageViewModelBase
             return;
         }
 
+        var deleteFiles = result.OptionId == "delete" && filesProblem is null;
         try
         {
-            if (result.OptionId == "delete" && filesProblem is null && _backups is not null)
+            if (deleteFiles && _backups is not null)
             {
                 // Миры и настройки — в копию в папке лаунчера до того, как папка сборки удалится.
                 await _backups.CreateAsync(item.Id, item.Profile.Instance.Directory, "delete", null, CancellationToken.None);
             }
 
-            await _instances.DeleteAsync(item.Id, result.OptionId == "delete" && filesProblem is null, CancellationToken.None);
+            await _instances.DeleteAsync(item.Id, deleteFiles, CancellationToken.None);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
