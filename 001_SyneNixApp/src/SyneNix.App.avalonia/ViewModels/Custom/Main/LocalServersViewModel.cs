@@ -334,44 +334,50 @@ public partial class LocalServersViewModel : PageViewModelBase
         var directory = Path.Combine(root, safeName + "-" + Guid.NewGuid().ToString("N")[..6]);
 
         IsBusy = true;
-        await RunAsync(async () =>
+        try
         {
-            var profile = await _servers.CreateProfileAsync(new LocalServerProfile(
-                Guid.Empty, name, LocalServerKind.Vanilla, NewServerVersion!,
-                string.Empty, directory, string.Empty, port, 10, 2048, false,
-                LocalServerState.Stopped, null, null, null), cancellationToken);
+            await RunAsync(async () =>
+            {
+                var profile = await _servers.CreateProfileAsync(new LocalServerProfile(
+                    Guid.Empty, name, LocalServerKind.Vanilla, NewServerVersion!,
+                    string.Empty, directory, string.Empty, port, 10, 2048, false,
+                    LocalServerState.Stopped, null, null, null), cancellationToken);
 
-            // Владелец уже отметил согласие с EULA в мастере — лаунчер
-            // записывает его в папку сервера.
-            await _servers.AcceptEulaAsync(profile.Id, cancellationToken);
+                // Владелец уже отметил согласие с EULA в мастере — лаунчер
+                // записывает его в папку сервера.
+                await _servers.AcceptEulaAsync(profile.Id, cancellationToken);
 
-            StatusMessage = Loc.F("Скачиваем официальный сервер Minecraft {0}…", profile.MinecraftVersion);
-            var activity = new DownloadActivity(
-                _downloads, "server:" + profile.Id, Loc.F("Сервер «{0}»", name),
-                Loc.F("Minecraft {0} · официальный сервер", profile.MinecraftVersion), directory, 0);
-            try
-            {
-                await _servers.InstallAsync(profile.Id, new Progress<double>(value => activity.Report(value)), cancellationToken);
-                await activity.CompleteAsync();
-            }
-            catch (OperationCanceledException)
-            {
-                await activity.FailAsync(Loc.T("Отменено."));
-                throw;
-            }
-            catch
-            {
-                await activity.FailAsync(Loc.T("Сервер не скачался — причина показана на странице «Мои серверы»."));
-                throw;
-            }
-            StatusMessage = Loc.F("Сервер «{0}» готов. Нажмите «Запустить».", name);
-            EulaAccepted = false;
-            IsWizardOpen = false;
-            WizardStep = 1;
-            await RefreshAsync(cancellationToken);
-            Selected = Servers.FirstOrDefault(server => server.Id == profile.Id);
-        });
-        IsBusy = false;
+                StatusMessage = Loc.F("Скачиваем официальный сервер Minecraft {0}…", profile.MinecraftVersion);
+                var activity = new DownloadActivity(
+                    _downloads, "server:" + profile.Id, Loc.F("Сервер «{0}»", name),
+                    Loc.F("Minecraft {0} · официальный сервер", profile.MinecraftVersion), directory, 0);
+                try
+                {
+                    await _servers.InstallAsync(profile.Id, new Progress<double>(value => activity.Report(value)), cancellationToken);
+                    await activity.CompleteAsync();
+                }
+                catch (OperationCanceledException)
+                {
+                    await activity.FailAsync(Loc.T("Отменено."));
+                    throw;
+                }
+                catch
+                {
+                    await activity.FailAsync(Loc.T("Сервер не скачался — причина показана на странице «Мои серверы»."));
+                    throw;
+                }
+                StatusMessage = Loc.F("Сервер «{0}» готов. Нажмите «Запустить».", name);
+                EulaAccepted = false;
+                IsWizardOpen = false;
+                WizardStep = 1;
+                await RefreshAsync(cancellationToken);
+                Selected = Servers.FirstOrDefault(server => server.Id == profile.Id);
+            });
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     [RelayCommand]
