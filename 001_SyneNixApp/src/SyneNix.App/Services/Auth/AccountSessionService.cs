@@ -205,6 +205,9 @@ public sealed class AccountSessionService : IAccountSessionService, IAccessToken
                 return null;
 
             var result = await RefreshWithRaceRetryAsync(session.AccountId, session.DisplayName, session.RefreshToken, cancellationToken);
+            // The session may have been signed out or detached while the refresh was in flight.
+            if (!ReferenceEquals(_current, session))
+                return null;
             Apply(result, "token refresh");
             if (!result.IsAuthenticated && result.ErrorCode is not null && InvalidSessionCodes.Contains(result.ErrorCode))
             {
