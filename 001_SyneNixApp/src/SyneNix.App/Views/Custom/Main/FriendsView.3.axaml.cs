@@ -41,6 +41,10 @@ public partial class FriendsView : UserControl
 
         AttachedToVisualTree += async (_, _) =>
         {
+            UnsubscribeViewModelEvents(_vm);
+            SubscribeViewModelEvents(_vm);
+            SubscribeChatItems();
+
             await _vm.InitializeAndFocusSearchAsync();
             await SetupChatNotificationsAsync();
 
