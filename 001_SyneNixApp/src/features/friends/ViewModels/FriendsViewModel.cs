@@ -687,6 +687,10 @@ public partial class FriendsViewModel : PageViewModelBase
         {
             ErrorMessage = ex.Message;
         }
+        catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidOperationException)
+        {
+            ErrorMessage = UserFacingError.Describe(ex);
+        }
     }
 
     private Task AcceptAsync(FriendRequestItemViewModel request)
