@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using SyneNix.Core.Auth;
 using SyneNix.Core.Models.Auth;
 using SyneNix.Core.Models.Builds;
@@ -52,6 +54,19 @@ public sealed class StandInClientsTests(StandIn standIn)
 
         await alex.RemoveAsync(request.PlayerId, None);
         Assert.DoesNotContain(await steve.GetFriendsAsync(None), friend => friend.DisplayName == "Alex");
+    }
+
+    [Fact]
+    public async Task AFriendsRequestThatGetsNoAnswerFailsAsNoConnection()
+    {
+        using TcpListener silent = new(IPAddress.Loopback, 0);
+        silent.Start();
+        MemorySettings settings = new(standIn.Settings with { FtApiBaseUrl = "http://" + silent.LocalEndpoint });
+        HttpSocialService social = new(new HttpClient { Timeout = TimeSpan.FromSeconds(1) }, settings, new FixedToken("token"));
+
+        SocialException error = await Assert.ThrowsAsync<SocialException>(() => social.GetFriendsAsync(None));
+
+        Assert.Equal("network", error.Code);
     }
 
     [Fact]

@@ -244,6 +244,10 @@ public sealed class HttpSocialService : ISocialService
         {
             throw new SocialException("network", Loc.T("Нет связи с FT. Проверьте подключение."));
         }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            throw new SocialException("network", Loc.T("Нет связи с FT. Проверьте подключение."));
+        }
 
         using (response)
         {
