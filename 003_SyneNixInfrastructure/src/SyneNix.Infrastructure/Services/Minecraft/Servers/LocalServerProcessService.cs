@@ -258,7 +258,8 @@ public sealed partial class LocalServerProcessService(
         string directory = (await FindAsync(profileId, cancellationToken)).WorkingDirectory;
         Directory.CreateDirectory(directory);
         await JsonFileStore.WriteAsync(Path.Combine(directory, "whitelist.json"),
-            players.DistinctBy(player => player.Uuid).Select(player => new PlayerEntry(player.Uuid, player.Name)).ToList(),
+            players.DistinctBy(player => string.IsNullOrEmpty(player.Uuid) ? "name:" + player.Name : player.Uuid)
+                .Select(player => new PlayerEntry(player.Uuid, player.Name)).ToList(),
             cancellationToken);
         if (SessionOf(profileId).IsRunning)
             await SendCommandAsync(profileId, "whitelist reload", cancellationToken);
