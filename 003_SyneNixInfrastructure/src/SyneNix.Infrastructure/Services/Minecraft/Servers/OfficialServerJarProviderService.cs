@@ -116,7 +116,7 @@ public sealed class OfficialServerJarProviderService : IServerJarProviderService
         var xml = XDocument.Parse(versionsXml);
         var all = xml.Descendants("version").Select(x => x.Value).ToArray();
         var matches = all.Where(x => x.StartsWith($"{minecraftVersion}-", StringComparison.OrdinalIgnoreCase)).ToArray();
-        var latest = matches.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).LastOrDefault();
+        var latest = matches.OrderBy(x => x, Comparer<string>.Create(CompareVersions)).LastOrDefault();
         if (string.IsNullOrWhiteSpace(latest))
         {
             throw new InvalidOperationException($"Forge loader version was not found for Minecraft {minecraftVersion}.");
@@ -135,8 +135,45 @@ public sealed class OfficialServerJarProviderService : IServerJarProviderService
         var matches = all
             .Where(x => string.IsNullOrWhiteSpace(prefix) || x.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             .ToArray();
-        return matches.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).LastOrDefault()
+        return matches.OrderBy(x => x, Comparer<string>.Create(CompareVersions)).LastOrDefault()
             ?? throw new InvalidOperationException($"NeoForge loader version was not found for Minecraft {minecraftVersion}.");
+    }
+
+    private static int CompareVersions(string? left, string? right)
+    {
+        var a = (left ?? string.Empty).Split('.', '-');
+        var b = (right ?? string.Empty).Split('.', '-');
+        for (var i = 0; i < Math.Max(a.Length, b.Length); i++)
+        {
+            var x = i < a.Length ? a[i] : null;
+            var y = i < b.Length ? b[i] : null;
+            var xNum = long.TryParse(x, out var nx);
+            var yNum = long.TryParse(y, out var ny);
+            int result;
+            if (xNum && yNum)
+            {
+                result = nx.CompareTo(ny);
+            }
+            else if (xNum || yNum)
+            {
+                result = xNum ? 1 : -1;
+            }
+            else if (x is null || y is null)
+            {
+                result = x is null ? (y is null ? 0 : 1) : -1;
+            }
+            else
+            {
+                result = string.Compare(x, y, StringComparison.OrdinalIgnoreCase);
+            }
+
+            if (result != 0)
+            {
+                return result;
+            }
+        }
+
+        return 0;
     }
 
     private static string ToNeoForgePrefix(string minecraftVersion)
