@@ -1,141 +1,82 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Collections;
-using Avalonia.Controls.Presenters;
-using Avalonia.Controls.Primitives;
-using Avalonia.Controls.Shapes;
-using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Media;
+using Avalonia.Threading;
+using System;
 
-namespace SyneNix.App.Views.Components.Mods;
-
-/// <summary>
-/// Filter header of the Mods browser: a row of option buttons that mark the selected one
-/// with a dot, and a row of loader buttons.
-/// </summary>
-public partial class ModFilterHeader : UserControl
+namespace SyneNix.App.Views.Components.Mods
 {
-    private const string SelectedClass = "selected";
-    private const string OptionClass = "ft-mod-filter-option";
-    private const string LoaderClass = "ft-mod-filter-loader";
-    private const string SelectionMarkerBrushKey = "Ft.Brush.Interactive.Primary";
-
-    /// <summary>
-    /// Button chrome with background, border and corner radius taken from the templated control.
-    /// </summary>
-    private static Control CreateOutlinedChrome()
+    public partial class ModFilterHeader : UserControl
     {
-        var border = new Border();
-        border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-        border.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
-        border.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
-        border.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
-        border.Child = CreateContentPresenter();
-        return border;
-    }
+        private const double LayoutGapsWidth = 36;
+        private const double LayoutSafetyMargin = 8;
+        private const double SortLabelBreakpoint = 900;
 
-    /// <summary>
-    /// Button chrome with background and corner radius only.
-    /// </summary>
-    private static Control CreateFlatChrome()
-    {
-        var border = new Border();
-        border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-        border.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
-        border.Child = CreateContentPresenter();
-        return border;
-    }
+        private double _fullLoadersWidth;
+        private bool _layoutUpdateQueued;
 
-    private static ContentPresenter CreateContentPresenter()
-    {
-        var presenter = new ContentPresenter();
-        presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-        presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
-        presenter.Bind(MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
-        presenter.Bind(HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
-        presenter.Bind(VerticalAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty));
-        return presenter;
-    }
-
-    /// <summary>
-    /// Button for a filter option: its label and a dot shown while the option is selected.
-    /// </summary>
-    private static Control CreateOptionButton()
-    {
-        var button = new Button();
-        button.Classes.Add(OptionClass);
-        button.BindClass(SelectedClass, new Binding("IsSelected"), null);
-        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
-
-        var grid = new Grid
+        public ModFilterHeader()
         {
-            ColumnDefinitions = new ColumnDefinitions
+            InitializeComponent();
+            SizeChanged += OnSizeChanged;
+            AttachedToVisualTree += OnAttachedToVisualTree;
+        }
+
+        private void OnAttachedToVisualTree(object? sender, Avalonia.VisualTreeAttachmentEventArgs eventArgs)
+        {
+            QueueLayoutModeUpdate();
+        }
+
+        private void OnSizeChanged(object? sender, SizeChangedEventArgs eventArgs)
+        {
+            QueueLayoutModeUpdate();
+        }
+
+        private void QueueLayoutModeUpdate()
+        {
+            if (_layoutUpdateQueued)
             {
-                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
-                new ColumnDefinition(GridLength.Auto),
-            },
-            ColumnSpacing = 10,
-        };
+                return;
+            }
 
-        var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
-        label.Bind(TextBlock.ForegroundProperty, CreateButtonForegroundBinding());
-        grid.Children.Add(label);
+            _layoutUpdateQueued = true;
+            Dispatcher.UIThread.Post(UpdateLayoutMode, DispatcherPriority.Loaded);
+        }
 
-        var marker = new Ellipse
+        private void UpdateLayoutMode()
         {
-            Width = 7,
-            Height = 7,
-            VerticalAlignment = VerticalAlignment.Center,
-        };
-        Grid.SetColumn(marker, 1);
-        marker.Bind(Shape.FillProperty, marker.GetResourceObservable(SelectionMarkerBrushKey));
-        marker.Bind(IsVisibleProperty, new Binding("IsSelected"));
-        grid.Children.Add(marker);
+            _layoutUpdateQueued = false;
 
-        button.Content = grid;
-        return button;
-    }
-
-    /// <summary>
-    /// Horizontal panel that lays out the filter buttons.
-    /// </summary>
-    private static Panel CreateItemsPanel()
-    {
-        return new StackPanel { Orientation = Orientation.Horizontal };
-    }
-
-    /// <summary>
-    /// Button for a loader choice: a single line of text.
-    /// </summary>
-    private static Control CreateLoaderButton()
-    {
-        var button = new Button();
-        button.Classes.Add(LoaderClass);
-        button.BindClass(SelectedClass, new Binding("IsSelected"), null);
-        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
-
-        var label = new TextBlock
-        {
-            TextWrapping = TextWrapping.NoWrap,
-            VerticalAlignment = VerticalAlignment.Center,
-        };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
-        label.Bind(TextBlock.ForegroundProperty, CreateButtonForegroundBinding());
-
-        button.Content = label;
-        return button;
-    }
-
-    private static Binding CreateButtonForegroundBinding()
-    {
-        return new Binding(nameof(TemplatedControl.Foreground))
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+            if (LoaderButtonsScroller.IsVisible)
             {
-                AncestorType = typeof(Button),
-            },
-        };
+                var measuredLoadersWidth = Math.Max(
+                    LoaderButtonsHost.DesiredSize.Width + 6,
+                    LoaderButtonsScroller.Extent.Width);
+                if (measuredLoadersWidth > 0)
+                {
+                    _fullLoadersWidth = measuredLoadersWidth;
+                }
+            }
+
+            if (_fullLoadersWidth <= 0 || Bounds.Width <= 0)
+            {
+                return;
+            }
+
+            SortLabel.IsVisible = Bounds.Width >= SortLabelBreakpoint;
+
+            double sortWidth = 180;
+            if (SortLabel.IsVisible)
+            {
+                sortWidth += SortLabel.DesiredSize.Width + 10;
+            }
+
+            var versionWidth = Math.Max(VersionHost.DesiredSize.Width, VersionHost.Bounds.Width);
+            var categoryWidth = Math.Max(CategoryHost.DesiredSize.Width, CategoryHost.Bounds.Width);
+            var leftControlsWidth = versionWidth + categoryWidth + sortWidth + LayoutGapsWidth + LayoutSafetyMargin;
+            var useCompactLoaders = Bounds.Width < leftControlsWidth + _fullLoadersWidth;
+
+            LoaderButtonsScroller.IsVisible = !useCompactLoaders;
+            LoaderDropdownHost.IsVisible = useCompactLoaders;
+        }
     }
 }
