@@ -19,7 +19,7 @@ public sealed class PlayerAvatarService
     private const int SkinHeadScale = 16;
     private readonly IAccountSessionService _sessions;
     private readonly IPlayerAppearanceService _appearance;
-    private readonly IHttpClientFactory _http;
+    private readonly IHttpClientFactory _httpClientFactory;
     private readonly AppPaths _paths;
     private Guid? _accountId;
     private bool _loaded;
@@ -27,12 +27,12 @@ public sealed class PlayerAvatarService
     public PlayerAvatarService(
         IAccountSessionService sessions,
         IPlayerAppearanceService appearance,
-        IHttpClientFactory http,
+        IHttpClientFactory httpClientFactory,
         AppPaths paths)
     {
         _sessions = sessions;
         _appearance = appearance;
-        _http = http;
+        _httpClientFactory = httpClientFactory;
         _paths = paths;
         _sessions.SessionChanged += (_, _) =>
         {
@@ -92,7 +92,7 @@ public sealed class PlayerAvatarService
 
         try
         {
-            using var bitmap = ImageSafety.DecodeFileToWidth(sourcePath, MaxSourceBytes, 128, ImageSafety.PlayerPictures, 40_000_000L);
+            using var bitmap = ImageSafety.DecodeFileToWidth(sourcePath, MaxSourceBytes, 128, ImageSafety.PlayerPictures, ImageSafety.MaxPixels);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             bitmap.Save(path);
         }
@@ -125,7 +125,7 @@ public sealed class PlayerAvatarService
                 return null;
             }
 
-            HttpClient http = _http.CreateClient(nameof(PlayerAvatarService));
+            HttpClient http = _httpClientFactory.CreateClient(nameof(PlayerAvatarService));
             http.Timeout = TimeSpan.FromSeconds(15);
             byte[]? png = await Images.TextureDownload.GetPngAsync(
                 http,
@@ -146,7 +146,7 @@ public sealed class PlayerAvatarService
         try
         {
             return ImageSafety.DecodeFileToWidth(path, MaxSourceBytes, width,
-                ImageSafety.PlayerPictures, 40_000_000L);
+                ImageSafety.PlayerPictures, ImageSafety.MaxPixels);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or ArgumentException or InvalidOperationException or NotSupportedException

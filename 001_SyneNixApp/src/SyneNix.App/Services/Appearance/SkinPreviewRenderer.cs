@@ -21,8 +21,7 @@ public static class SkinPreviewRenderer
             throw new ArgumentException("A skin must be a 64x64 or 64x32 texture.", nameof(skin));
         }
 
-        const int W = DollWidth;
-        byte[] doll = new byte[W * 32 * 4];
+        byte[] doll = new byte[DollWidth * DollHeight * 4];
         int arm = slim ? 3 : 4;
         bool legacy = height == 32;
 

@@ -20,8 +20,8 @@ public static class SkinTextures
         }
 
         byte[] body = SkinPreviewRenderer.RenderFront(px, w, h, slim);
-        byte[] big = SkinPreviewRenderer.Scale(body, 16, 32, scale);
-        return ToBitmap(big, 16 * scale, 32 * scale, format, alpha);
+        return ToBitmap(SkinPreviewRenderer.Scale(body, SkinPreviewRenderer.DollWidth, SkinPreviewRenderer.DollHeight, scale),
+            SkinPreviewRenderer.DollWidth * scale, SkinPreviewRenderer.DollHeight * scale, format, alpha);
     }
 
     /// <summary>Renders the 8x8 head of a skin, scaled.</summary>
@@ -52,7 +52,7 @@ public static class SkinTextures
 
     private static (byte[] Pixels, int Width, int Height, PixelFormat Format, AlphaFormat Alpha) Decode(byte[] png)
     {
-        ImageSafety.Check(png, new HashSet<ImageKind> { ImageKind.Png }, 256L * 1024L);
+        ImageSafety.Check(png, new HashSet<ImageKind> { ImageKind.Png }, TextureDownload.MaxPixels);
         using MemoryStream input = new(png);
         using Bitmap bitmap = new(input);
         PixelSize size = bitmap.PixelSize;

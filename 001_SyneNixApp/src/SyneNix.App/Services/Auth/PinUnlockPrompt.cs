@@ -38,7 +38,7 @@ public sealed class PinUnlockPrompt : IAccountUnlock
             Message = Loc.T("На этом компьютере аккаунт защищён PIN-кодом. Забыли PIN — нажмите «Отмена» и войдите с паролем."),
             InputLabel = Loc.T("PIN-код"),
             InputIsSecret = true,
-            InputMaxLength = 6,
+            InputMaxLength = AccountPinService.MaxLength,
             ConfirmText = Loc.T("Войти"),
             // Runs on every input change: controls the Войти button and shows how long an
             // in-flight pause still lasts.
@@ -63,7 +63,7 @@ public sealed class PinUnlockPrompt : IAccountUnlock
                     default:
                         var after = _pins.GetState(accountId);
                         return after.LockedUntilUtc is null
-                            ? Loc.F("Неверный PIN. Попыток до паузы: {0}.", 5 - after.FailedAttempts)
+                            ? Loc.F("Неверный PIN. Попыток до паузы: {0}.", AccountPinService.FreeAttempts - after.FailedAttempts)
                             : Loc.F("Неверный PIN. Следующая попытка — через {0} с.", SecondsLeft(accountId));
                 }
             }

@@ -122,7 +122,7 @@ public sealed class ModCatalogPagedSource : IPagedTabSource<ModCatalogItemViewMo
         {
             var action = _actionFactory?.Invoke(entry);
             return action is null
-                ? new ModCatalogItemViewModel(entry, _imageLoader, (Func<CancellationToken, Task>?)null, "Установить")
+                ? new ModCatalogItemViewModel(entry, _imageLoader, null, "Установить")
                 : new ModCatalogItemViewModel(entry, _imageLoader, action.Value.Action, action.Value.ButtonText);
         }).ToArray();
         var open = _openDetails;

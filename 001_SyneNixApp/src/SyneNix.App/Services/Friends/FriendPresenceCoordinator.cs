@@ -19,11 +19,11 @@ public sealed class FriendPresenceCoordinator : IDisposable
     private readonly ConcurrentDictionary<Guid, FriendStatus> _statuses = new();
     private readonly ConcurrentDictionary<Guid, string> _servers = new();
     private readonly CancellationTokenSource _stop = new();
-    private readonly SemaphoreSlim _evaluate = new(1, 1);
+    private readonly SemaphoreSlim _evaluateGate = new(1, 1);
     private Task? _loop;
     private bool _running;
     private Guid? _account;
-    private int _games;
+    private int _runningGames;
     private string? _server;
 
     public FriendPresenceCoordinator(IFriendsPresenceService presence, IAccountSessionService accounts, ISettingsService settings, ILogger<FriendPresenceCoordinator> logger)
@@ -53,16 +53,16 @@ public sealed class FriendPresenceCoordinator : IDisposable
 
     public Task GameStartedAsync(string? server)
     {
-        Interlocked.Increment(ref _games);
+        Interlocked.Increment(ref _runningGames);
         _server = server;
         return PublishAsync();
     }
 
     public Task GameEndedAsync()
     {
-        if (Interlocked.Decrement(ref _games) <= 0)
+        if (Interlocked.Decrement(ref _runningGames) <= 0)
         {
-            _games = 0;
+            _runningGames = 0;
             _server = null;
         }
 
@@ -71,7 +71,7 @@ public sealed class FriendPresenceCoordinator : IDisposable
 
     public async Task EvaluateAsync(CancellationToken cancellationToken)
     {
-        await _evaluate.WaitAsync(cancellationToken);
+        await _evaluateGate.WaitAsync(cancellationToken);
         try
         {
             var settings = await _settings.LoadAsync(cancellationToken);
@@ -104,7 +104,7 @@ public sealed class FriendPresenceCoordinator : IDisposable
         }
         finally
         {
-            _evaluate.Release();
+            _evaluateGate.Release();
         }
     }
 
@@ -114,7 +114,7 @@ public sealed class FriendPresenceCoordinator : IDisposable
             return Task.CompletedTask;
 
         var state = new FriendPresenceState(
-            _games > 0 ? FriendStatus.Playing : FriendStatus.Online,
+            _runningGames > 0 ? FriendStatus.Playing : FriendStatus.Online,
             _server,
             null,
             DateTimeOffset.UtcNow);

@@ -26,8 +26,7 @@ public sealed class SidebarNavigationService : ISidebarNavigationService
         if (path.Length == 0)
             throw new ArgumentException(Loc.T("Маршрут должен содержать хотя бы одну хлебную крошку."), nameof(breadcrumbs));
 
-        var registration = new RouteRegistration(path, handler);
-        if (!_routes.TryAdd(route, registration))
+        if (!_routes.TryAdd(route, new RouteRegistration(path, handler)))
             throw new InvalidOperationException(Loc.F("Маршрут боковой панели '{0}' уже зарегистрирован.", route));
     }
 

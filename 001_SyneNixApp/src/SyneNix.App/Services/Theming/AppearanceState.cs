@@ -43,7 +43,7 @@ public sealed partial class AppearanceState : ObservableObject
         if (string.Equals(path, _loadedImagePath, StringComparison.OrdinalIgnoreCase) && BackgroundImage is not null) return;
         BackgroundImage = null; _loadedImagePath = null;
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return;
-        try { BackgroundImage = ImageSafety.DecodeFileToWidth(path, 20L * 1024 * 1024, 2560, ImageSafety.PlayerPictures, 40_000_000L); _loadedImagePath = path; }
+        try { BackgroundImage = ImageSafety.DecodeFileToWidth(path, 20L * 1024 * 1024, 2560, ImageSafety.PlayerPictures, ImageSafety.MaxPixels); _loadedImagePath = path; }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or NotSupportedException or InvalidDataException) { BackgroundImage = null; }
     }
 

@@ -30,7 +30,7 @@ public sealed class AppearanceThemeStore(AppPaths? paths = null)
         var file = Path.Combine(folder, id + ".json");
         try
         {
-            if (!File.Exists(file) || new FileInfo(file).Length > 64L * 1024) return null;
+            if (!File.Exists(file) || new FileInfo(file).Length > AppearanceProfileStore.MaxFileBytes) return null;
             return ThemeFiles.Parse(await File.ReadAllBytesAsync(file, cancellationToken), basePalette).Theme is { } loaded ? loaded with { Id = id } : null;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return null; }
