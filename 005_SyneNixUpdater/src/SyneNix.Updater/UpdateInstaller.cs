@@ -148,10 +148,10 @@ public static partial class UpdateInstaller
         Directory.CreateDirectory(installDir);
         RemoveLeftovers(installDir);
 
-        string target = Path.Combine(backupRoot, DateTimeOffset.UtcNow.ToString("yyyyMMdd-HHmmss-fff"));
-        Directory.CreateDirectory(target);
+        string backupDirectory = Path.Combine(backupRoot, DateTimeOffset.UtcNow.ToString("yyyyMMdd-HHmmss-fff"));
+        Directory.CreateDirectory(backupDirectory);
 
-        CopyTree(installDir, target);
+        CopyTree(installDir, backupDirectory);
         using ZipArchive archive = ZipFile.OpenRead(packagePath);
         List<ZipArchiveEntry> entries = archive.Entries.Where(entry => !string.IsNullOrEmpty(entry.Name)).ToList();
         List<string> added = entries
@@ -159,7 +159,7 @@ public static partial class UpdateInstaller
             .Where(destination => !File.Exists(destination))
             .Select(destination => Path.GetRelativePath(installDir, destination))
             .ToList();
-        var journal = new Journal(target, packageSha256, DateTimeOffset.UtcNow, added, version);
+        var journal = new Journal(backupDirectory, packageSha256, DateTimeOffset.UtcNow, added, version);
         WriteJournal(installDir, journal);
 
         try
@@ -181,7 +181,7 @@ public static partial class UpdateInstaller
         }
 
         WriteJournal(installDir, journal with { AppliedUtc = DateTimeOffset.UtcNow });
-        KeepOnlyBackup(backupRoot, target);
+        KeepOnlyBackup(backupRoot, backupDirectory);
     }
 
     public static void KeepOnlyBackup(string backupRoot, string keep)

@@ -33,10 +33,10 @@ public static class AppearanceResources
 
     public static void ApplyPalette(string palette)
     {
-        var app = Application.Current?.Resources;
-        if (app == null)
+        var resources = Application.Current?.Resources;
+        if (resources == null)
             return;
-        var merged = app.MergedDictionaries;
+        var merged = resources.MergedDictionaries;
         var slot = merged.FirstOrDefault(IsPaletteSlot);
         var include = new ResourceInclude(new Uri($"avares://{AssemblyName}/")) {
             Source = new Uri($"avares://{AssemblyName}{PaletteFolder}{palette}.axaml")

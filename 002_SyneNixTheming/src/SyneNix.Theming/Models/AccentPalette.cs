@@ -31,25 +31,25 @@ public static class AccentPalette
 		var pressed = Readable(ThemeContrast.Shade(primary, light ? -0.24 : -0.12), onAccent);
 		// Short brand text gets no large-text allowance; it needs normal 4.5:1
 		// against the proven page before we use the palette.
-		var text_brand = ThemeContrast.Ensure(accent, page, 4.5);
-		var stroke = Mix(page, accent, light ? 0.16 : 0.28);
-		if (ThemeContrast.Ratio(text, stroke) < 4.5)
+		var textBrand = ThemeContrast.Ensure(accent, page, 4.5);
+		var selectedCard = Mix(page, accent, light ? 0.16 : 0.28);
+		if (ThemeContrast.Ratio(text, selectedCard) < 4.5)
 		{
-			stroke = Mix(page, accent, light ? 0.08 : 0.14);
+			selectedCard = Mix(page, accent, light ? 0.08 : 0.14);
 		}
-		var brand = ThemeContrast.Ensure(accent, stroke, 3.0);
+		var strokeBrand = ThemeContrast.Ensure(accent, selectedCard, 3.0);
 		return new Dictionary<string, RgbColor>(StringComparer.Ordinal)
 		{
 			["Interactive.Primary"] = primary, ["Interactive.Primary.Hover"] = hover,
-			["Interactive.Primary.Pressed"] = pressed, ["Text.Brand"] = text_brand,
-			["Stroke.Brand"] = brand, ["Background.Card.Selected"] = stroke, ["Background.Brand"] = primary
+			["Interactive.Primary.Pressed"] = pressed, ["Text.Brand"] = textBrand,
+			["Stroke.Brand"] = strokeBrand, ["Background.Card.Selected"] = selectedCard, ["Background.Brand"] = primary
 		};
 	}
 
 	private static RgbColor Readable(RgbColor color, RgbColor onAccent) => ThemeContrast.Ensure(color, onAccent, 4.5);
 
 	private static RgbColor Mix(RgbColor from, RgbColor to, double t) =>
-		new(M(from.R, to.R, t), M(from.G, to.G, t), M(from.B, to.B, t));
+		new(MixChannel(from.R, to.R, t), MixChannel(from.G, to.G, t), MixChannel(from.B, to.B, t));
 
-	private static byte M(byte a, byte b, double t) => (byte)Math.Round(a + (b - a) * t);
+	private static byte MixChannel(byte a, byte b, double t) => (byte)Math.Round(a + (b - a) * t);
 }

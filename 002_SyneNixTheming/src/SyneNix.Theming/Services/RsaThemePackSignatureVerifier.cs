@@ -56,13 +56,11 @@ public sealed class RsaThemePackSignatureVerifier : IThemePackSignatureVerifier
 			using var rsa = RSA.Create();
 			rsa.ImportFromPem(publicKeyPem.AsSpan());
 
-			var verified = rsa.VerifyData(
+			return Task.FromResult(rsa.VerifyData(
 				payload,
 				signature,
 				HashAlgorithmName.SHA256,
-				RSASignaturePadding.Pkcs1);
-
-			return Task.FromResult(verified);
+				RSASignaturePadding.Pkcs1));
 		}
 		catch (FormatException)
 		{

@@ -40,10 +40,10 @@ public sealed class SupportReportService : ISupportReportService
             await AddTextAsync(zip, "summary.txt", Summary(), cancellationToken);
             if (File.Exists(this.paths.SettingsFile))
                 await AddFileAsync(zip, "settings.json", this.paths.SettingsFile, cancellationToken);
-            foreach (var path2 in Newest(this.paths.LogsDirectory, "*.log", MaxLogFiles))
-                await AddFileAsync(zip, "logs/" + Path.GetFileName(path2), path2, cancellationToken);
-            foreach (var path2 in Newest(Path.Combine(this.paths.LogsDirectory, "crashes"), "*.json", MaxCrashReports))
-                await AddFileAsync(zip, "crashes/" + Path.GetFileName(path2), path2, cancellationToken);
+            foreach (var logFile in Newest(this.paths.LogsDirectory, "*.log", MaxLogFiles))
+                await AddFileAsync(zip, "logs/" + Path.GetFileName(logFile), logFile, cancellationToken);
+            foreach (var crashFile in Newest(Path.Combine(this.paths.LogsDirectory, "crashes"), "*.json", MaxCrashReports))
+                await AddFileAsync(zip, "crashes/" + Path.GetFileName(crashFile), crashFile, cancellationToken);
             var instances = this.Instances().ToArray();
             foreach (var (instance, diagnostic) in NewestAcross(instances, "crash-reports", "crash-*.txt", MaxGameCrashReports))
                 await AddFileAsync(zip, "game/" + EntryName(instance) + "/crash-reports/" + Path.GetFileName(diagnostic), diagnostic, cancellationToken);

@@ -5,14 +5,14 @@ namespace SyneNix.Presentation.Navigation;
 /// <summary>
 /// Shows pages in the window and keeps the pages left behind for <see cref="GoBackAsync"/>.
 /// </summary>
-public sealed class NavigationService(IViewModelFactory viewModels, WindowViewModelBase window) : INavigationService
+public sealed class NavigationService(IViewModelFactory viewModelFactory, WindowViewModelBase window) : INavigationService
 {
     private readonly Stack<PageViewModelBase> _backStack = new();
 
     public Task NavigateToAsync<TViewModel>(bool clearBackStack = false, CancellationToken cancellationToken = default)
         where TViewModel : PageViewModelBase
     {
-        TViewModel page = viewModels.Create<TViewModel>();
+        TViewModel page = viewModelFactory.Create<TViewModel>();
         if (clearBackStack)
         {
             _backStack.Clear();

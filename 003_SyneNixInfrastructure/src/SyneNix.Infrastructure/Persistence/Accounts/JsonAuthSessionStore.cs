@@ -79,8 +79,7 @@ public sealed class JsonAuthSessionStore : IAuthSessionStore
 
     public async Task<StoredAuthSession?> LoadAsync(Guid accountId, CancellationToken cancellationToken)
     {
-        var sessions = await ListAsync(cancellationToken);
-        return sessions.FirstOrDefault(x => x.AccountId == accountId);
+        return (await ListAsync(cancellationToken)).FirstOrDefault(x => x.AccountId == accountId);
     }
 
     public Task<string?> ReadRefreshTokenAsync(Guid accountId, CancellationToken cancellationToken)

@@ -30,8 +30,7 @@ public sealed class JsonManagedJavaStore : IManagedJavaStore
     {
         await JsonFileStore.LockedAsync(_paths.ManagedJavaFile, async () =>
         {
-            var runtimes = await ListAsync(cancellationToken);
-            var list = runtimes.ToList();
+            var list = (await ListAsync(cancellationToken)).ToList();
             list.RemoveAll(x => string.Equals(x.Id, runtime.Id, StringComparison.OrdinalIgnoreCase));
             list.Add(runtime);
             await JsonFileStore.WriteAsync(_paths.ManagedJavaFile, list, cancellationToken);
@@ -42,8 +41,7 @@ public sealed class JsonManagedJavaStore : IManagedJavaStore
     {
         await JsonFileStore.LockedAsync(_paths.ManagedJavaFile, async () =>
         {
-            var runtimes = await ListAsync(cancellationToken);
-            var list = runtimes.ToList();
+            var list = (await ListAsync(cancellationToken)).ToList();
             var existing = list.FirstOrDefault(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase));
             list.RemoveAll(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase));
             await JsonFileStore.WriteAsync(_paths.ManagedJavaFile, list, cancellationToken);

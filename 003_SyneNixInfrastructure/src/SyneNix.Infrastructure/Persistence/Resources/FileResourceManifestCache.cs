@@ -27,8 +27,7 @@ public sealed class FileResourceManifestCache : IResourceManifestCache
 
     public Task StoreManifestAsync(string channel, string culture, ResourcePackManifest manifest, CancellationToken cancellationToken)
     {
-        var path = GetManifestPath(channel, culture);
-        return JsonFileStore.WriteAsync(path, manifest, cancellationToken);
+        return JsonFileStore.WriteAsync(GetManifestPath(channel, culture), manifest, cancellationToken);
     }
 
     private string GetManifestPath(string channel, string culture)

@@ -17,19 +17,19 @@ public sealed class SecureSettingsService : ISettingsService
         new(nameof(LauncherSettings.PasteApiToken), x => x.PasteApiToken, (x, v) => x with { PasteApiToken = v })
     ];
 
-    private readonly JsonSettingsService _file;
+    private readonly JsonSettingsService _fileSettings;
     private readonly ISecretStore _secretStore;
     private volatile Snapshot? _last;
 
-    public SecureSettingsService(JsonSettingsService file, ISecretStore secretStore)
+    public SecureSettingsService(JsonSettingsService fileSettings, ISecretStore secretStore)
     {
-        _file = file;
+        _fileSettings = fileSettings;
         _secretStore = secretStore;
     }
 
     public async Task<LauncherSettings> LoadAsync(CancellationToken cancellationToken)
     {
-        var stored = await _file.LoadAsync(cancellationToken);
+        var stored = await _fileSettings.LoadAsync(cancellationToken);
         var last = _last;
         if (last is not null && ReferenceEquals(last.Stored, stored))
             return last.Loaded;
@@ -76,7 +76,7 @@ public sealed class SecureSettingsService : ISettingsService
                 await _secretStore.SaveSecretAsync(secret.Name, value, cancellationToken);
         }
 
-        await _file.SaveAsync(stored, cancellationToken);
+        await _fileSettings.SaveAsync(stored, cancellationToken);
         _last = new Snapshot(stored, settings);
     }
 

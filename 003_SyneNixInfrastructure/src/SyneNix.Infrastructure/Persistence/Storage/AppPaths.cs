@@ -21,11 +21,11 @@ public sealed class AppPaths
 
     public AppPaths(string? root = null)
     {
-        var cliRoot = Environment.GetEnvironmentVariable("FT_LAUNCHER_DATA_ROOT");
+        var environmentRoot = Environment.GetEnvironmentVariable("FT_LAUNCHER_DATA_ROOT");
         Root = string.IsNullOrWhiteSpace(root)
-            ? string.IsNullOrWhiteSpace(cliRoot)
+            ? string.IsNullOrWhiteSpace(environmentRoot)
                 ? Path.Combine(GetBaseDirectory(), "CalbeTia", "SyneNix")
-                : Path.GetFullPath(cliRoot)
+                : Path.GetFullPath(environmentRoot)
             : root;
     }
 

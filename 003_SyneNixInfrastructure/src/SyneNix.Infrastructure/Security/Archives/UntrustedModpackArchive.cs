@@ -58,8 +58,8 @@ public static class UntrustedModpackArchive
         {
             if (BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(position)) != 0x06054b50u)
                 continue;
-            var entries = BinaryPrimitives.ReadUInt16LittleEndian(buffer.AsSpan(position + 10));
-            if (entries != 0xFFFF && entries > limits.MaxEntries)
+            var entryCount = BinaryPrimitives.ReadUInt16LittleEndian(buffer.AsSpan(position + 10));
+            if (entryCount != 0xFFFF && entryCount > limits.MaxEntries)
                 throw new ModpackImportRejectedException(
                     Loc.F("В архиве больше {0} файлов.", limits.MaxEntries));
             return;

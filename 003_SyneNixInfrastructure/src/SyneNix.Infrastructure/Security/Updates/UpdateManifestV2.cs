@@ -93,9 +93,8 @@ public sealed partial record UpdateManifestV2(
             DateTimeStyles.AdjustToUniversal|DateTimeStyles.AssumeUniversal,out var parsed))return false;
         value=new DateTimeOffset(DateTime.SpecifyKind(parsed,DateTimeKind.Utc));return true;
     }
-    private static bool HasDuplicateKeys(JsonElement element)=>new[]{element.EnumerateObject()}
-        .Any(_=>element.EnumerateObject().Select(property=>property.Name)
-        .GroupBy(name=>name,StringComparer.Ordinal).Any(group=>group.Count()>1));
+    private static bool HasDuplicateKeys(JsonElement element)=>element.EnumerateObject().Select(property=>property.Name)
+        .GroupBy(name=>name,StringComparer.Ordinal).Any(group=>group.Count()>1);
     private static string CleanNotes(string? notes)
     {
         if(string.IsNullOrEmpty(notes))return string.Empty;

@@ -28,8 +28,8 @@ public sealed class MockGameLaunchService : IGameLaunchService
         => Task.FromResult<IReadOnlyList<JavaInstallation>>(new[]
         {
             new JavaInstallation("java", "system", 17, true, "System", "Detected"),
-            new JavaInstallation($"{(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "C:\\\\Program Files\\\\Zulu\\\\zulu-17\\\\bin\\\\javaw.exe" : "/usr/bin/java")}", "17", 17, true, "System", "Detected"),
-            new JavaInstallation($"{(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "C:\\\\Program Files\\\\Java\\\\jdk-21\\\\bin\\\\javaw.exe" : "/usr/lib/jvm/java-21-openjdk/bin/java")}", "21", 21, false, "System", "Detected")
+            new JavaInstallation(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "C:\\\\Program Files\\\\Zulu\\\\zulu-17\\\\bin\\\\javaw.exe" : "/usr/bin/java", "17", 17, true, "System", "Detected"),
+            new JavaInstallation(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "C:\\\\Program Files\\\\Java\\\\jdk-21\\\\bin\\\\javaw.exe" : "/usr/lib/jvm/java-21-openjdk/bin/java", "21", 21, false, "System", "Detected")
         });
 
     public Task<LaunchPlan> CreateLaunchPlanAsync(LaunchOptions options, CancellationToken cancellationToken)
