@@ -18,7 +18,7 @@ public static class ContentEndpoints
     private const int MaxSaves = 5;
     private const long MaxSaveBytes = 100L * 1024 * 1024;
     private const long MaxCloudBytes = 200L * 1024 * 1024;
-    private static readonly string[] DeniedFileNames = ["xray", "wurst"];
+    private static readonly string[] DeniedFileNameWords = ["xray", "wurst"];
     private static readonly byte[] PngSignature = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
 
     public static void Map(WebApplication app)
@@ -192,7 +192,7 @@ public static class ContentEndpoints
 
         string[] unexpected = body.Files
             .Select(file => file.Name!)
-            .Where(name => DeniedFileNames.Any(word => name.Contains(word, StringComparison.OrdinalIgnoreCase)))
+            .Where(name => DeniedFileNameWords.Any(word => name.Contains(word, StringComparison.OrdinalIgnoreCase)))
             .ToArray();
         return Results.Json(new { Allowed = unexpected.Length == 0, Policy = "denylist", UnexpectedFiles = unexpected, MissingContent = Array.Empty<string>() }, StubState.Json);
     }

@@ -9,7 +9,7 @@ public static class SocialEndpoints
     private const string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
     private const int FriendLimit = 1000;
     private const int GroupLimit = 50;
-    private const int MessageLength = 2000;
+    private const int MaxMessageLength = 2000;
 
     public static void Map(WebApplication app)
     {
@@ -282,9 +282,9 @@ public static class SocialEndpoints
     {
         Guid me = Me(http).Id;
         string text = body.Body?.Trim() ?? string.Empty;
-        if (text.Length is 0 or > MessageLength)
+        if (text.Length is 0 or > MaxMessageLength)
         {
-            return AuthEndpoints.Problem(400, "invalid_content", $"A message holds 1 to {MessageLength} characters.");
+            return AuthEndpoints.Problem(400, "invalid_content", $"A message holds 1 to {MaxMessageLength} characters.");
         }
 
         lock (state.Sync)

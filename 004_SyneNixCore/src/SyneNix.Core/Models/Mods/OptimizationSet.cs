@@ -29,7 +29,7 @@ public static class OptimizationSet
 
     public static IReadOnlyList<IReadOnlyList<OptimizationMod>> Roles =>
         Mods.GroupBy(mod => mod.Role, StringComparer.Ordinal)
-            .Select(role => (IReadOnlyList<OptimizationMod>)role.ToArray())
+            .Select(role => role.ToArray())
             .ToArray();
 
     private static IReadOnlyList<OptimizationMod> Load()

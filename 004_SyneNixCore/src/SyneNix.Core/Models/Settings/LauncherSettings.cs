@@ -38,8 +38,8 @@ public sealed record LauncherSettings
     public string PostExitCommand { get; init; } = "";
 
     public int MaxDownloadThreads { get; init; } = 6;
-    public int MinMemoryMb { get; init; } = 2048;
-    public int MaxMemoryMb { get; init; } = 6144;
+    public int MinMemoryMb { get; init; } = PerformanceTiers.ShippedMinMemoryMb;
+    public int MaxMemoryMb { get; init; } = PerformanceTiers.ShippedMaxMemoryMb;
     public int GameWindowWidth { get; init; } = 1280;
     public int GameWindowHeight { get; init; } = 720;
     public bool Fullscreen { get; init; }

@@ -124,7 +124,7 @@ public static class PerformanceTiers
     public static int RecommendedMaxMemoryMb(long memoryBytes)
     {
         var raw = memoryBytes / 1024 / 1024 / 2 / 256 * 256;
-        return (int)Math.Clamp(raw, 1024, 6144);
+        return (int)Math.Clamp(raw, 1024, ShippedMaxMemoryMb);
     }
 
     /// <summary>

@@ -2,7 +2,7 @@ using SyneNix.Core.Models.Social;
 
 namespace SyneNix.Core.Services.Social;
 
-/// <summary>§4.5 bundle lifecycle - the snapshot is the whole launchable
+/// <summary>Bundle lifecycle: the snapshot is the whole launchable
 /// profile (reference layout: <c>config/</c>, <c>resourcepacks/</c>,
 /// <c>shaderpacks/</c>, <c>effects/</c>), so a friend sees the same mods,
 /// resources and effects, while instance-local identity stays home.</summary>
@@ -14,7 +14,7 @@ public interface ISharedBuildPackager
 
     /// <summary>Unpack a friend's snapshot into a NEW profile that already
     /// carries the same mods, resources and effects. The local bulk ingest
-    /// (same §4.3.2 composition rules remote apply_snapshot honours) runs
+    /// (same composition rules remote apply_snapshot honours) runs
     /// targeted at just that one new profile; <paramref name="progress"/>
     /// reports the ingest phases for the "Установка" overlay (mods count
     /// dominates a modpack install's latency, so it must not look frozen).</summary>

@@ -2,7 +2,7 @@ using SyneNix.Core.Models.Social;
 
 namespace SyneNix.Core.Services.Social;
 
-/// <summary>§4.5/§4.6 over <c>ISocialClient</c> - group-keyed
+/// <summary>Over <c>ISocialClient</c> - group-keyed
 /// chats and shared builds (groups of one).</summary>
 public interface ISocialService
 {
@@ -13,8 +13,8 @@ public interface ISocialService
     Task AcceptRequestAsync(Guid playerId, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Remove a ratified friendship (<c>DELETE /v1/social/friends/{playerId}</c>,
-    /// FriendHub §3.8). Idempotent: removing an absent friend still leads to
+    /// Remove a ratified friendship (<c>DELETE /v1/social/friends/{playerId}</c>).
+    /// Idempotent: removing an absent friend still leads to
     /// a not-a-friend end state.
     /// </summary>
     Task RemoveAsync(Guid playerId, CancellationToken cancellationToken);
@@ -28,7 +28,7 @@ public interface ISocialService
     Task<SocialChatMessage> SendMessageAsync(Guid friendPlayerId, string body, CancellationToken cancellationToken);
     Task MarkChatReadAsync(Guid friendPlayerId, CancellationToken cancellationToken);
 
-    // shared builds (§4.5) - profile zip, encrypted to the group
+    // shared builds - profile zip, encrypted to the group
     Task<SharedBuildInfo> ShareBuildAsync(ShareBuildRequest request, CancellationToken cancellationToken);
     Task<IReadOnlyList<SharedBuildInfo>> GetIncomingBuildsAsync(CancellationToken cancellationToken);
     Task<IReadOnlyList<SharedBuildInfo>> GetMyBuildsAsync(CancellationToken cancellationToken);
