@@ -33,9 +33,9 @@ public sealed record FtApiProblem(
                 using var document = JsonDocument.Parse(content);
                 if (document.RootElement.ValueKind == JsonValueKind.Object)
                 {
-                    code = String(document.RootElement, "code");
-                    title = String(document.RootElement, "title");
-                    traceId = String(document.RootElement, "traceId");
+                    code = ReadString(document.RootElement, "code");
+                    title = ReadString(document.RootElement, "title");
+                    traceId = ReadString(document.RootElement, "traceId");
                 }
             }
         }
@@ -68,7 +68,7 @@ public sealed record FtApiProblem(
             ? Loc.F("{0} Код обращения: {1}.", message, reference)
             : message;
 
-    private static string? String(JsonElement element, string name) =>
+    private static string? ReadString(JsonElement element, string name) =>
         element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString()
             : null;

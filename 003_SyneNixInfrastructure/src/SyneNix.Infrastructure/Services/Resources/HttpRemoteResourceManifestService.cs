@@ -56,10 +56,10 @@ public sealed class HttpRemoteResourceManifestService(
                 return Result<ResourcePackManifest>.Fail("RESOURCE_MANIFEST_EMPTY", "Resource manifest response is empty.");
             }
 
-            var validate = verifier.ValidateManifest(manifest);
-            if (!validate.Success)
+            var validation = verifier.ValidateManifest(manifest);
+            if (!validation.Success)
             {
-                return Result<ResourcePackManifest>.Fail(validate.ErrorCode, validate.ErrorMessage);
+                return Result<ResourcePackManifest>.Fail(validation.ErrorCode, validation.ErrorMessage);
             }
 
             var signature = await verifier.VerifyManifestSignatureAsync(manifest, cancellationToken).ConfigureAwait(false);

@@ -26,8 +26,8 @@ public sealed class HttpResourcePackDownloader(
         var cached = await cache.TryGetPackAsync(reference, cancellationToken).ConfigureAwait(false);
         if (cached.Success && cached.Value is not null)
         {
-            var hash = await verifier.VerifyFileSha256Async(cached.Value.FilePath, reference.Sha256, cancellationToken).ConfigureAwait(false);
-            if (hash.Success)
+            var hashCheck = await verifier.VerifyFileSha256Async(cached.Value.FilePath, reference.Sha256, cancellationToken).ConfigureAwait(false);
+            if (hashCheck.Success)
             {
                 return cached;
             }
@@ -55,11 +55,11 @@ public sealed class HttpResourcePackDownloader(
                 return stored;
             }
 
-            var hash = await verifier.VerifyFileSha256Async(stored.Value.FilePath, reference.Sha256, cancellationToken).ConfigureAwait(false);
-            if (!hash.Success)
+            var hashCheck = await verifier.VerifyFileSha256Async(stored.Value.FilePath, reference.Sha256, cancellationToken).ConfigureAwait(false);
+            if (!hashCheck.Success)
             {
                 await cache.DeletePackAsync(reference, cancellationToken).ConfigureAwait(false);
-                return Result<CachedResourcePack>.Fail(hash.ErrorCode, hash.ErrorMessage);
+                return Result<CachedResourcePack>.Fail(hashCheck.ErrorCode, hashCheck.ErrorMessage);
             }
 
             return stored;
@@ -82,8 +82,8 @@ public sealed class HttpResourcePackDownloader(
         var cached = await cache.TryGetAssetAsync(asset, cancellationToken).ConfigureAwait(false);
         if (cached.Success && cached.Value is not null)
         {
-            var hash = await verifier.VerifyFileSha256Async(cached.Value.FilePath, asset.Sha256, cancellationToken).ConfigureAwait(false);
-            if (hash.Success)
+            var hashCheck = await verifier.VerifyFileSha256Async(cached.Value.FilePath, asset.Sha256, cancellationToken).ConfigureAwait(false);
+            if (hashCheck.Success)
             {
                 return cached;
             }
@@ -111,11 +111,11 @@ public sealed class HttpResourcePackDownloader(
                 return stored;
             }
 
-            var hash = await verifier.VerifyFileSha256Async(stored.Value.FilePath, asset.Sha256, cancellationToken).ConfigureAwait(false);
-            if (!hash.Success)
+            var hashCheck = await verifier.VerifyFileSha256Async(stored.Value.FilePath, asset.Sha256, cancellationToken).ConfigureAwait(false);
+            if (!hashCheck.Success)
             {
                 await cache.DeleteAssetAsync(asset, cancellationToken).ConfigureAwait(false);
-                return Result<CachedResourceAsset>.Fail(hash.ErrorCode, hash.ErrorMessage);
+                return Result<CachedResourceAsset>.Fail(hashCheck.ErrorCode, hashCheck.ErrorMessage);
             }
 
             return stored;

@@ -147,20 +147,20 @@ public sealed class RemoteResourceOrchestrator(
                 pack = fresh;
             }
 
-            var hash = await verifier.VerifyFileSha256Async(pack.FilePath, reference.Sha256, cancellationToken).ConfigureAwait(false);
-            if (!hash.Success)
+            var hashCheck = await verifier.VerifyFileSha256Async(pack.FilePath, reference.Sha256, cancellationToken).ConfigureAwait(false);
+            if (!hashCheck.Success)
             {
                 await packCache.DeletePackAsync(reference, cancellationToken).ConfigureAwait(false);
                 return new ResourceUpdateIssue(
-                    hash.ErrorCode ?? "RESOURCE_PACK_HASH_MISMATCH",
+                    hashCheck.ErrorCode ?? "RESOURCE_PACK_HASH_MISMATCH",
                     Loc.T("Контрольная сумма пакета ресурсов не совпадает: пакет отклонён."),
                     reference.Id);
             }
 
-            var apply = await applier.ApplyAsync(reference, pack, cancellationToken).ConfigureAwait(false);
-            return apply.Success
+            var applyResult = await applier.ApplyAsync(reference, pack, cancellationToken).ConfigureAwait(false);
+            return applyResult.Success
                 ? null
-                : new ResourceUpdateIssue(apply.ErrorCode ?? "RESOURCE_PACK_APPLY_FAILED", Loc.T("Не удалось применить пакет ресурсов."), reference.Id);
+                : new ResourceUpdateIssue(applyResult.ErrorCode ?? "RESOURCE_PACK_APPLY_FAILED", Loc.T("Не удалось применить пакет ресурсов."), reference.Id);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
@@ -182,15 +182,15 @@ public sealed class RemoteResourceOrchestrator(
                     asset.Id);
             }
 
-            var hash = await verifier.VerifyFileSha256Async(cached.FilePath, asset.Sha256, cancellationToken).ConfigureAwait(false);
-            if (hash.Success)
+            var hashCheck = await verifier.VerifyFileSha256Async(cached.FilePath, asset.Sha256, cancellationToken).ConfigureAwait(false);
+            if (hashCheck.Success)
             {
                 return null;
             }
 
             await packCache.DeleteAssetAsync(asset, cancellationToken).ConfigureAwait(false);
             return new ResourceUpdateIssue(
-                hash.ErrorCode ?? "RESOURCE_ASSET_HASH_MISMATCH",
+                hashCheck.ErrorCode ?? "RESOURCE_ASSET_HASH_MISMATCH",
                 Loc.T("Контрольная сумма файла ресурсов не совпадает: файл отклонён."),
                 asset.Id);
         }

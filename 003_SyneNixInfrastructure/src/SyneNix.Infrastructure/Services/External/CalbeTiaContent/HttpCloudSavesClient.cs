@@ -126,8 +126,7 @@ public sealed class HttpCloudSavesClient : ICloudSavesClient
         public override long Length => total;
         public override long Position { get => _read; set => throw new NotSupportedException(); }
         public override int Read(byte[] buffer, int offset, int count) => Report(inner.Read(buffer, offset, count));
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
-        { var read = await inner.ReadAsync(buffer, cancellationToken); return Report(read); }
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) => Report(await inner.ReadAsync(buffer, cancellationToken));
         public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
         private int Report(int read) { _read += read; if (total > 0) progress?.Report(Math.Min(1, (double)_read / total)); return read; }
         public override void Flush() { }

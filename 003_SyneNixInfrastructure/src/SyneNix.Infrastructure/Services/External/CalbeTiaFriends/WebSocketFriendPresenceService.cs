@@ -29,7 +29,7 @@ public sealed class WebSocketFriendPresenceService : IFriendsPresenceService
     private readonly ILogger logger;
     private readonly SemaphoreSlim sendLock = new(1, 1);
     private readonly object gate = new();
-    private CancellationTokenSource? run;
+    private CancellationTokenSource? runCancellation;
     private Task? loop;
     private ClientWebSocket? socket;
     private FriendPresenceState? published;
@@ -64,14 +64,14 @@ public sealed class WebSocketFriendPresenceService : IFriendsPresenceService
             ?? throw new InvalidOperationException(Loc.T("Статусы друзей выключены или адрес сервера статусов не задан."));
         lock (gate)
         {
-            if (run is not null)
+            if (runCancellation is not null)
             {
                 return;
             }
 
-            CancellationTokenSource started = new();
-            run = started;
-            loop = Task.Run(() => RunAsync(new Uri(address), started));
+            CancellationTokenSource loopCancellation = new();
+            runCancellation = loopCancellation;
+            loop = Task.Run(() => RunAsync(new Uri(address), loopCancellation));
         }
     }
 
@@ -81,7 +81,7 @@ public sealed class WebSocketFriendPresenceService : IFriendsPresenceService
         ClientWebSocket? open;
         lock (gate)
         {
-            if (run is null)
+            if (runCancellation is null)
             {
                 return;
             }
@@ -112,8 +112,8 @@ public sealed class WebSocketFriendPresenceService : IFriendsPresenceService
         ClientWebSocket? open;
         lock (gate)
         {
-            (stopping, running, open) = (run, loop, socket);
-            (run, loop, published) = (null, null, null);
+            (stopping, running, open) = (runCancellation, loop, socket);
+            (runCancellation, loop, published) = (null, null, null);
         }
 
         if (stopping is null)
@@ -133,24 +133,24 @@ public sealed class WebSocketFriendPresenceService : IFriendsPresenceService
 
     public async ValueTask DisposeAsync() => await StopAsync(CancellationToken.None);
 
-    private async Task RunAsync(Uri address, CancellationTokenSource started)
+    private async Task RunAsync(Uri address, CancellationTokenSource loopCancellation)
     {
         TimeSpan delay = FirstRetryDelay;
-        while (!started.IsCancellationRequested)
+        while (!loopCancellation.IsCancellationRequested)
         {
             using ClientWebSocket connection = new();
             try
             {
-                string? token = await accessTokenProvider.GetAccessTokenAsync(started.Token);
+                string? token = await accessTokenProvider.GetAccessTokenAsync(loopCancellation.Token);
                 if (!string.IsNullOrWhiteSpace(token))
                 {
                     connection.Options.SetRequestHeader("Authorization", "Bearer " + token);
                 }
 
-                await connection.ConnectAsync(address, started.Token);
+                await connection.ConnectAsync(address, loopCancellation.Token);
                 lock (gate)
                 {
-                    if (run != started)
+                    if (runCancellation != loopCancellation)
                     {
                         return;
                     }
@@ -161,19 +161,19 @@ public sealed class WebSocketFriendPresenceService : IFriendsPresenceService
                 delay = FirstRetryDelay;
                 if (published is { } state)
                 {
-                    await SendAsync(connection, state, started.Token);
+                    await SendAsync(connection, state, loopCancellation.Token);
                 }
 
                 await ReceiveAsync(connection);
             }
-            catch (OperationCanceledException) when (started.IsCancellationRequested)
+            catch (OperationCanceledException) when (loopCancellation.IsCancellationRequested)
             {
                 return;
             }
             catch (Exception exception) when (exception is WebSocketException or IOException or HttpRequestException
                                                   or InvalidOperationException or OperationCanceledException)
             {
-                if (!started.IsCancellationRequested)
+                if (!loopCancellation.IsCancellationRequested)
                 {
                     logger.LogWarning(exception, "Friend presence connection dropped; reconnecting in {Delay}.", delay);
                 }
@@ -191,7 +191,7 @@ public sealed class WebSocketFriendPresenceService : IFriendsPresenceService
 
             try
             {
-                await Task.Delay(delay, started.Token);
+                await Task.Delay(delay, loopCancellation.Token);
             }
             catch (OperationCanceledException)
             {

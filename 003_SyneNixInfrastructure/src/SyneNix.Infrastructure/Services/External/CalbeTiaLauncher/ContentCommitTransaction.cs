@@ -236,7 +236,7 @@ public sealed class ContentCommitTransaction
         {
             if (Directory.Exists(_transactionRoot))
             {
-                // IV3.2-3: never delete or traverse junctions/symlinks
+                // Never delete or traverse junctions/symlinks
                 // under the guarded staging root.
                 InstanceRootGuard.EnsureNoReparsePoints(_transactionRoot);
                 Directory.Delete(_transactionRoot, recursive: true);

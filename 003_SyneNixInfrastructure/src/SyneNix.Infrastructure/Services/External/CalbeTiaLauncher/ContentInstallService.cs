@@ -107,12 +107,12 @@ public sealed class ContentInstallService : IContentInstallService
             var plannedFiles = PlanCommit(tree, instanceRoot);
             // Records are scoped by type AND key together: a modpack and a plugin that happen to share a
             // content key must not share (and overwrite) one another's file list.
-            var record = Path.Combine(RecordsFolder, contentType + "-" + contentKey + ".json");
+            var recordRelativePath = Path.Combine(RecordsFolder, contentType + "-" + contentKey + ".json");
             FtBuildPackage.Plan build;
             try
             {
                 build = FtBuildPackage.Prepare(
-                    tree, instanceRoot, InstanceRootGuard.SafeChildPath(instanceRoot, record),
+                    tree, instanceRoot, InstanceRootGuard.SafeChildPath(instanceRoot, recordRelativePath),
                     plannedFiles);
             }
             catch (Exception error) when (error is InvalidDataException or JsonException)
@@ -121,11 +121,11 @@ public sealed class ContentInstallService : IContentInstallService
             }
             plannedFiles = build.Writes.ToList();
             var installed = plannedFiles.Select(file => file.Target.Replace('\\', '/')).ToList();
-            var state = new InstallRecord(contentType, contentKey, artifacts[0].Version, DateTimeOffset.UtcNow,
+            var installRecord = new InstallRecord(contentType, contentKey, artifacts[0].Version, DateTimeOffset.UtcNow,
                 installed, build.ManagedFiles);
             var transaction = new ContentCommitTransaction(instanceRoot, staging);
-            await transaction.CommitAsync(plannedFiles, record,
-                path => JsonFileStore.WriteAsync(path, state), cancellationToken,
+            await transaction.CommitAsync(plannedFiles, recordRelativePath,
+                path => JsonFileStore.WriteAsync(path, installRecord), cancellationToken,
                 build.Removals);
             progress?.Report(1d);
             _logger.LogInformation("Installed {Type}/{ContentKey} {Version}: {Count} files.", contentType, contentKey, artifacts[0].Version, installed.Count);

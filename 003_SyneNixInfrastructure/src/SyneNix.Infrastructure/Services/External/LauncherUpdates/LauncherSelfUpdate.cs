@@ -9,7 +9,6 @@ using SyneNix.Core.Services.Settings;
 using SyneNix.Core.Services.Updates;
 using SyneNix.Core.Updates;
 using Microsoft.Extensions.Logging;
-using JournalRead = System.Text.Json.JsonException;
 
 namespace SyneNix.Infrastructure.Services.External.LauncherUpdates;
 
@@ -138,8 +137,8 @@ public sealed class LauncherSelfUpdate : ILauncherSelfUpdate
                 (await _settings.LoadAsync(cancellationToken)).UpdateChannel);
             await _state.UpdateAsync(value =>
             {
-                var current = LauncherSemVer.TryParse(value.HighestInstalled.GetValueOrDefault(channel), out var response)
-                    ? response
+                var current = LauncherSemVer.TryParse(value.HighestInstalled.GetValueOrDefault(channel), out var installed)
+                    ? installed
                     : default(LauncherSemVer?);
                 if (!LauncherSemVer.TryParse(CurrentVersion, out var applied) || current is not { } seen || applied > seen)
                 {
@@ -210,7 +209,7 @@ public sealed class LauncherSelfUpdate : ILauncherSelfUpdate
         {
             return JsonNode.Parse(File.ReadAllText(path)) as JsonObject;
         }
-        catch (Exception ex) when (ex is JournalRead or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
             _log.LogError(ex, "The journal of an update cannot be read.");
             return null;

@@ -587,7 +587,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
         }
 
         var sha1 = TryGetString(artifact, "sha1");
-        var size = TryGetInt64(artifact, "size");
+        var size = GetInt64OrZero(artifact, "size");
         var localPath = Path.Combine(gameDirectory, "libraries", mavenPath.Replace('/', Path.DirectorySeparatorChar));
         if (!IsWithinDirectory(Path.Combine(gameDirectory, "libraries"), localPath))
         {
@@ -631,7 +631,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
             return false;
         }
 
-        download = new MojangDownload(url, TryGetString(value, "sha1"), TryGetInt64(value, "size"));
+        download = new MojangDownload(url, TryGetString(value, "sha1"), GetInt64OrZero(value, "size"));
         return true;
     }
 
@@ -873,7 +873,7 @@ public sealed class MinecraftInstallService : IMinecraftInstallService
             : null;
     }
 
-    private static long TryGetInt64(JsonElement element, string propertyName)
+    private static long GetInt64OrZero(JsonElement element, string propertyName)
     {
         return element.TryGetProperty(propertyName, out var value) && value.TryGetInt64(out var number)
             ? number

@@ -37,8 +37,8 @@ public sealed class BuildDiagnostics(IInstanceManagerService instances, IJavaRes
                     status.Describe() ?? Loc.T("Папка сборки недоступна."))
         };
 
-        var (version, javaMajor) = CheckVersion(instance.MinecraftVersion);
-        checks.Add(version);
+        var (versionCheck, javaMajor) = CheckVersion(instance.MinecraftVersion);
+        checks.Add(versionCheck);
         checks.Add(await CheckJavaAsync(profile, javaMajor, cancellationToken));
         // Files of a folder the launcher refuses are not looked into.
         if (status.AllowsChanges())

@@ -155,7 +155,7 @@ public sealed class CulpritSearch
         return Enumerable.Range(0, jars.Count)
             .GroupBy(Find)
             .Select(group => group.Select(index => jars[index].FileName)
-                .Order(StringComparer.OrdinalIgnoreCase).ToArray() as IReadOnlyList<string>
+                .Order(StringComparer.OrdinalIgnoreCase).ToArray()
             )
             .ToList();
     }

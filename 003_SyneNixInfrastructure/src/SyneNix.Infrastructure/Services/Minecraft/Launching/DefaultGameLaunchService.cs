@@ -78,7 +78,7 @@ public sealed partial class DefaultGameLaunchService(
         }
 
         var startedAt = DateTimeOffset.UtcNow;
-        var exitCode = await RunAsync(Start(options, executable, arguments), log, options.Instance.Id, cancellationToken);
+        var exitCode = await RunAsync(CreateStartInfo(options, executable, arguments), log, options.Instance.Id, cancellationToken);
         var finishedAt = DateTimeOffset.UtcNow;
 
         if (!string.IsNullOrWhiteSpace(options.PostExitCommand))
@@ -338,7 +338,7 @@ public sealed partial class DefaultGameLaunchService(
     private static string Quote(string argument)
         => argument.Length > 0 && !argument.Any(char.IsWhiteSpace) && !argument.Contains('"') ? argument : "\"" + argument.Replace("\"", "\\\"") + "\"";
 
-    private static ProcessStartInfo Start(LaunchOptions options, string executable, IEnumerable<string> arguments)
+    private static ProcessStartInfo CreateStartInfo(LaunchOptions options, string executable, IEnumerable<string> arguments)
     {
         var start = new ProcessStartInfo(executable, arguments) { WorkingDirectory = options.Instance.Directory };
         start.Environment["FT_LAUNCHER"] = "1";
@@ -349,8 +349,8 @@ public sealed partial class DefaultGameLaunchService(
     /// <summary>Команда пользователя через оболочку системы: cmd /c на Windows, /bin/sh -c на остальных.</summary>
     private static ProcessStartInfo Shell(LaunchOptions options, string command)
         => OperatingSystem.IsWindows()
-            ? Start(options, "cmd.exe", ["/c", command])
-            : Start(options, "/bin/sh", ["-c", command]);
+            ? CreateStartInfo(options, "cmd.exe", ["/c", command])
+            : CreateStartInfo(options, "/bin/sh", ["-c", command]);
 
     /// <summary>
     /// Запускает процесс без оболочки, пересылает его stdout/stderr построчно в <paramref name="log"/> и ждёт

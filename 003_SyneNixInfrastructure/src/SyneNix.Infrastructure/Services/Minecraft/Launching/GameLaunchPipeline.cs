@@ -173,7 +173,7 @@ public sealed partial class GameLaunchPipeline
     /// Получает игровую сессию и готовит Loki для подключения к серверу. Возвращает путь к Loki и адрес
     /// authlib-injector из сессии либо текст ошибки, не выбрасывая исключения.
     /// </summary>
-    public async Task<(string? LokiPath, string? AuthlibPath, string? Failure)> PrepareServerAuthAsync(
+    public async Task<(string? LokiPath, string? AuthlibInjectorUrl, string? Failure)> PrepareServerAuthAsync(
         CancellationToken cancellationToken)
     {
         FtMinecraftSessionResult session = await sessions.IssueAsync(Guid.NewGuid(), cancellationToken);

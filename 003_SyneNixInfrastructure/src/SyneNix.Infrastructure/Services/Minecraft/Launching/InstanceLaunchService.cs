@@ -9,7 +9,6 @@ using SyneNix.Core.Services.Instances;
 using SyneNix.Core.Services.Java;
 using SyneNix.Core.Services.Minecraft;
 using Microsoft.Extensions.Logging;
-using AppGameInstance = SyneNix.Core.Models.Launching.GameInstance;
 
 namespace SyneNix.Infrastructure.Services.Minecraft.Launching;
 

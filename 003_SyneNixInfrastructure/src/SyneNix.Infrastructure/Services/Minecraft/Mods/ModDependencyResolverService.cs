@@ -106,7 +106,7 @@ public sealed class ModDependencyResolverService : IModDependencyResolverService
             progress.Report((double)installed.Count / resolved.Files.Count);
         }
 
-        ForgetSuperseded(target, installed);
+        QuarantineSuperseded(target, installed);
         ModResolutionProblem[] skipped = [.. problems.Where(problem => !problem.Required)];
         return new ModInstallResult([.. installed.Select(path => Path.GetFileName(path))],
             [.. resolved.Warnings, .. skipped.Select(problem => problem.Reason)], skipped);
@@ -284,7 +284,7 @@ public sealed class ModDependencyResolverService : IModDependencyResolverService
 
     // Журнал сборки помнит, что ставил лаунчер: прежние его файлы этой папки, которых нет в новом наборе
     // (старая версия того же мода, убранный мод), уходят в карантин; записи других папок сохраняются.
-    private static void ForgetSuperseded(string target, IReadOnlyList<string> installed)
+    private static void QuarantineSuperseded(string target, IReadOnlyList<string> installed)
     {
         string instance = Path.GetDirectoryName(target)!;
         string folder = Path.GetFileName(target) + "/";

@@ -409,8 +409,8 @@ public sealed class ProductionModBrowserService : IModBrowserService
         }).ToArray();
 
         var dependencies = index.Dependencies ?? [];
-        var loader = new[] { ("fabric-loader", "fabric"), ("quilt-loader", "quilt"), ("neoforge", "neoforge"), ("forge", "forge") }
-            .FirstOrDefault(pair => dependencies.ContainsKey(pair.Item1)).Item2 ?? "vanilla";
+        var loader = new (string Dependency, string Loader)[] { ("fabric-loader", "fabric"), ("quilt-loader", "quilt"), ("neoforge", "neoforge"), ("forge", "forge") }
+            .FirstOrDefault(pair => dependencies.ContainsKey(pair.Dependency)).Loader ?? "vanilla";
         var group = new ModGroup(
             Guid.NewGuid(),
             string.IsNullOrWhiteSpace(index.Name) ? NameOf(filePath) : index.Name.Trim(),
@@ -460,8 +460,8 @@ public sealed class ProductionModBrowserService : IModBrowserService
                    ?? throw new InvalidDataException("mmc-pack.json is empty.");
         var components = pack.Components ?? [];
         string? Component(string uid) => components.FirstOrDefault(component => component.Uid == uid)?.Version;
-        var loader = new[] { ("net.fabricmc.fabric-loader", "fabric"), ("org.quiltmc.quilt-loader", "quilt"), ("net.neoforged", "neoforge"), ("net.minecraftforge", "forge") }
-            .FirstOrDefault(pair => Component(pair.Item1) is not null).Item2 ?? "vanilla";
+        var loader = new (string ComponentUid, string Loader)[] { ("net.fabricmc.fabric-loader", "fabric"), ("org.quiltmc.quilt-loader", "quilt"), ("net.neoforged", "neoforge"), ("net.minecraftforge", "forge") }
+            .FirstOrDefault(pair => Component(pair.ComponentUid) is not null).Loader ?? "vanilla";
 
         var name = NameOf(filePath);
         if (archive.GetEntry(root + "instance.cfg") is { } config)

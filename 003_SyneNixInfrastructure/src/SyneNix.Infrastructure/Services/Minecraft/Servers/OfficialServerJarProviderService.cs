@@ -147,16 +147,16 @@ public sealed class OfficialServerJarProviderService : IServerJarProviderService
         {
             var x = i < a.Length ? a[i] : null;
             var y = i < b.Length ? b[i] : null;
-            var xNum = long.TryParse(x, out var nx);
-            var yNum = long.TryParse(y, out var ny);
+            var xIsNumber = long.TryParse(x, out var xNumber);
+            var yIsNumber = long.TryParse(y, out var yNumber);
             int result;
-            if (xNum && yNum)
+            if (xIsNumber && yIsNumber)
             {
-                result = nx.CompareTo(ny);
+                result = xNumber.CompareTo(yNumber);
             }
-            else if (xNum || yNum)
+            else if (xIsNumber || yIsNumber)
             {
-                result = xNum ? 1 : -1;
+                result = xIsNumber ? 1 : -1;
             }
             else if (x is null || y is null)
             {

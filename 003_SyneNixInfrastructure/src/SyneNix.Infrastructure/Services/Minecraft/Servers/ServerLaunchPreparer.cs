@@ -26,12 +26,12 @@ public sealed class ServerLaunchPreparer : IServerLaunchPreparer
             return new(null, null, Loc.F("Нет подходящей Java для сервера Minecraft {0}. Включите автоматическую загрузку Java в «Настройках».", minecraftVersion));
         }
 
-        (var agentPath, var agentArgs, var error) = await pipeline.PrepareServerAuthAsync(cancellationToken);
-        if (agentPath is null || agentArgs is null)
+        (var agentPath, var authlibInjectorUrl, var error) = await pipeline.PrepareServerAuthAsync(cancellationToken);
+        if (agentPath is null || authlibInjectorUrl is null)
         {
             return new(java, null, error ?? Loc.T("Не удалось подготовить вход через CalbeTia."));
         }
 
-        return new(java, "-javaagent:" + agentPath + "=" + agentArgs, null);
+        return new(java, "-javaagent:" + agentPath + "=" + authlibInjectorUrl, null);
     }
 }

@@ -68,8 +68,8 @@ public sealed class MojangGameVersionService : IGameVersionService
                 return;
             }
 
-            var localPercent = range.End - range.Start;
-            var overallPercent = range.Start + localPercent * progressInfo.Percent;
+            var stageSpan = range.End - range.Start;
+            var overallPercent = range.Start + stageSpan * progressInfo.Percent;
             progress?.Report(overallPercent);
         });
         await installer.InstallAsync(
