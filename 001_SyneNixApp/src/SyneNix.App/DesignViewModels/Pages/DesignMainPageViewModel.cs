@@ -10,12 +10,12 @@ namespace SyneNix.App.DesignViewModels.Pages;
 public sealed class DesignMainPageViewModel : MainPageViewModel
 {
     public DesignMainPageViewModel()
-        : this(new ShellActivityCenterViewModel(null!, null!, null!,null!))
+        : this(new ShellActivityCenterViewModel())
     {
     }
 
     private DesignMainPageViewModel(ShellActivityCenterViewModel activityCenter)
-        : base(new DesignSidebarViewModel(), new DesignPageHeaderViewModel(activityCenter), new DesignPlayViewModel(), new DesignServersViewModel(), new DesignModsViewModel(), activityCenter, null!, null!, null!,null!,null!,null!,null!,null!,null!,null!,null!,null!,null!,null!,null!)
+        : base(new DesignSidebarViewModel(), new DesignPageHeaderViewModel(activityCenter), new DesignPlayViewModel(), new DesignServersViewModel(), new DesignModsViewModel(), activityCenter)
     {
         activityCenter.Downloads.Add(new DownloadActivityItemViewModel(new DownloadItem(Guid.NewGuid(), "CalbeTia Modpack v2.3", "CalbeTia CDN", "preview.ftpack", 72_000_000, 0.62, DownloadState.Running, null)));
         activityCenter.Notifications.Add(new NotificationActivityItemViewModel("Сборка обновлена", "Для CalbeTia Modpack доступна новая версия.", "2 мин назад", true));

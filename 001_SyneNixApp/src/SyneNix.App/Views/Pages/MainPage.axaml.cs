@@ -29,11 +29,11 @@ public partial class MainPage : UserControl
 
     private static IValueConverter CreateTopNavIconConverter() => TopNavIconConverter;
 
-    private static Panel CreateTopNavSectionsPanel() => (Panel)CreateHorizontalItemsPanel(4).Build();
+    private static Panel CreateTopNavSectionsPanel() => CreateHorizontalItemsPanel(4).Build();
 
     private static Control CreateTopNavSectionItem() => CreateTopNavGroup();
 
-    private static Panel CreateSectionTabsPanel() => (Panel)CreateHorizontalItemsPanel(4).Build();
+    private static Panel CreateSectionTabsPanel() => CreateHorizontalItemsPanel(4).Build();
 
     private static Control CreateSectionTabItem()
     {

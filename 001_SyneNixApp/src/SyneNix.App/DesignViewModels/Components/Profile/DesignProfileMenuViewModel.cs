@@ -8,10 +8,10 @@ public class DesignProfileMenuViewModel : ProfileMenuViewModel
 {
     public DesignProfileMenuViewModel()
     {
-        Avalonia.Media.Imaging.Bitmap? stream = null;
+        Avalonia.Media.Imaging.Bitmap? avatar = null;
         try
         {
-            stream = new Bitmap(AssetLoader.Open(new Uri("avares://SyneNix.App/Assets/Images/test-avatar.png")));
+            avatar = new Bitmap(AssetLoader.Open(new Uri("avares://SyneNix.App/Assets/Images/test-avatar.png")));
         }
         catch {}
         
@@ -20,7 +20,7 @@ public class DesignProfileMenuViewModel : ProfileMenuViewModel
             "demoplayer@launcher.example",
             "Онлайн",
             true,
-            stream
+            avatar
         );
     }
 }

@@ -28,18 +28,18 @@ public sealed class DesignModsViewModel : ModsViewModel {
             cancellationToken.ThrowIfCancellationRequested();
             var filter = filterProvider();
             var query = queryProvider().Trim();
-            IEnumerable<ModCatalogItemViewModel> query1 = items;
-            if (!string.IsNullOrWhiteSpace(query)) query1 = query1.Where(item => item.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || item.Description.Contains(query, StringComparison.OrdinalIgnoreCase));
-            if (!string.IsNullOrWhiteSpace(filter.MinecraftVersion)) query1 = query1.Where(item => item.LoaderAndVersion.Contains(filter.MinecraftVersion, StringComparison.OrdinalIgnoreCase));
-            if (!string.IsNullOrWhiteSpace(filter.Loader)) query1 = query1.Where(item => item.LoaderAndVersion.Contains(filter.Loader, StringComparison.OrdinalIgnoreCase));
-            if (!string.IsNullOrWhiteSpace(filter.CategoryId)) query1 = query1.Where(item => item.Id.StartsWith("group:", StringComparison.OrdinalIgnoreCase) || item.Categories.Contains(filter.CategoryId, StringComparer.OrdinalIgnoreCase));
-            query1 = filter.SortMode switch {
-                ModSortMode.Downloads => query1.OrderByDescending(item => item.Downloads).ThenBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase),
-                ModSortMode.Rating => query1.OrderByDescending(item => item.RatingValue ?? 0).ThenByDescending(item => item.Downloads),
-                ModSortMode.Alphabetical => query1.OrderBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase),
-                _ => query1.OrderByDescending(item => item.IsVerifiedSource).ThenByDescending(item => item.Downloads)
+            IEnumerable<ModCatalogItemViewModel> matches = items;
+            if (!string.IsNullOrWhiteSpace(query)) matches = matches.Where(item => item.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || item.Description.Contains(query, StringComparison.OrdinalIgnoreCase));
+            if (!string.IsNullOrWhiteSpace(filter.MinecraftVersion)) matches = matches.Where(item => item.LoaderAndVersion.Contains(filter.MinecraftVersion, StringComparison.OrdinalIgnoreCase));
+            if (!string.IsNullOrWhiteSpace(filter.Loader)) matches = matches.Where(item => item.LoaderAndVersion.Contains(filter.Loader, StringComparison.OrdinalIgnoreCase));
+            if (!string.IsNullOrWhiteSpace(filter.CategoryId)) matches = matches.Where(item => item.Id.StartsWith("group:", StringComparison.OrdinalIgnoreCase) || item.Categories.Contains(filter.CategoryId, StringComparer.OrdinalIgnoreCase));
+            matches = filter.SortMode switch {
+                ModSortMode.Downloads => matches.OrderByDescending(item => item.Downloads).ThenBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase),
+                ModSortMode.Rating => matches.OrderByDescending(item => item.RatingValue ?? 0).ThenByDescending(item => item.Downloads),
+                ModSortMode.Alphabetical => matches.OrderBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase),
+                _ => matches.OrderByDescending(item => item.IsVerifiedSource).ThenByDescending(item => item.Downloads)
             };
-            var all = query1.ToArray();
+            var all = matches.ToArray();
             var start = string.IsNullOrWhiteSpace(cursor) ? 0 : int.Parse(cursor, CultureInfo.InvariantCulture);
             var page = all.Skip(start).Take(pageSize).ToArray();
             var next = start + page.Length;

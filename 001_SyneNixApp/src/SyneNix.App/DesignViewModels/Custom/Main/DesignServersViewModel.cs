@@ -28,21 +28,21 @@ public sealed class DesignServersViewModel : ServersViewModel {
         string[] loaders = ["Fabric", "Forge", "Paper", "Vanilla"];
         var version = versions[(index - 1) % versions.Length];
         var loader = loaders[(index - 1) % loaders.Length];
-        var capacity = 8 + index * 3;
+        var onlinePlayers = 8 + index * 3;
         var maxPlayers = index % 3 == 0 ? 200 : 100;
-        Uri? icon = index % 6 == 0 ? null : new("avares://SyneNix.App/Assets/Images/server_board_small.png");
-        return new ServerCatalogItemViewModel(idPrefix + "-" + index.ToString(CultureInfo.InvariantCulture), $"{namePrefix} #{index}", "Сервер для игры с друзьями, событиями, квестами и активным сообществом.", version, loader, Math.Min(capacity, maxPlayers), maxPlayers, 28 + index * 2, index != 4, _imageLoader, icon, async cancellationToken => await Task.Delay(700, cancellationToken));
+        Uri? banner = index % 6 == 0 ? null : new("avares://SyneNix.App/Assets/Images/server_board_small.png");
+        return new ServerCatalogItemViewModel(idPrefix + "-" + index.ToString(CultureInfo.InvariantCulture), $"{namePrefix} #{index}", "Сервер для игры с друзьями, событиями, квестами и активным сообществом.", version, loader, Math.Min(onlinePlayers, maxPlayers), maxPlayers, 28 + index * 2, index != 4, _imageLoader, banner, async cancellationToken => await Task.Delay(700, cancellationToken));
     }
     private sealed class DesignServerCatalogSource(IReadOnlyList<ServerCatalogItemViewModel> items, Func<ServerFilterState> filterProvider, Func<string> queryProvider) : IPagedTabSource<ServerCatalogItemViewModel> {
         public ValueTask<CursorPage<ServerCatalogItemViewModel>> LoadPageAsync(string? cursor, int pageSize, CancellationToken cancellationToken) {
             cancellationToken.ThrowIfCancellationRequested();
             var filter = filterProvider();
             var query = queryProvider().Trim();
-            IEnumerable<ServerCatalogItemViewModel> query1 = items;
-            if (!string.IsNullOrWhiteSpace(query)) query1 = query1.Where(item => item.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || item.Description.Contains(query, StringComparison.OrdinalIgnoreCase) || item.Version.Contains(query, StringComparison.OrdinalIgnoreCase) || item.LoaderName.Contains(query, StringComparison.OrdinalIgnoreCase));
-            if (!string.IsNullOrWhiteSpace(filter.Version)) query1 = query1.Where(item => string.Equals(item.Version, filter.Version, StringComparison.OrdinalIgnoreCase));
-            query1 = filter.SortMode switch { ServerSortMode.OnlinePlayers or ServerSortMode.Popularity => query1.OrderByDescending(item => item.OnlinePlayers), ServerSortMode.Newest => query1.Reverse(), _ => query1.OrderBy(item => item.PingMilliseconds ?? int.MaxValue) };
-            var all = query1.ToArray();
+            IEnumerable<ServerCatalogItemViewModel> matches = items;
+            if (!string.IsNullOrWhiteSpace(query)) matches = matches.Where(item => item.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || item.Description.Contains(query, StringComparison.OrdinalIgnoreCase) || item.Version.Contains(query, StringComparison.OrdinalIgnoreCase) || item.LoaderName.Contains(query, StringComparison.OrdinalIgnoreCase));
+            if (!string.IsNullOrWhiteSpace(filter.Version)) matches = matches.Where(item => string.Equals(item.Version, filter.Version, StringComparison.OrdinalIgnoreCase));
+            matches = filter.SortMode switch { ServerSortMode.OnlinePlayers or ServerSortMode.Popularity => matches.OrderByDescending(item => item.OnlinePlayers), ServerSortMode.Newest => matches.Reverse(), _ => matches.OrderBy(item => item.PingMilliseconds ?? int.MaxValue) };
+            var all = matches.ToArray();
             var start = ParseCursor(cursor);
             var page = all.Skip(start).Take(pageSize).ToArray();
             var next = start + page.Length;

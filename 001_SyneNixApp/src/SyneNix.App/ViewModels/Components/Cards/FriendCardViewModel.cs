@@ -16,7 +16,7 @@ public partial class FriendCardViewModel : ViewModelBase
     public Func<Task>? Open { get; init; }
 
     [RelayCommand]
-    private Task Invite()
+    private Task OpenFriends()
     {
         return Open?.Invoke() ?? Task.CompletedTask;
     }

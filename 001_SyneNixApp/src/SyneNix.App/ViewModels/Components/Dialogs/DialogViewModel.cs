@@ -107,7 +107,7 @@ public sealed partial class DialogViewModel : ObservableObject
     {
         if (!CanConfirm || _completion.Task.IsCompleted)
             return;
-        var text = null as string;
+        string? text = null;
         if (HasInput)
         {
             text = InputText.Trim();

@@ -38,7 +38,7 @@ public partial class ModCardViewModel : ViewModelBase, IDisposable
     /// </summary>
     protected ModCardViewModel()
     {
-        IconImage = new FtImageSourceViewModel((IImageLoaderService?)null);
+        IconImage = new FtImageSourceViewModel(null);
         IconImage.PropertyChanged += OnIconImagePropertyChanged;
     }
 

@@ -9,7 +9,6 @@ using SyneNix.Core.Common;
 using SyneNix.Core.Localization;
 using SyneNix.Core.Services.Appearance;
 using SyneNix.Presentation.Mvvm;
-using L = SyneNix.Core.Localization.Loc;
 
 namespace SyneNix.App.ViewModels.Custom.Main;
 
@@ -37,8 +36,8 @@ public partial class AppearanceViewModel : PageViewModelBase
 
     [ObservableProperty] public partial Bitmap? SkinPreview { get; protected set; }
     [ObservableProperty] public partial Bitmap? CapePreview { get; protected set; }
-    [ObservableProperty] public partial string SkinDescription { get; protected set; } = L.T("Скин по умолчанию");
-    [ObservableProperty] public partial string CapeDescription { get; protected set; } = L.T("Плащ не выбран");
+    [ObservableProperty] public partial string SkinDescription { get; protected set; } = Loc.T("Скин по умолчанию");
+    [ObservableProperty] public partial string CapeDescription { get; protected set; } = Loc.T("Плащ не выбран");
     [ObservableProperty] public partial string? StatusMessage { get; protected set; }
     [ObservableProperty] public partial string? CatalogErrorMessage { get; protected set; }
     [ObservableProperty] public partial string MinecraftName { get; set; } = string.Empty;
@@ -65,7 +64,7 @@ public partial class AppearanceViewModel : PageViewModelBase
         _avatars = avatars!;
         _appearance = appearance;
         _httpClientFactory = httpClientFactory;
-        Title = L.T("Скин и плащ");
+        Title = Loc.T("Скин и плащ");
         if (account is not null)
         {
             account.AccountChanged += (_, _) =>
@@ -82,8 +81,8 @@ public partial class AppearanceViewModel : PageViewModelBase
         Capes.Clear();
         SkinPreview = null;
         CapePreview = null;
-        SkinDescription = L.T("Скин по умолчанию");
-        CapeDescription = L.T("Плащ не выбран");
+        SkinDescription = Loc.T("Скин по умолчанию");
+        CapeDescription = Loc.T("Плащ не выбран");
         StatusMessage = null;
         MinecraftName = string.Empty;
         OnPropertyChanged(nameof(HasSkins));
@@ -94,7 +93,7 @@ public partial class AppearanceViewModel : PageViewModelBase
     /// <summary>Design-time only.</summary>
     protected AppearanceViewModel()
     {
-        Title = L.T("Скин и плащ");
+        Title = Loc.T("Скин и плащ");
     }
 
     public override Task ActivateAsync(CancellationToken cancellationToken)
@@ -133,7 +132,7 @@ public partial class AppearanceViewModel : PageViewModelBase
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !token.IsCancellationRequested)
         {
-            CatalogErrorMessage = L.T("Каталог скинов и плащей сейчас недоступен. ") + UserFacingError.Describe(ex);
+            CatalogErrorMessage = Loc.T("Каталог скинов и плащей сейчас недоступен. ") + UserFacingError.Describe(ex);
         }
     }, cancellationToken);
 
@@ -157,27 +156,27 @@ public partial class AppearanceViewModel : PageViewModelBase
 
         if (png.Length == 0)
         {
-            ErrorMessage = L.T("Файл скина должен быть PNG размером до 64 КБ.");
+            ErrorMessage = Loc.T("Файл скина должен быть PNG размером до 64 КБ.");
             return;
         }
 
         var header = ImageSafety.ReadHeader(png);
         if (header is null || header.Kind != ImageKind.Png || header.Width != 64 || header.Height is not (32 or 64))
         {
-            ErrorMessage = L.T("Скин — это картинка PNG 64 × 64 или 64 × 32 пикселя до 64 КБ.");
+            ErrorMessage = Loc.T("Скин — это картинка PNG 64 × 64 или 64 × 32 пикселя до 64 КБ.");
             return;
         }
 
         if (!await ConfirmAsync(
-                L.T("Загрузить этот скин?"),
-                L.F("Скин заменит текущий и будет виден всем игрокам на серверах CalbeTia. Модель: {0}.", UseSlimModel ? L.T("тонкие руки") : L.T("обычная")),
-                L.T("Загрузить")))
+                Loc.T("Загрузить этот скин?"),
+                Loc.F("Скин заменит текущий и будет виден всем игрокам на серверах CalbeTia. Модель: {0}.", UseSlimModel ? Loc.T("тонкие руки") : Loc.T("обычная")),
+                Loc.T("Загрузить")))
         {
             return;
         }
 
         var result = await _appearance.SetSkinFromFileAsync(png, UseSlimModel ? "slim" : "classic", token);
-        await ApplyResultAsync(result, L.T("Скин загружен."), token);
+        await ApplyResultAsync(result, Loc.T("Скин загружен."), token);
     }, cancellationToken);
 
     [RelayCommand]
@@ -190,33 +189,33 @@ public partial class AppearanceViewModel : PageViewModelBase
 
         if (string.IsNullOrWhiteSpace(MinecraftName))
         {
-            ErrorMessage = L.T("Введите ник официального аккаунта Minecraft.");
+            ErrorMessage = Loc.T("Введите ник официального аккаунта Minecraft.");
             return;
         }
 
         if (!await ConfirmAsync(
-                L.F("Взять скин игрока {0}?", MinecraftName.Trim()),
-                L.T("Скин этого официального аккаунта Minecraft заменит ваш текущий скин."),
-                L.T("Заменить скин")))
+                Loc.F("Взять скин игрока {0}?", MinecraftName.Trim()),
+                Loc.T("Скин этого официального аккаунта Minecraft заменит ваш текущий скин."),
+                Loc.T("Заменить скин")))
         {
             return;
         }
 
         var result = await _appearance.SetSkinFromMinecraftAccountAsync(MinecraftName.Trim(), token);
-        await ApplyResultAsync(result, L.F("Скин игрока {0} установлен.", MinecraftName.Trim()), token);
+        await ApplyResultAsync(result, Loc.F("Скин игрока {0} установлен.", MinecraftName.Trim()), token);
     }, cancellationToken);
 
     [RelayCommand]
     private Task ResetSkinAsync(CancellationToken cancellationToken) => RunAsync(async token =>
     {
         if (_appearance is not null && await ConfirmAsync(
-                L.T("Вернуть скин по умолчанию?"),
-                L.T("Текущий скин будет снят. Чтобы вернуть его, загрузите файл скина заново."),
-                L.T("Вернуть по умолчанию"),
+                Loc.T("Вернуть скин по умолчанию?"),
+                Loc.T("Текущий скин будет снят. Чтобы вернуть его, загрузите файл скина заново."),
+                Loc.T("Вернуть по умолчанию"),
                 isDanger: true))
         {
             var result = await _appearance.ResetSkinAsync(token);
-            await ApplyResultAsync(result, L.T("Возвращён скин по умолчанию."), token);
+            await ApplyResultAsync(result, Loc.T("Возвращён скин по умолчанию."), token);
         }
     }, cancellationToken);
 
@@ -224,12 +223,12 @@ public partial class AppearanceViewModel : PageViewModelBase
     private Task RemoveCapeAsync(CancellationToken cancellationToken) => RunAsync(async token =>
     {
         if (_appearance is not null && await ConfirmAsync(
-                L.T("Снять плащ?"),
-                L.T("Плащ можно будет снова выбрать в каталоге, если он вам доступен."),
-                L.T("Снять плащ")))
+                Loc.T("Снять плащ?"),
+                Loc.T("Плащ можно будет снова выбрать в каталоге, если он вам доступен."),
+                Loc.T("Снять плащ")))
         {
             var result = await _appearance.RemoveCapeAsync(token);
-            await ApplyResultAsync(result, L.T("Плащ снят."), token);
+            await ApplyResultAsync(result, Loc.T("Плащ снят."), token);
         }
     }, cancellationToken);
 
@@ -245,14 +244,14 @@ public partial class AppearanceViewModel : PageViewModelBase
             ? await _appearance.SetCapeAsync(item.ContentKey, token)
             : await _appearance.SetSkinFromCatalogAsync(item.ContentKey, token);
 
-        await ApplyResultAsync(result, L.F("«{0}» установлен.", item.DisplayName), token);
+        await ApplyResultAsync(result, Loc.F("«{0}» установлен.", item.DisplayName), token);
     }, CancellationToken.None);
 
     private async Task ApplyResultAsync(AppearanceResult result, string? successMessage, CancellationToken cancellationToken)
     {
         if (!result.Success || result.Appearance is null)
         {
-            ErrorMessage = result.ErrorMessage ?? L.T("Не удалось изменить внешний вид.");
+            ErrorMessage = result.ErrorMessage ?? Loc.T("Не удалось изменить внешний вид.");
             CanRetry = result.ErrorCode != "drasl_integration_disabled";
             return;
         }
@@ -266,11 +265,11 @@ public partial class AppearanceViewModel : PageViewModelBase
 
         SkinDescription = appearance.SkinSource switch
         {
-            "catalog" => L.T("Скин из каталога CalbeTia") + (appearance.SkinModel == "slim" ? L.T(" · тонкие руки") : string.Empty),
-            "custom" => L.T("Свой скин") + (appearance.SkinModel == "slim" ? L.T(" · тонкие руки") : string.Empty),
-            _ => L.T("Скин по умолчанию"),
+            "catalog" => Loc.T("Скин из каталога CalbeTia") + (appearance.SkinModel == "slim" ? Loc.T(" · тонкие руки") : string.Empty),
+            "custom" => Loc.T("Свой скин") + (appearance.SkinModel == "slim" ? Loc.T(" · тонкие руки") : string.Empty),
+            _ => Loc.T("Скин по умолчанию"),
         };
-        CapeDescription = appearance.CapeUrl is null ? L.T("Плащ не выбран") : L.T("Плащ из каталога CalbeTia");
+        CapeDescription = appearance.CapeUrl is null ? Loc.T("Плащ не выбран") : Loc.T("Плащ из каталога CalbeTia");
 
         foreach (var item in Skins.Concat(Capes))
         {
@@ -285,7 +284,7 @@ public partial class AppearanceViewModel : PageViewModelBase
 
         StatusMessage = successMessage is null
             ? StatusMessage
-            : successMessage + L.T(" Изменения видны в игре при следующем входе на сервер.");
+            : successMessage + Loc.T(" Изменения видны в игре при следующем входе на сервер.");
     }
 
     /// <summary>Renders the small previews beneath each catalog option.</summary>

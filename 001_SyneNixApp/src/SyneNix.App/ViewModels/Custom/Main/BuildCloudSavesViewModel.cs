@@ -9,7 +9,7 @@ using SyneNix.Presentation.Mvvm;
 
 namespace SyneNix.App.ViewModels.Custom.Main;
 
-/// <summary>Миры в облаке на странице сборки (client-spec.md «Облачные миры»): список, скачивание мира
+/// <summary>Миры в облаке на странице сборки: список, скачивание мира
 /// в сборку и удаление из облака.</summary>
 public partial class BuildCloudSavesViewModel : ViewModelBase
 {

@@ -27,7 +27,7 @@ namespace SyneNix.App.ViewModels.Custom.Main;
 /// <summary>«Страница сборки»: всё об одной сборке — проверка, моды, миры, настройки.</summary>
 public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Services.PageHeader.IBreadcrumbTitle
 {
-    /// <summary>Название сборки — заголовок отметки в цепочке шапки (client-header.md §5).</summary>
+    /// <summary>Название сборки — заголовок отметки в цепочке шапки.</summary>
     public string? BreadcrumbTitle => Item?.Name;
 
     private readonly SidebarPinService? _pins;
@@ -35,14 +35,14 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
     /// <summary>Сборку можно закрепить только тогда, когда она есть.</summary>
     public bool CanPin => _pins != null && Item != null;
 
-    /// <summary>Закреплена ли эта сборка в шапке (sidebar-spec.md §16).</summary>
+    /// <summary>Закреплена ли эта сборка в шапке.</summary>
     public bool IsPinned => Item is { } item
         && (_pins?.IsPinned(SidebarPinKind.Build, item.Id.ToString("D")) ?? false);
 
     /// <summary>Подпись кнопки закрепления под текущее состояние.</summary>
     public string PinText => IsPinned ? Loc.T("Открепить") : Loc.T("Закрепить");
 
-    /// <summary>Закрепить сборку в шапке или открепить (sidebar-spec.md §16).</summary>
+    /// <summary>Закрепить сборку в шапке или открепить.</summary>
     [RelayCommand]
     private Task TogglePinAsync()
     {
@@ -395,7 +395,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
     /// <summary>Отдельные файлы модов сборки.</summary>
     public ObservableCollection<BuildFileViewModel> ModFiles { get; } = new();
 
-    /// <summary>Миры сборки (client-spec.md «Миры»).</summary>
+    /// <summary>Миры сборки.</summary>
     public ObservableCollection<BuildFileViewModel> Worlds { get; } = new();
 
     public BuildDetailsViewModel(PlayViewModel play, BuildPageRequest request, IModGroupStore? groups = null, ICatalogService? catalog = null, ISidebarNavigationService? pages = null, AppPaths? paths = null, ModsEditSession? modsEdit = null, BuildDiagnostics? diagnostics = null, IInstanceBackupService? backups = null, IDialogService? dialogs = null, SidebarPinService? pins = null, BuildModsService? buildMods = null, IModBrowserService? browser = null, ICrashReportService? crashReports = null, SyneNix.Core.Services.CloudSaves.ICloudSavesClient? cloudSaves = null)
@@ -437,7 +437,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
         Title = Loc.T("Сборка");
     }
 
-    /// <summary>Миры сборки в облаке (client-spec.md «Облачные миры»).</summary>
+    /// <summary>Миры сборки в облаке.</summary>
     public BuildCloudSavesViewModel Cloud { get; }
 
     public PlayViewModel Play => _play;
@@ -445,8 +445,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
     [ObservableProperty]
     public partial InstanceItemViewModel? Item { get; private set; }
 
-    /// <summary>0 «Обзор»: запуск и проверка; 1 «Моды»; 2 «Миры»; 3 «Копии»; 4 «Настройки»
-    /// (client-spec.md «Курирование сборки»).</summary>
+    /// <summary>0 «Обзор»: запуск и проверка; 1 «Моды»; 2 «Миры»; 3 «Копии»; 4 «Настройки».</summary>
     [ObservableProperty]
     private int _sectionIndex;
 
@@ -456,7 +455,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
     [ObservableProperty]
     public partial bool IsLoadingDetails { get; private set; }
 
-    /// <summary>Одна строка про папку сборки: модов и занятый объём (client-spec.md «Страница сборки»).</summary>
+    /// <summary>Одна строка про папку сборки: модов и занятый объём.</summary>
     [ObservableProperty]
     public partial string? FolderSummary { get; private set; }
 
@@ -498,7 +497,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
     [ObservableProperty]
     public partial string? CulpritStatus { get; private set; }
 
-    /// <summary>Разделы сборки рисует таб-бар под заголовком (client-spec.md «Курирование сборки»).</summary>
+    /// <summary>Разделы сборки рисует таб-бар под заголовком.</summary>
     public bool IsMods => SectionIndex == 1;
 
     public bool IsWorlds => SectionIndex == 2;
@@ -507,13 +506,13 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
 
     public bool IsSettings => SectionIndex == 4;
 
-    /// <summary>Заголовок вкладки «Моды» вместе с числом модов сборки (client-spec.md «Курирование сборки»).</summary>
+    /// <summary>Заголовок вкладки «Моды» вместе с числом модов сборки.</summary>
     public string ModsTabText => ModFiles.Count > 0 ? Loc.F("Моды · {0}", ModFiles.Count) : Loc.T("Моды");
 
-    /// <summary>Заголовок вкладки «Миры» вместе с числом миров (client-spec.md «Миры»).</summary>
+    /// <summary>Заголовок вкладки «Миры» вместе с числом миров.</summary>
     public string WorldsTabText => Worlds.Count > 0 ? Loc.F("Миры · {0}", Worlds.Count) : Loc.T("Миры");
 
-    /// <summary>Заголовок вкладки «Копии» вместе с их числом (client-spec.md «Курирование сборки»).</summary>
+    /// <summary>Заголовок вкладки «Копии» вместе с их числом.</summary>
     public string BackupsTabText => Backups.Count > 0 ? Loc.F("Копии · {0}", Backups.Count) : Loc.T("Копии");
 
     public bool IsInstalled => Item != null && _play.IsBuildInstalled(Item);
@@ -543,12 +542,11 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
         await CheckBuildCommand.ExecuteAsync(null);
     }
 
-    /// <summary>Описание сервера сборки из каталога (client-spec.md «Запуск → Обзор»).</summary>
+    /// <summary>Описание сервера сборки из каталога.</summary>
     [ObservableProperty]
     public partial string? ServerDescription { get; private set; }
 
-    /// <summary>Факты о сервере, на котором держится сборка (client-spec.md «Курирование сборки» и
-    /// «Запуск → Обзор»): для обычной сборки список пуст.</summary>
+    /// <summary>Факты о сервере, на котором держится сборка: для обычной сборки список пуст.</summary>
     public ObservableCollection<BuildFactViewModel> ServerFacts { get; } = new();
 
     public bool HasServerFacts => ServerFacts.Count > 0;
@@ -561,23 +559,22 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
 
     public bool HasWorlds => Worlds.Count > 0;
 
-    /// <summary>Почему список модов этой сборки не редактируется в лаунчере; null — редактируется
-    /// (client-spec.md «Панель модов»).</summary>
-    public string? ModsEditRefusal => Item is { } one ? BuildModsService.RefusalFor(one.Profile.Instance) : null;
+    /// <summary>Почему список модов этой сборки не редактируется в лаунчере; null — редактируется.</summary>
+    public string? ModsEditRefusal => Item is { } build ? BuildModsService.RefusalFor(build.Profile.Instance) : null;
 
     public bool CanEditMods => Item != null && ModsEditRefusal == null && _modsEdit != null;
 
-    /// <summary>Открывает редактор модов прямо у этой сборки (client-spec.md «Курирование сборки»).</summary>
+    /// <summary>Открывает редактор модов прямо у этой сборки.</summary>
     [RelayCommand]
     private Task EditModsAsync()
     {
-        var one = Item;
-        if (one == null || _modsEdit == null || _pages == null || ModsEditRefusal != null)
+        var build = Item;
+        if (build == null || _modsEdit == null || _pages == null || ModsEditRefusal != null)
         {
             return Task.CompletedTask;
         }
 
-        _modsEdit.Begin(one.Id);
+        _modsEdit.Begin(build.Id);
         return _pages.NavigateAsync("mods", default);
     }
 
@@ -593,13 +590,13 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
     public bool CanOptimize => CanEditMods && _buildMods != null && _dialogs != null;
 
     /// <summary>Подбирает моды оптимизации, подходящие версии и загрузчику сборки, и после подтверждения
-    /// добавляет выбранные в список модов сборки (client-spec.md «Оптимизация»). Ничего не скачивает —
+    /// добавляет выбранные в список модов сборки. Ничего не скачивает —
     /// моды скачаются при следующем запуске.</summary>
     [RelayCommand]
     private async Task OptimizeAsync()
     {
-        var one = Item;
-        if (one == null || !CanOptimize || IsOptimizing)
+        var build = Item;
+        if (build == null || !CanOptimize || IsOptimizing)
         {
             return;
         }
@@ -610,8 +607,8 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
         {
             try
             {
-                var instance = one.Profile.Instance;
-                var current = (await _buildMods!.GetEntriesAsync(one.Profile, default))
+                var instance = build.Profile.Instance;
+                var current = (await _buildMods!.GetEntriesAsync(build.Profile, default))
                     .Select(entry => entry.Entry).ToArray();
                 var candidates = await _buildMods.CheckOptimizationAsync(
                     instance.MinecraftVersion, instance.Loader, instance.Directory, current, default);
@@ -626,10 +623,10 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
 
                 var confirm = await _dialogs!.ShowAsync(new DialogRequest
                 {
-                    Title = Loc.F("Оптимизировать «{0}»?", one.Name),
+                    Title = Loc.F("Оптимизировать «{0}»?", build.Name),
                     Message = Loc.F(
                         "Эти моды прибавят FPS и сэкономят память в {0} {1}. Они попадут в список модов сборки и скачаются с Modrinth при следующем запуске.",
-                        one.LoaderText, instance.MinecraftVersion),
+                        build.LoaderText, instance.MinecraftVersion),
                     Checks = candidates.Select(candidate => new DialogCheck(
                         candidate.Entry.ProjectId, candidate.Entry.Name,
                         candidate.Purpose, candidate.Reason, candidate.SelectedByDefault)).ToArray(),
@@ -649,7 +646,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
                     return;
                 }
 
-                await _buildMods.AddOptimizationAsync(one.Profile, entries, default);
+                await _buildMods.AddOptimizationAsync(build.Profile, entries, default);
                 await ReloadAfterOptimizationAsync();
                 OptimizationStatus = Loc.F(
                     "Добавлено модов: {0}. Они скачаются при следующем запуске.", entries.Length);
@@ -671,8 +668,8 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
     [RelayCommand]
     private async Task RemoveOptimizationAsync()
     {
-        var one = Item;
-        if (one == null || !CanOptimize || IsOptimizing)
+        var build = Item;
+        if (build == null || !CanOptimize || IsOptimizing)
         {
             return;
         }
@@ -680,10 +677,10 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
         IsOptimizing = true;
         try
         {
-            var entries = await _buildMods!.GetOptimizationEntriesAsync(one.Profile, default);
+            var entries = await _buildMods!.GetOptimizationEntriesAsync(build.Profile, default);
             var confirm = await _dialogs!.ShowAsync(new DialogRequest
             {
-                Title = Loc.F("Убрать оптимизацию из «{0}»?", one.Name),
+                Title = Loc.F("Убрать оптимизацию из «{0}»?", build.Name),
                 Message = Loc.T(
                     "Эти моды уйдут из списка сборки, файлы уберутся из папки mods при следующем запуске. Перед этим лаунчер сделает копию миров. Моды, которые вы добавили сами, останутся."),
                 Details = entries.Select(entry => entry.Name).ToArray(),
@@ -694,7 +691,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
                 return;
             }
 
-            await _buildMods.RemoveOptimizationAsync(one.Profile, default);
+            await _buildMods.RemoveOptimizationAsync(build.Profile, default);
             await ReloadAfterOptimizationAsync();
             OptimizationStatus = Loc.F(
                 "Убрано модов: {0}. Файлы уберутся из папки mods при следующем запуске.", entries.Count);
@@ -743,10 +740,9 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
 
     private void Resolve()
     {
-        var one = _instanceId == null
+        Item = _instanceId == null
             ? null
             : _play.Instances.FirstOrDefault(item => item.Id == _instanceId);
-        Item = one;
     }
 
     private void OnInstancesChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
@@ -790,31 +786,31 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
     [RelayCommand]
     private async Task RenameAsync()
     {
-        if (Item is { } one)
+        if (Item is { } build)
         {
-            await _play.RenameInstanceAsync(one);
+            await _play.RenameInstanceAsync(build);
         }
     }
 
     [RelayCommand]
     private async Task DuplicateAsync()
     {
-        if (Item is { } one)
+        if (Item is { } build)
         {
-            await _play.DuplicateInstanceAsync(one);
+            await _play.DuplicateInstanceAsync(build);
         }
     }
 
     [RelayCommand]
     private async Task DeleteAsync()
     {
-        if (Item is not { } one)
+        if (Item is not { } build)
         {
             return;
         }
 
-        await _play.DeleteInstanceAsync(one);
-        if (_play.Instances.All(other => other.Id != one.Id))
+        await _play.DeleteInstanceAsync(build);
+        if (_play.Instances.All(other => other.Id != build.Id))
         {
             await BackAsync();
         }
@@ -826,38 +822,38 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
         return LoadDetailsAsync(CancellationToken.None);
     }
 
-    /// <summary>Можно ли экспортировать список модов сборки (client-spec.md «Экспорт мода»).</summary>
+    /// <summary>Можно ли экспортировать список модов сборки.</summary>
     public bool CanExport => _buildMods != null && _browser != null && Item != null;
 
     /// <summary>Перед выбором папки проверяет, что в списке модов сборки есть хоть что-то; если нет —
-    /// сообщает об этом вместо экспорта (client-spec.md «Экспорт мода»).</summary>
+    /// сообщает об этом вместо экспорта.</summary>
     public async Task<bool> HasSomethingToExportAsync()
     {
-        var one = Item;
-        if (one == null || _buildMods == null)
+        var build = Item;
+        if (build == null || _buildMods == null)
         {
             return false;
         }
 
-        var empty = (await _buildMods.GetEntriesAsync(one.Profile, CancellationToken.None)).Count == 0;
+        var empty = (await _buildMods.GetEntriesAsync(build.Profile, CancellationToken.None)).Count == 0;
         ExportStatus = empty ? Loc.T("В списке модов сборки ничего нет — экспортировать нечего.") : null;
         return !empty;
     }
 
-    /// <summary>Сохраняет список модов сборки файлом набора в выбранную папку (client-spec.md «Экспорт мода»);
+    /// <summary>Сохраняет список модов сборки файлом набора в выбранную папку;
     /// в итоге сказано, что из папки сборки в файл не попало.</summary>
     public async Task ExportToAsync(string path)
     {
-        var one = Item;
-        if (one == null || _buildMods == null || _browser == null)
+        var build = Item;
+        if (build == null || _buildMods == null || _browser == null)
         {
             return;
         }
 
         try
         {
-            var instance = one.Profile.Instance;
-            var entries = (await _buildMods.GetEntriesAsync(one.Profile, CancellationToken.None))
+            var instance = build.Profile.Instance;
+            var entries = (await _buildMods.GetEntriesAsync(build.Profile, CancellationToken.None))
                 .Select(entry => entry.Entry)
                 .DistinctBy(entry => (entry.Source, entry.ProjectId.ToLowerInvariant()))
                 .ToArray();
@@ -1077,7 +1073,7 @@ public partial class BuildDetailsViewModel : PageViewModelBase, SyneNix.App.Serv
             }
 
             var slug = folder["ft-server-".Length..];
-            var server = servers.FirstOrDefault(one => string.Equals(one.Id, slug, StringComparison.Ordinal));
+            var server = servers.FirstOrDefault(entry => string.Equals(entry.Id, slug, StringComparison.Ordinal));
             if (server == null)
             {
                 return;

@@ -572,7 +572,7 @@ public partial class FriendsViewModel : PageViewModelBase
             .Select(group => $"{group.Key}: {group.Count()}");
         if (!await ConfirmAsync(
                 Loc.F("Установить сборку «{0}»?", build.Name),
-                Loc.F("Сборку прислал {0}. Появится новая сборка: {1} {2}. ", build.Build.OwnerDisplayName, InstanceItemViewModelLoader(build.Build), build.Build.MinecraftVersion)
+                Loc.F("Сборку прислал {0}. Появится новая сборка: {1} {2}. ", build.Build.OwnerDisplayName, SharedBuildLoaderText(build.Build), build.Build.MinecraftVersion)
                     + Loc.T("Лаунчер сам находит файлы в каталогах Modrinth, CurseForge и CalbeTia и сверяет каждый с хэшем от отправителя; ссылки из сборки не используются, другие источники не принимаются."),
                 Loc.T("Установить"),
                 details: new[] { Loc.F("Файлов: {0} ({1})", build.Build.Files.Count, string.Join(", ", sources)), Loc.F("Код сборки: {0}", build.Code) }))
@@ -719,7 +719,7 @@ public partial class FriendsViewModel : PageViewModelBase
         });
     }
 
-    private static string InstanceItemViewModelLoader(SharedBuildInfo build)
+    private static string SharedBuildLoaderText(SharedBuildInfo build)
     {
         return InstanceItemViewModel.LoaderDisplay(build.Loader);
     }

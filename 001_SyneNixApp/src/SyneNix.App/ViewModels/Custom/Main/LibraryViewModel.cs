@@ -103,11 +103,11 @@ public partial class LibraryViewModel : PageViewModelBase
 
     private void ApplyFilter()
     {
-        var f = Filter.Trim();
+        var query = Filter.Trim();
         var filtered = Play.Instances.Where(item =>
-            f.Length == 0
-            || item.Name.Contains(f, StringComparison.CurrentCultureIgnoreCase)
-            || item.VersionText.Contains(f, StringComparison.CurrentCultureIgnoreCase));
+            query.Length == 0
+            || item.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase)
+            || item.VersionText.Contains(query, StringComparison.CurrentCultureIgnoreCase));
 
         filtered = KindFilterIndex switch
         {
@@ -136,7 +136,7 @@ public partial class LibraryViewModel : PageViewModelBase
         IsFilteredEmpty = HasInstances && items.Length == 0;
         CountText = !HasInstances
             ? string.Empty
-            : f.Length == 0 && KindFilterIndex == 0
+            : query.Length == 0 && KindFilterIndex == 0
             ? Loc.F("Сборок: {0}", Play.Instances.Count)
             : Loc.F("Найдено {0} из {1}", items.Length, Play.Instances.Count);
     }

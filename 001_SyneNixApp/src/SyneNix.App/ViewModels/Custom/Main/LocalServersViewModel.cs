@@ -105,10 +105,10 @@ public partial class LocalServersViewModel : PageViewModelBase
     public partial int WizardStep { get; private set; } = 1;
 
     public string WizardTitle => Loc.F("Шаг {0} из {1} · {2}", WizardStep, WizardSteps, StepTitles[Math.Clamp(WizardStep, 1, WizardSteps) - 1]);
-    public bool IsStep1 => WizardStep == 1;
-    public bool IsStep2 => WizardStep == 2;
-    public bool IsStep3 => WizardStep == 3;
-    public bool IsStep4 => WizardStep == 4;
+    public bool IsNameStep => WizardStep == 1;
+    public bool IsVersionStep => WizardStep == 2;
+    public bool IsAccessStep => WizardStep == 3;
+    public bool IsConfirmStep => WizardStep == 4;
     public bool CanGoBack => WizardStep > 1;
     public bool IsLastStep => WizardStep == WizardSteps;
     public bool IsNotLastStep => WizardStep < WizardSteps;
@@ -500,10 +500,10 @@ public partial class LocalServersViewModel : PageViewModelBase
     partial void OnWizardStepChanged(int value)
     {
         OnPropertyChanged(nameof(WizardTitle));
-        OnPropertyChanged(nameof(IsStep1));
-        OnPropertyChanged(nameof(IsStep2));
-        OnPropertyChanged(nameof(IsStep3));
-        OnPropertyChanged(nameof(IsStep4));
+        OnPropertyChanged(nameof(IsNameStep));
+        OnPropertyChanged(nameof(IsVersionStep));
+        OnPropertyChanged(nameof(IsAccessStep));
+        OnPropertyChanged(nameof(IsConfirmStep));
         OnPropertyChanged(nameof(CanGoBack));
         OnPropertyChanged(nameof(IsLastStep));
         OnPropertyChanged(nameof(IsNotLastStep));

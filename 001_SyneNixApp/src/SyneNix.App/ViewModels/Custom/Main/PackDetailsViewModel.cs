@@ -301,9 +301,9 @@ public partial class PackDetailsViewModel : PageViewModelBase, IBreadcrumbTitle
         // Набор, которым пользуются игровые сборки, не удаляется.
         if (_instances is not null)
         {
-            var owner = pack.Id.ToString();
+            var packId = pack.Id.ToString();
             var users = (await _instances.GetProfilesAsync(CancellationToken.None))
-                .Where(profile => profile.ModGroupIds.Contains(owner, StringComparer.OrdinalIgnoreCase))
+                .Where(profile => profile.ModGroupIds.Contains(packId, StringComparer.OrdinalIgnoreCase))
                 .Select(profile => profile.Instance.Name).ToArray();
             if (users.Length > 0)
             {

@@ -1044,7 +1044,7 @@ public partial class PlayViewModel : PageViewModelBase
 
         if (mode == "auto" || _dialogs is null)
         {
-            return checks.Where(check => check.Item2 is null).Select(check => check.Item1).ToArray();
+            return checks.Where(check => check.Reason is null).Select(check => check.Entry).ToArray();
         }
 
         var result = await _dialogs.ShowAsync(new DialogRequest
@@ -1055,7 +1055,7 @@ public partial class PlayViewModel : PageViewModelBase
                 InstanceItemViewModel.LoaderDisplay(loader),
                 version),
             Checks = checks
-                .Select(check => new DialogCheck(check.Item1.ProjectId, check.Item1.Name, null, check.Item2, true))
+                .Select(check => new DialogCheck(check.Entry.ProjectId, check.Entry.Name, null, check.Reason, true))
                 .ToArray(),
             ConfirmText = Loc.T("Создать сборку"),
             CancelText = Loc.T("Назад")
@@ -1066,7 +1066,7 @@ public partial class PlayViewModel : PageViewModelBase
         }
 
         var chosen = result.CheckedIds ?? Array.Empty<string>();
-        return checks.Where(check => chosen.Contains(check.Item1.ProjectId)).Select(check => check.Item1).ToArray();
+        return checks.Where(check => chosen.Contains(check.Entry.ProjectId)).Select(check => check.Entry).ToArray();
     }
 
     private async Task<string?> CheckBuildLimitsAsync(CancellationToken cancellationToken)
@@ -1350,8 +1350,8 @@ public partial class PlayViewModel : PageViewModelBase
         return Directory.Exists(item.Profile.Instance.Directory) ? null : Loc.T("папки сборки уже нет.");
     }
 
-    /// <summary>Сборка, которую кнопка заметок предлагает сделать главной: последняя запущенная.</summary>
-    public InstanceItemViewModel? InstanceHomeSettingsItem => RecentLaunches.FirstOrDefault();
+    /// <summary>Сборка, которую кнопка «Последняя сборка на главный экран» предлагает сделать главной: последняя запущенная.</summary>
+    public InstanceItemViewModel? LatestLaunchedBuild => RecentLaunches.FirstOrDefault();
 
     public async Task DeleteInstanceAsync(InstanceItemViewModel item)
     {
@@ -1633,7 +1633,7 @@ public partial class PlayViewModel : PageViewModelBase
     {
         "S" => 2,
         "M" => 3,
-        _ => 4,
+        _ => RecentLaunchLimit,
     };
 
     public double HeroMinHeight => SizeOf("hero") switch

@@ -341,7 +341,7 @@ public partial class ProfileViewModel : PageViewModelBase
             Message = Loc.T("Введите текущий PIN-код. Забыли его — выйдите из аккаунта и войдите с паролем: тогда PIN можно сменить без старого."),
             InputLabel = Loc.T("Текущий PIN-код"),
             InputIsSecret = true,
-            InputMaxLength = 6,
+            InputMaxLength = AccountPinService.MaxLength,
             ConfirmText = Loc.T("Далее"),
             Validate = pin =>
             {
@@ -379,9 +379,9 @@ public partial class ProfileViewModel : PageViewModelBase
         {
             Title = Loc.T("Новый PIN-код"),
             Message = Loc.T("PIN спрашивается при запуске лаунчера и при переключении на этот аккаунт. Он защищает от случайного входа на общем компьютере, но не от вирусов и не от администратора компьютера."),
-            InputLabel = Loc.F("PIN-код: {0}–{1} цифр", 4, 6),
+            InputLabel = Loc.F("PIN-код: {0}–{1} цифр", AccountPinService.MinLength, AccountPinService.MaxLength),
             InputIsSecret = true,
-            InputMaxLength = 6,
+            InputMaxLength = AccountPinService.MaxLength,
             ConfirmText = Loc.T("Далее"),
             Validate = AccountPinService.Validate
         });
@@ -395,7 +395,7 @@ public partial class ProfileViewModel : PageViewModelBase
             Title = Loc.T("Повторите PIN-код"),
             InputLabel = Loc.T("PIN-код ещё раз"),
             InputIsSecret = true,
-            InputMaxLength = 6,
+            InputMaxLength = AccountPinService.MaxLength,
             ConfirmText = Loc.T("Сохранить PIN"),
             Validate = again => again == pin ? null : Loc.T("PIN-коды не совпадают.")
         });

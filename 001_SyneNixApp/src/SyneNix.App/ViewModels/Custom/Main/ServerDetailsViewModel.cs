@@ -126,13 +126,13 @@ public partial class ServerDetailsViewModel : PageViewModelBase, IBreadcrumbTitl
             return;
         }
 
-        ServerEntry? doc = entry.Entry;
+        ServerEntry? catalogEntry = entry.Entry;
 
-        string? description = doc?.Description ?? entry.Description;
+        string? description = catalogEntry?.Description ?? entry.Description;
         this.FullDescription = string.IsNullOrWhiteSpace(description) ? null
             : description.Length > MaxDescriptionLength ? description[..MaxDescriptionLength] + "…" : description.Trim();
 
-        this.Address = doc?.Address;
+        this.Address = catalogEntry?.Address;
 
         Facts.Add(new BuildFactViewModel(Loc.T("Игроков"), entry.CountPlayers));
         if (entry.HasPing && entry.PingText.Any(char.IsDigit))
@@ -140,19 +140,19 @@ public partial class ServerDetailsViewModel : PageViewModelBase, IBreadcrumbTitl
             Facts.Add(new BuildFactViewModel(Loc.T("Задержка"), entry.PingText));
         }
 
-        if (!string.IsNullOrWhiteSpace(doc?.Version))
+        if (!string.IsNullOrWhiteSpace(catalogEntry?.Version))
         {
-            Facts.Add(new BuildFactViewModel(Loc.T("Версия"), doc.Version));
+            Facts.Add(new BuildFactViewModel(Loc.T("Версия"), catalogEntry.Version));
         }
 
-        if (doc?.Rating is double rating && rating > 0)
+        if (catalogEntry?.Rating is double rating && rating > 0)
         {
             Facts.Add(new BuildFactViewModel(Loc.T("Рейтинг"), rating.ToString("0.0", CultureInfo.CurrentCulture)));
         }
 
-        if (doc is not null)
+        if (catalogEntry is not null)
         {
-            Facts.Add(new BuildFactViewModel(Loc.T("Вход"), doc.RequiresFtAuth ? Loc.T("аккаунт CalbeTia") : Loc.T("любой")));
+            Facts.Add(new BuildFactViewModel(Loc.T("Вход"), catalogEntry.RequiresFtAuth ? Loc.T("аккаунт CalbeTia") : Loc.T("любой")));
         }
 
         if (entry.Game is { } game)
@@ -166,7 +166,7 @@ public partial class ServerDetailsViewModel : PageViewModelBase, IBreadcrumbTitl
             }
         }
 
-        foreach (string tag in (doc?.Tags ?? []).Where(tag => !string.IsNullOrWhiteSpace(tag)).Take(20))
+        foreach (string tag in (catalogEntry?.Tags ?? []).Where(tag => !string.IsNullOrWhiteSpace(tag)).Take(20))
         {
             Tags.Add(tag);
         }

@@ -16,10 +16,10 @@ public partial class InstanceSettingsSheet : UserControl
 
     private void Arrange(double width)
     {
-        bool two = width >= TwoColumnMinWidth;
-        Columns.ColumnDefinitions = two ? new ColumnDefinitions("*,24,*") : new ColumnDefinitions("*,0,0");
-        Columns.RowDefinitions = two ? new RowDefinitions("Auto") : new RowDefinitions("Auto,24,Auto");
-        Grid.SetColumn(LaunchColumn, two ? 2 : 0);
-        Grid.SetRow(LaunchColumn, two ? 0 : 2);
+        bool isTwoColumn = width >= TwoColumnMinWidth;
+        Columns.ColumnDefinitions = isTwoColumn ? new ColumnDefinitions("*,24,*") : new ColumnDefinitions("*,0,0");
+        Columns.RowDefinitions = isTwoColumn ? new RowDefinitions("Auto") : new RowDefinitions("Auto,24,Auto");
+        Grid.SetColumn(LaunchColumn, isTwoColumn ? 2 : 0);
+        Grid.SetRow(LaunchColumn, isTwoColumn ? 0 : 2);
     }
 }

@@ -12,21 +12,21 @@ namespace SyneNix.App.Views.Components.Servers;
 
 public partial class ServerFilterHeader : UserControl
 {
-    private partial class XamlClosure_22
+    private partial class OptionTemplates
     {
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildVersionOptionButton(IServiceProvider serviceProvider)
         {
             return BuildOption("IsSelected", "SelectCommand", "Label");
         }
 
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildOptionsPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.SpacingProperty, 2d, BindingPriority.Template);
             return panel;
         }
 
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildSortOptionButton(IServiceProvider serviceProvider)
         {
             return BuildOption("IsSelected", "SelectCommand", "Label");
         }

@@ -29,8 +29,7 @@ public partial class AppearanceView : UserControl
 
     private async Task<byte[]?> PickSkinFileAsync()
     {
-        var top = TopLevel.GetTopLevel(this);
-        if (top?.StorageProvider is not { } storage)
+        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage)
         {
             return null;
         }

@@ -19,8 +19,7 @@ public partial class PackDetailsView : UserControl
     {
         if (DataContext is not PackDetailsViewModel { HasPack: true } viewModel) return;
 
-        TopLevel? toplevel = TopLevel.GetTopLevel(this);
-        if (toplevel?.StorageProvider is not { } provider) return;
+        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } provider) return;
 
         FilePickerOpenOptions options = new()
         {
@@ -47,8 +46,7 @@ public partial class PackDetailsView : UserControl
     {
         if (DataContext is not PackDetailsViewModel { HasPack: true } viewModel) return;
 
-        TopLevel? toplevel = TopLevel.GetTopLevel(this);
-        if (toplevel?.StorageProvider is not { } provider) return;
+        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } provider) return;
 
         FolderPickerOpenOptions options = new()
         {

@@ -17,11 +17,11 @@ namespace SyneNix.App.Views.Custom.Main;
 
 public partial class SettingsView : UserControl
 {
-    private partial class XamlClosure_39
+    private partial class PageBuilders
     {
-        public static object Build_14(IServiceProvider e)
+        public static object BuildAdvancedPage(IServiceProvider serviceProvider)
         {
-            var context = CreateContext(e);
+            var context = CreateContext(serviceProvider);
 
             object? Provide(AvaloniaProperty property, Func<object?> provideValue)
             {
@@ -164,7 +164,7 @@ public partial class SettingsView : UserControl
         private static BuildContext CreateContext(IServiceProvider services) => new(services);
 
         /// <summary>
-        /// What <see cref="Build_14"/> asks of the XAML compiler's context: the parents being built in front of the
+        /// What <see cref="BuildAdvancedPage"/> asks of the XAML compiler's context: the parents being built in front of the
         /// page's own parents (where <c>StaticResource</c> looks), the property a value is provided for, and the
         /// page's name scope, which the root carries.
         /// </summary>

@@ -16,9 +16,9 @@ namespace SyneNix.App.Views.Custom.Main;
 
 public partial class SettingsView : UserControl
 {
-    private partial class XamlClosure_39
+    private partial class PageBuilders
     {
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object BuildAppearancePage(IServiceProvider serviceProvider)
         {
             var nameScope = serviceProvider.GetService(typeof(INameScope)) as INameScope;
 

@@ -140,13 +140,11 @@ public partial class SettingsView : UserControl
 
     private static TextBlock Section(string titleKey)
     {
-        TextBlock section = new()
+        return new TextBlock
         {
             Classes = { "ft-settings-section" },
             [!TextBlock.TextProperty] = new TExtension(titleKey).ToBinding()
         };
-
-        return section;
     }
 
     private static FtSettingsField SwitchField(string titleKey, CheckBox toggle, string? descriptionKey = null)

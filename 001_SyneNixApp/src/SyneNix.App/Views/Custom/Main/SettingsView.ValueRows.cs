@@ -28,19 +28,19 @@ public partial class SettingsView : UserControl
             Margin = new Thickness(0, 6, 0, 6)
         };
 
-        var tb = new TextBlock();
-        tb.Classes.Add("ft-settings-help");
-        tb.Bind(TextBlock.TextProperty, new Binding("Label"));
-        grid.Children.Add(tb);
+        var labelText = new TextBlock();
+        labelText.Classes.Add("ft-settings-help");
+        labelText.Bind(TextBlock.TextProperty, new Binding("Label"));
+        grid.Children.Add(labelText);
 
-        var st = new SelectableTextBlock();
-        Grid.SetColumn(st, 1);
-        st.Bind(TextBlock.FontFamilyProperty, st.GetResourceObservable("Ft.FontFamily.Primary"));
-        st.Bind(TextBlock.FontSizeProperty, st.GetResourceObservable("Ft.FontSize.Body.Medium"));
-        st.Bind(TextBlock.ForegroundProperty, st.GetResourceObservable("Ft.Brush.Text.Primary"));
-        st.TextWrapping = TextWrapping.Wrap;
-        st.Bind(TextBlock.TextProperty, new Binding("Value"));
-        grid.Children.Add(st);
+        var valueText = new SelectableTextBlock();
+        Grid.SetColumn(valueText, 1);
+        valueText.Bind(TextBlock.FontFamilyProperty, valueText.GetResourceObservable("Ft.FontFamily.Primary"));
+        valueText.Bind(TextBlock.FontSizeProperty, valueText.GetResourceObservable("Ft.FontSize.Body.Medium"));
+        valueText.Bind(TextBlock.ForegroundProperty, valueText.GetResourceObservable("Ft.Brush.Text.Primary"));
+        valueText.TextWrapping = TextWrapping.Wrap;
+        valueText.Bind(TextBlock.TextProperty, new Binding("Value"));
+        grid.Children.Add(valueText);
 
         return grid;
     }

@@ -26,13 +26,13 @@ public partial class SettingsView : UserControl
         Func<Control>[] pages =
         [
             BuildGeneralPage,
-            () => (Control)XamlClosure_39.Build_5(services),
+            () => (Control)PageBuilders.BuildAppearancePage(services),
             () => BuildAccountAndFriendsPage(services),
             BuildGameAndJavaPage,
             BuildDownloadsPage,
             () => BuildUpdatesPage(services),
             () => BuildPrivacyAndSupportPage(services),
-            () => (Control)XamlClosure_39.Build_14(services),
+            () => (Control)PageBuilders.BuildAdvancedPage(services),
         ];
         CategoryList.SelectionChanged += (_, _) => PageHost.Content = renderedContent = pages[Math.Max(0, CategoryList.SelectedIndex)]();
         PageHost.Content = renderedContent = pages[0]();

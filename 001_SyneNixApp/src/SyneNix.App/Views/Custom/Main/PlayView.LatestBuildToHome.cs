@@ -23,7 +23,7 @@ namespace SyneNix.App.Views.Custom.Main
                 ColumnSpacing = 12,
             });
 
-        private void NotesSettings_OnClick(object? sender, RoutedEventArgs e)
+        private void OnLatestBuildToHomeClick(object? sender, RoutedEventArgs e)
         {
             Flyout flyout = new();
             Button moveToHomeButton = new()
@@ -36,7 +36,7 @@ namespace SyneNix.App.Views.Custom.Main
                 },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Left,
-                DataContext = (this.DataContext as PlayViewModel)?.InstanceHomeSettingsItem,
+                DataContext = (this.DataContext as PlayViewModel)?.LatestLaunchedBuild,
                 [!AutomationProperties.NameProperty] = new Binding("Name") { Converter = LocFormat.Instance, ConverterParameter = "На главный экран: {0}" },
                 Content = new StackPanel
                 {
@@ -60,17 +60,17 @@ namespace SyneNix.App.Views.Custom.Main
                     }
                 }
             };
-            moveToHomeButton.Click += (h, e) =>
+            moveToHomeButton.Click += (_, e) =>
                 {
-                    if (e.Source is Button { DataContext: InstanceItemViewModel instance } && DataContext is PlayViewModel { } playView)
+                    if (e.Source is Button { DataContext: InstanceItemViewModel instance } && DataContext is PlayViewModel { } viewModel)
                     {
-                        playView.ChooseHomeBuildCommand.Execute(instance);
+                        viewModel.ChooseHomeBuildCommand.Execute(instance);
                     }
                     flyout.Hide();
                 };
             flyout.Content = moveToHomeButton;
 
-            flyout.ShowAt(NotesSettings);
+            flyout.ShowAt(LatestBuildToHomeButton);
         }
     }
 }
