@@ -1,4 +1,14 @@
+using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Microsoft.Extensions.DependencyInjection;
+using SyneNix.Core.Models.Resources;
+using SyneNix.Core.Services.Resources;
+using SyneNix.Theming.Composition;
 using SyneNix.Theming.Models;
+using SyneNix.Theming.Services;
 
 namespace SyneNix.Tests.Theming;
 
@@ -62,6 +72,30 @@ public sealed class ThemeRulesTests
             """{"id":"user.a","name":"x","base":"builtin:graphite","colors":{"Status.Error":"#00FF00","No.Such":"#000000","Text.Link":"#8AB4F8"}}"""), Palette);
 
         Assert.Equal(["Text.Link"], parsed.Theme!.Colors.Keys);
+    }
+
+    [AvaloniaFact]
+    public async Task AThemePackAppliedFromTheBackgroundRefreshReachesTheWindowsResources()
+    {
+        using ServiceProvider services = new ServiceCollection()
+            .AddSingleton(new ThemePackValidationRules { RequireSignature = false })
+            .AddTheming()
+            .BuildServiceProvider();
+        IResourcePackApplier applier = services.GetServices<IResourcePackApplier>().Single(each => each.Kind == ResourcePackKind.Theme);
+        string file = Path.GetTempFileName();
+        Dictionary<string, JsonNode> tokens = new ThemePackValidationRules().RequiredTokenKeys.ToDictionary(key => key, _ => (JsonNode)JsonValue.Create("#123456"));
+        await File.WriteAllTextAsync(file, System.Text.Json.JsonSerializer.Serialize(
+            new ThemePack("night", "Ночь", "1.0.0", "0.1.0", tokens, [], null!), System.Text.Json.JsonSerializerOptions.Web));
+        ResourcePackReference reference = new("night", ResourcePackKind.Theme, "1.0.0", "https://cdn.example/night.json", "", true, null, []);
+
+        // The orchestrator's refresh runs on the thread pool, as the start-up service starts it.
+        var applied = await Task.Run(() => applier.ApplyAsync(reference, new CachedResourcePack(reference, file, "", DateTimeOffset.UtcNow), CancellationToken.None));
+
+        Assert.True(applied.Success, applied.ErrorMessage);
+        Assert.True(Application.Current!.TryFindResource("Ft.Brush.Background.App", out object? brush));
+        Assert.Equal(Color.Parse("#123456"), Assert.IsAssignableFrom<ISolidColorBrush>(brush).Color);
+        await services.GetRequiredService<IThemeRuntimeService>().ResetAsync();
+        File.Delete(file);
     }
 
     private static IReadOnlyDictionary<string, RgbColor> Palette(string palette) =>

@@ -33,13 +33,13 @@ public sealed class AvaloniaThemeRuntimeService
         if (!validation.Success)
             return validation;
 
-        var resources =
-            this.resourceBuilder.Build(themePack);
-
         cancellationToken.ThrowIfCancellationRequested();
 
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
+            var resources =
+                this.resourceBuilder.Build(themePack);
+
             AppearanceResources.SetResources(
                 LayerName,
                 resources);
